@@ -1,0 +1,41 @@
+using BusinessLayer.Services.AuthServices;
+using DataLayer.Dtos.StaffDto;
+using DataLayer.Repository.StaffRepo;
+using DataLayer.Utils;
+using EzPrms.Models;
+
+namespace BusinessLayer.Services.StaffServices;
+
+public class StaffService : IStaffService
+{
+    private readonly IStaffRepository _staffRepository;
+    public StaffService(IStaffRepository staffRepository)
+    {
+        _staffRepository = staffRepository;
+    }
+
+    public async Task<ResponseType> AddStaff(AddStaffDto addStaffDto, Guid userId)
+    {
+        return await _staffRepository.AddStaff(addStaffDto, userId);
+    }
+
+    public async Task<ResponseType> ViewStaff(int pageNo, int pageSize, Guid userId, string? name, string? email, string? phone, string? role = null, int? status = null)
+    {
+        return await _staffRepository.ViewStaff(pageNo, pageSize, userId, name, email, phone,role,status);
+    }
+
+    public async Task<ResponseType> DeleteStaff(Guid staffId, string password, Guid userId)
+    {
+        User staff = await _staffRepository.GetUserAsync(userId);
+        string staffPassword = PasswordConfigurations.Decrypt(staff.Password); // converting for matching
+        if (password != staffPassword)
+        {
+            return new ResponseType { StatusCode = 403, Title = "Provided password is invalid" };
+        }
+        return await _staffRepository.DeleteStaff(staffId);
+    }
+    public async Task<ResponseType> UpdateStaff(UpdateStaffDto updateStaffDto)
+    {
+        return await _staffRepository.UpdateStaff(updateStaffDto);
+    }
+}
