@@ -1,3 +1,4 @@
+using DataLayer.Dtos.ReportDto;
 using DataLayer.Utils;
 using Microsoft.AspNetCore.Http;
 public interface IReportService

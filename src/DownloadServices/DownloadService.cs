@@ -8,7 +8,6 @@ using iTextSharp.text.pdf;
 using iTextSharp.text;
 using Newtonsoft.Json.Linq;
 using Microsoft.AspNetCore.Http;
-using DataLayer.Migrations;
 using Microsoft.Extensions.Configuration;
 
 

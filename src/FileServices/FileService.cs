@@ -1,6 +1,8 @@
 using DataLayer.Configurations;
 using DataLayer.Dtos.CaseDtos;
 using DataLayer.Dtos.FileDto;
+using FinalizeBulkDtos = DataLayer.Dtos.FileDto.FinalizeBulkDtos;
+using FinalizeCaseDtos = DataLayer.Dtos.FileDto.FinalizeCaseDtos;
 using DataLayer.Repository.FileRepo;
 using DataLayer.Utils;
 using DataLayer.Utils.ObjectStorage;

@@ -5,7 +5,7 @@ using DataLayer.Dtos.FileDto;
 using DataLayer.Dtos.FileDto.FinalizeBulkDtos;
 using DataLayer.Dtos.FileDto.FinalizeCaseDtos;
 using DataLayer.Utils;
-using static EzPrms.Configurations;
+using EzPrms.Configurations;
 using Newtonsoft.Json.Linq;
 using System.Collections.Generic;
 using DataLayer.Dtos.CaseDtos;

@@ -1,4 +1,3 @@
-using BusinessLayer.Services.ExcelReport;
 using CsvHelper;
 using CsvHelper.Configuration;
 using CsvHelper.TypeConversion;
@@ -10,7 +9,7 @@ using DataLayer.Utils.ObjectStorage;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Metadata.Conventions;
-using PdfReportGenerator;
+using static BusinessLayer.Services.ReportService.PdfReportGenerator;
 using ScottPlot.Plottables;
 using System.Dynamic;
 using System.Globalization;

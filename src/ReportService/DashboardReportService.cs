@@ -12,8 +12,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
-using GarsaLia.Models;
-using GarsaLia.Models.PrmsPrmsDbContext;
+using EzPrms.Models;
+using EzPrms.Models.PrmsPrmsDbContext;
 using Microsoft.CSharp.RuntimeBinder;
 
 namespace BusinessLayer.Services.ReportService

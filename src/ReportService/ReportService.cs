@@ -1,4 +1,4 @@
-using BusinessLayer.Services.CaseService;
+using DataLayer.Repository.ReportRepo;
 using DataLayer.Dtos.ReportDto;
 using DataLayer.Utils;
 using DataLayer.Utils.ObjectStorage;

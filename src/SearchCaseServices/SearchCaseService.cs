@@ -1,4 +1,3 @@
-using DataLayer.Dtos.AdminDtos.CaseDto;
 using DataLayer.Dtos.CaseDto;
 using DataLayer.Repository.SearchCaseRepo;
 using DataLayer.Utils;

@@ -2,7 +2,7 @@ using DataLayer.Dtos.StaffDto;
 using DataLayer.Utils;
 using System;
 using System.Threading.Tasks;
-using static EzPrms.Configurations;
+using EzPrms.Configurations;
 
 namespace BusinessLayer.Services.StaffServices
 {

@@ -19,7 +19,7 @@ public class StaffService : IStaffService
         return await _staffRepository.AddStaff(addStaffDto, userId);
     }
 
-    public async Task<ResponseType> ViewStaff(int pageNo, int pageSize, Guid userId, string? name, string? email, string? phone, string? role = null, int? status = null)
+    public async Task<ResponseType> ViewStaff(int pageNo, int pageSize, Guid userId, string? name, string? email, string? phone, string? role = null, EzPrms.Configurations.StaffStatus? status = null)
     {
         return await _staffRepository.ViewStaff(pageNo, pageSize, userId, name, email, phone,role,status);
     }

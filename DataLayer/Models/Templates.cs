@@ -1,0 +1,62 @@
+namespace EzPrms.Models
+{
+    public class PlaceHolder
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public Guid UserId { get; set; }
+        public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+    }
+
+    public class Coordinate
+    {
+        public Guid Id { get; set; }
+        public int PageNo { get; set; }
+        public double? X1 { get; set; }
+        public double? Y1 { get; set; }
+        public double? X2 { get; set; }
+        public double? Y2 { get; set; }
+        public double? CanvasWidth { get; set; }
+        public double? CanvasHeight { get; set; }
+        public double? BoxWidth { get; set; }
+        public double? BoxHeight { get; set; }
+        public Guid PlaceHolderId { get; set; }
+        public PlaceHolder PlaceHolder { get; set; }
+        public Guid? PoliceTemplateId { get; set; }
+        public Guid? CoverTemplateId { get; set; }
+        public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+    }
+
+    public class PoliceTemplate
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string FilePath { get; set; }
+        public string LogoPath { get; set; }
+        public int TotalPages { get; set; }
+        public Guid UserId { get; set; }
+        public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+        public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
+        public List<Coordinate> Coordinates { get; set; } = new();
+    }
+
+    public class CoverTemplate
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string FilePath { get; set; }
+        public Guid UserId { get; set; }
+        public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+        public DateTime UpdatedAt { get; set; } = DateTime.UtcNow;
+        public List<Coordinate> Coordinates { get; set; } = new();
+    }
+
+    public class MarketingLibrary
+    {
+        public Guid Id { get; set; }
+        public string Name { get; set; }
+        public string FilePath { get; set; }
+        public Guid UserId { get; set; }
+        public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
+    }
+}

@@ -1,0 +1,67 @@
+using DataLayer.Dtos.AdminDtos.AdminProfileDto;
+using DataLayer.Dtos.AdminDtos.AdminStripeDto;
+using DataLayer.Dtos.AdminDtos.AuthDto;
+using DataLayer.Dtos.AdminDtos.MembershipDto;
+using DataLayer.Dtos.AdminDtos.SubscriberDto;
+using DataLayer.Dtos.BillingDtos;
+using DataLayer.Dtos.CaseDtos;
+using DataLayer.Dtos.CoverTemplateDto;
+using DataLayer.Dtos.Dashboard;
+using DataLayer.Dtos.DownloadDtos;
+using DataLayer.Dtos.FileDto.FinalizeBulkDtos;
+using DataLayer.Dtos.FileDto.FinalizeCaseDtos;
+using DataLayer.Dtos.FileDto;
+using DataLayer.Dtos.MarketingLibraryDto;
+using DataLayer.Dtos.PermissionsDto;
+using DataLayer.Dtos.PlaceHolderDto;
+using DataLayer.Dtos.PoliceTemplateDto;
+using DataLayer.Dtos.ProfileDto;
+using DataLayer.Dtos.ReportDto;
+using DataLayer.Dtos.RoleDto;
+using DataLayer.Dtos.StaffDto;
+using DataLayer.Dtos.UserDto;
+using DataLayer.Utils;
+using EzPrms.Configurations;
+using EzPrms.Models;
+using Newtonsoft.Json.Linq;
+using EzPrms.Models.PrmsPrmsDbContext;
+
+namespace DataLayer.Repository.DownloadRepo
+{
+    public class DownloadRepository : RepositoryBase, IDownloadRepository
+    {
+        public DownloadRepository(PrmsDbContext context) : base(context)
+        {
+        }
+
+        public async Task<ResponseType> DownloadPoliceReport(DownloadPoliceReportDto downloadPoliceReportDto)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> DownloadCoverLetter(DownloadCoverLetterDto downloadCoverLetterDto)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> GetCoordinatesForCoverTemplate(Guid coverTemplateId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<Case> GetCaseAsync(Guid caseId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<CoverTemplate> GetCovertemplateAsync(Guid coverTemplateId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> UpdateCaseAsync(Case myCase)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,67 @@
+using DataLayer.Dtos.AdminDtos.AdminProfileDto;
+using DataLayer.Dtos.AdminDtos.AdminStripeDto;
+using DataLayer.Dtos.AdminDtos.AuthDto;
+using DataLayer.Dtos.AdminDtos.MembershipDto;
+using DataLayer.Dtos.AdminDtos.SubscriberDto;
+using DataLayer.Dtos.BillingDtos;
+using DataLayer.Dtos.CaseDtos;
+using DataLayer.Dtos.CoverTemplateDto;
+using DataLayer.Dtos.Dashboard;
+using DataLayer.Dtos.DownloadDtos;
+using DataLayer.Dtos.FileDto.FinalizeBulkDtos;
+using DataLayer.Dtos.FileDto.FinalizeCaseDtos;
+using DataLayer.Dtos.FileDto;
+using DataLayer.Dtos.MarketingLibraryDto;
+using DataLayer.Dtos.PermissionsDto;
+using DataLayer.Dtos.PlaceHolderDto;
+using DataLayer.Dtos.PoliceTemplateDto;
+using DataLayer.Dtos.ProfileDto;
+using DataLayer.Dtos.ReportDto;
+using DataLayer.Dtos.RoleDto;
+using DataLayer.Dtos.StaffDto;
+using DataLayer.Dtos.UserDto;
+using DataLayer.Utils;
+using EzPrms.Configurations;
+using EzPrms.Models;
+using Newtonsoft.Json.Linq;
+using EzPrms.Models.PrmsPrmsDbContext;
+
+namespace DataLayer.Repository.FinalizedDocumentsRepo
+{
+    public class FinalizedDocumentsRepo : RepositoryBase, IFinalizedDocumentsRepo
+    {
+        public FinalizedDocumentsRepo(PrmsDbContext context) : base(context)
+        {
+        }
+
+        public async Task<ResponseType> GetAllFinalizedDocuments(Guid userId, int pageNo, int pageSize, string fileName, DateTime? finalizedDate, string templateName)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> GetAllFinalizedIndividualDocuments(Guid userId, int pageNo, int pageSize, string fileName)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<string> GetFinalizedDocumentLinkById(Guid caseId, string type)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<Report> GetReportAsync(Guid reportId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<List<string>> GetFinalizedCasesLinks(Guid reportId, string type)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> UpdateReportAsync(Report report)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using DataLayer.Dtos.AdminDtos.AdminProfileDto;
+using DataLayer.Dtos.AdminDtos.AdminStripeDto;
+using DataLayer.Dtos.AdminDtos.AuthDto;
+using DataLayer.Dtos.AdminDtos.MembershipDto;
+using DataLayer.Dtos.AdminDtos.SubscriberDto;
+using DataLayer.Dtos.BillingDtos;
+using DataLayer.Dtos.CaseDtos;
+using DataLayer.Dtos.CoverTemplateDto;
+using DataLayer.Dtos.Dashboard;
+using DataLayer.Dtos.DownloadDtos;
+using DataLayer.Dtos.FileDto.FinalizeBulkDtos;
+using DataLayer.Dtos.FileDto.FinalizeCaseDtos;
+using DataLayer.Dtos.FileDto;
+using DataLayer.Dtos.MarketingLibraryDto;
+using DataLayer.Dtos.PermissionsDto;
+using DataLayer.Dtos.PlaceHolderDto;
+using DataLayer.Dtos.PoliceTemplateDto;
+using DataLayer.Dtos.ProfileDto;
+using DataLayer.Dtos.ReportDto;
+using DataLayer.Dtos.RoleDto;
+using DataLayer.Dtos.StaffDto;
+using DataLayer.Dtos.UserDto;
+using DataLayer.Utils;
+using EzPrms.Configurations;
+using EzPrms.Models;
+using Newtonsoft.Json.Linq;
+using EzPrms.Models.PrmsPrmsDbContext;
+
+namespace DataLayer.Repository.PlaceHolderRepo
+{
+    public class PlaceHolderRepository : RepositoryBase, IPlaceHolderRepository
+    {
+        public PlaceHolderRepository(PrmsDbContext context) : base(context)
+        {
+        }
+
+        public async Task<ResponseType> CreatePlaceHolder(CreatePlaceHolderDto createPlaceHolderDto)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> DeletePlaceHolderById(Guid placeholderId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> UpdatePlaceHolderById(UpdatePlaceHolderDto updatePlaceHolderDto)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> GetAllPlaceHolders(Guid userId, int pageNo, int pageSize, string placeholderName)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> GetPlaceHolder(Guid userId, Guid placeholderId)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

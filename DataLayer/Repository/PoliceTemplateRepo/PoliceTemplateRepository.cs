@@ -1,0 +1,67 @@
+using DataLayer.Dtos.AdminDtos.AdminProfileDto;
+using DataLayer.Dtos.AdminDtos.AdminStripeDto;
+using DataLayer.Dtos.AdminDtos.AuthDto;
+using DataLayer.Dtos.AdminDtos.MembershipDto;
+using DataLayer.Dtos.AdminDtos.SubscriberDto;
+using DataLayer.Dtos.BillingDtos;
+using DataLayer.Dtos.CaseDtos;
+using DataLayer.Dtos.CoverTemplateDto;
+using DataLayer.Dtos.Dashboard;
+using DataLayer.Dtos.DownloadDtos;
+using DataLayer.Dtos.FileDto.FinalizeBulkDtos;
+using DataLayer.Dtos.FileDto.FinalizeCaseDtos;
+using DataLayer.Dtos.FileDto;
+using DataLayer.Dtos.MarketingLibraryDto;
+using DataLayer.Dtos.PermissionsDto;
+using DataLayer.Dtos.PlaceHolderDto;
+using DataLayer.Dtos.PoliceTemplateDto;
+using DataLayer.Dtos.ProfileDto;
+using DataLayer.Dtos.ReportDto;
+using DataLayer.Dtos.RoleDto;
+using DataLayer.Dtos.StaffDto;
+using DataLayer.Dtos.UserDto;
+using DataLayer.Utils;
+using EzPrms.Configurations;
+using EzPrms.Models;
+using Newtonsoft.Json.Linq;
+using EzPrms.Models.PrmsPrmsDbContext;
+
+namespace DataLayer.Repository.PoliceTemplateRepo
+{
+    public class PoliceTemplateRepository : RepositoryBase, IPoliceTemplateRepository
+    {
+        public PoliceTemplateRepository(PrmsDbContext context) : base(context)
+        {
+        }
+
+        public async Task<ResponseType> UploadPoliceTemplate(CreatePoliceTemplateDto createPoliceTemplateDto, Guid userId, string templateName)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> DeleteCoordinatesForPlaceHolder(Guid coordinateid)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> GetTemplateById(Guid templateId, Guid userId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> GetAllTemplates(Guid userId, int pageNo, int pageSize, string query, int filterBy, string fromCreate, string toCreate, string fromUpdate, string toUpdate)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> DeleteTemplateById(Guid templateId, string password, Guid userId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> UpdatePoliceTemplate(DataLayer.Dtos.PoliceTemplateDto.UpdatePoliceTemplateDto.UpdatePoliceTemplateDto updatePoliceTemplateDto, Guid userId)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

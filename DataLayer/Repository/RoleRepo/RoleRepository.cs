@@ -1,0 +1,72 @@
+using DataLayer.Dtos.AdminDtos.AdminProfileDto;
+using DataLayer.Dtos.AdminDtos.AdminStripeDto;
+using DataLayer.Dtos.AdminDtos.AuthDto;
+using DataLayer.Dtos.AdminDtos.MembershipDto;
+using DataLayer.Dtos.AdminDtos.SubscriberDto;
+using DataLayer.Dtos.BillingDtos;
+using DataLayer.Dtos.CaseDtos;
+using DataLayer.Dtos.CoverTemplateDto;
+using DataLayer.Dtos.Dashboard;
+using DataLayer.Dtos.DownloadDtos;
+using DataLayer.Dtos.FileDto.FinalizeBulkDtos;
+using DataLayer.Dtos.FileDto.FinalizeCaseDtos;
+using DataLayer.Dtos.FileDto;
+using DataLayer.Dtos.MarketingLibraryDto;
+using DataLayer.Dtos.PermissionsDto;
+using DataLayer.Dtos.PlaceHolderDto;
+using DataLayer.Dtos.PoliceTemplateDto;
+using DataLayer.Dtos.ProfileDto;
+using DataLayer.Dtos.ReportDto;
+using DataLayer.Dtos.RoleDto;
+using DataLayer.Dtos.StaffDto;
+using DataLayer.Dtos.UserDto;
+using DataLayer.Utils;
+using EzPrms.Configurations;
+using EzPrms.Models;
+using Newtonsoft.Json.Linq;
+using EzPrms.Models.PrmsPrmsDbContext;
+
+namespace DataLayer.Repository.RoleRepo
+{
+    public class RoleRepository : RepositoryBase, IRoleRepository, DataLayer.Repository.AdminRepo.AdminRoleRepo.IAdminRoleRepository
+    {
+        public RoleRepository(PrmsDbContext context) : base(context)
+        {
+        }
+
+        public async Task<ResponseType> CreateRole(CreateRoleDto createRoleDto, Guid userId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> GetRoles(int pageNo, int pageSize, Guid userId, string roleName)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> DeleteRole(Guid roleId)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> GetAppServices()
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> UpdateRole(DataLayer.Dtos.RoleDto.UpdateRoleDto.UpdateRoleDto updateRoleDto)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> UpdatePermissions(List<UpdatePermissionsDto> updatePermissionsDtos)
+        {
+            throw new NotImplementedException();
+        }
+
+        public async Task<ResponseType> ViewRolesForDDL(Guid userId)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace DataLayer.Utils
+{
+    public interface ISmsService
+    {
+        Task<bool> SendSmsAsync(string phone, string text);
+    }
+}

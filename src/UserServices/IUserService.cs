@@ -1,0 +1,5 @@
+namespace BusinessLayer.Services.UserServices;
+
+public interface IUserService
+{
+}
