@@ -76,6 +76,7 @@ namespace BusinessLayer
             services.AddSingleton<IObjectStorageService, ObjectStorageService>();
             services.AddScoped<IEmailServices, EmailServices>();
             services.AddScoped<ISmsService, Stubs.Sms.LogSmsService>();
+            services.AddSingleton<IPasswordEncryption, PasswordEncryption>();
 
             services.AddScoped<AuthRepository>();
             services.AddScoped<IAuthRepository>(s => s.GetRequiredService<AuthRepository>());
@@ -140,6 +141,14 @@ namespace BusinessLayer
             services.AddScoped<Services.ReportService.PdfReportGenerator>();
             services.AddScoped<Services.ReportService.CsvReportGenerator>();
             return services;
+        }
+    }
+
+    public class PasswordEncryption : IPasswordEncryption
+    {
+        public string Encrypt(string plainText)
+        {
+            return PasswordConfigurations.Encrypt(plainText);
         }
     }
 }
