@@ -13,5 +13,6 @@ trap 'kill $s3_pid $smtp_pid 2>/dev/null' EXIT
 for port in "$s3" "$smtp"; do
   for _ in $(seq 50); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.2; done
 done
+dotnet build "$here/Example.csproj" -nologo -v q -clp:ErrorsOnly || exit 1
 ObjectStorage__ServiceUrl="http://127.0.0.1:$s3" Smtp__Port="$smtp" \
-  dotnet run --project "$here/Example.csproj" -- "$report" "$template"
+  dotnet run --no-build --project "$here/Example.csproj" -- "$report" "$template"
