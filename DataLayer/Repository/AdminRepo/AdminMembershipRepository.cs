@@ -1,33 +1,11 @@
-using DataLayer.Dtos.AdminDtos.AdminProfileDto;
-using DataLayer.Dtos.AdminDtos.AdminStripeDto;
-using DataLayer.Dtos.AdminDtos.AuthDto;
 using DataLayer.Dtos.AdminDtos.MembershipDto;
-using DataLayer.Dtos.AdminDtos.SubscriberDto;
-using DataLayer.Dtos.BillingDtos;
-using DataLayer.Dtos.CaseDtos;
-using DataLayer.Dtos.CoverTemplateDto;
-using DataLayer.Dtos.Dashboard;
-using DataLayer.Dtos.DownloadDtos;
-using DataLayer.Dtos.FileDto.FinalizeBulkDtos;
-using DataLayer.Dtos.FileDto.FinalizeCaseDtos;
-using DataLayer.Dtos.FileDto;
-using DataLayer.Dtos.MarketingLibraryDto;
-using DataLayer.Dtos.PermissionsDto;
-using DataLayer.Dtos.PlaceHolderDto;
-using DataLayer.Dtos.PoliceTemplateDto;
-using DataLayer.Dtos.ProfileDto;
-using DataLayer.Dtos.ReportDto;
-using DataLayer.Dtos.RoleDto;
-using DataLayer.Dtos.StaffDto;
-using DataLayer.Dtos.UserDto;
 using DataLayer.Utils;
-using EzPrms.Configurations;
-using EzPrms.Models;
-using Newtonsoft.Json.Linq;
 using EzPrms.Models.PrmsPrmsDbContext;
+using Microsoft.EntityFrameworkCore;
 
 namespace DataLayer.Repository.AdminRepo.AdminMembershipRepo
 {
+    // The membership packages (seeded in PrmsDbContext), as the admin sees and prices them.
     public class AdminMembershipRepository : RepositoryBase, IAdminMembershipRepository
     {
         public AdminMembershipRepository(PrmsDbContext context) : base(context)
@@ -36,12 +14,44 @@ namespace DataLayer.Repository.AdminRepo.AdminMembershipRepo
 
         public async Task<ResponseType> ViewAllPackages()
         {
-            throw new NotImplementedException();
+            var packages = await _context.Packages
+                .OrderBy(p => p.Days)
+                .Select(p => new { p.Id, p.Name, p.Price, p.Days, p.Description })
+                .ToListAsync();
+            return new ResponseType
+            {
+                StatusCode = 200,
+                Title = "Packages found.",
+                Data = packages
+            };
         }
 
         public async Task<ResponseType> Updatepackage(List<UpdatePackageMemeberShipDto> updatePackageMemeberShipDto)
         {
-            throw new NotImplementedException();
+            var ids = updatePackageMemeberShipDto.Select(p => p.Id).ToList();
+            var packages = await _context.Packages.Where(p => ids.Contains(p.Id)).ToListAsync();
+            if (packages.Count != ids.Distinct().Count())
+            {
+                return new ResponseType
+                {
+                    StatusCode = 404,
+                    Title = "Package not found."
+                };
+            }
+
+            foreach (var dto in updatePackageMemeberShipDto)
+            {
+                var package = packages.First(p => p.Id == dto.Id);
+                package.Price = dto.Price;
+                package.Days = dto.Days;
+                package.Description = dto.Description;
+            }
+            await _context.SaveChangesAsync();
+            return new ResponseType
+            {
+                StatusCode = 200,
+                Title = "Packages updated successfully."
+            };
         }
     }
 }

@@ -1,42 +1,62 @@
-using DataLayer.Dtos.AdminDtos.AdminProfileDto;
-using DataLayer.Dtos.AdminDtos.AdminStripeDto;
-using DataLayer.Dtos.AdminDtos.AuthDto;
-using DataLayer.Dtos.AdminDtos.MembershipDto;
-using DataLayer.Dtos.AdminDtos.SubscriberDto;
-using DataLayer.Dtos.BillingDtos;
-using DataLayer.Dtos.CaseDtos;
-using DataLayer.Dtos.CoverTemplateDto;
-using DataLayer.Dtos.Dashboard;
-using DataLayer.Dtos.DownloadDtos;
-using DataLayer.Dtos.FileDto.FinalizeBulkDtos;
-using DataLayer.Dtos.FileDto.FinalizeCaseDtos;
-using DataLayer.Dtos.FileDto;
-using DataLayer.Dtos.MarketingLibraryDto;
-using DataLayer.Dtos.PermissionsDto;
-using DataLayer.Dtos.PlaceHolderDto;
-using DataLayer.Dtos.PoliceTemplateDto;
-using DataLayer.Dtos.ProfileDto;
-using DataLayer.Dtos.ReportDto;
-using DataLayer.Dtos.RoleDto;
-using DataLayer.Dtos.StaffDto;
-using DataLayer.Dtos.UserDto;
 using DataLayer.Utils;
-using EzPrms.Configurations;
-using EzPrms.Models;
-using Newtonsoft.Json.Linq;
 using EzPrms.Models.PrmsPrmsDbContext;
 
 namespace DataLayer.Repository.AdminRepo.AdminPaymentsRepo
 {
+    // Every firm's payments, for the admin.
     public class AdminPaymentsRepository : RepositoryBase, IAdminPaymentsRepository
     {
         public AdminPaymentsRepository(PrmsDbContext context) : base(context)
         {
         }
 
+        // startDate and endDate are days: both are taken whole.
         public async Task<ResponseType> ViewAllPayments(int pageNo, int pageSize, string name, string email, string package, DateTime? startDate, DateTime? endDate)
         {
-            throw new NotImplementedException();
+            var query = _context.Payments.AsQueryable();
+            if (!string.IsNullOrWhiteSpace(name))
+            {
+                query = query.Where(p => (p.User.FirstName + " " + p.User.LastName).ToLower().Contains(name.ToLower())
+                    || p.User.FirmName.ToLower().Contains(name.ToLower()));
+            }
+            if (!string.IsNullOrWhiteSpace(email))
+            {
+                query = query.Where(p => p.User.Email.ToLower().Contains(email.ToLower()));
+            }
+            if (!string.IsNullOrWhiteSpace(package))
+            {
+                query = query.Where(p => p.Package.Name.ToLower() == package.ToLower());
+            }
+            if (startDate.HasValue)
+            {
+                var start = startDate.Value.Date;
+                query = query.Where(p => p.CreatedAt >= start);
+            }
+            if (endDate.HasValue)
+            {
+                var end = endDate.Value.Date.AddDays(1);
+                query = query.Where(p => p.CreatedAt < end);
+            }
+
+            var payments = query
+                .OrderByDescending(p => p.CreatedAt)
+                .Select(p => new
+                {
+                    p.Id,
+                    p.UserId,
+                    p.User.FirstName,
+                    p.User.LastName,
+                    p.User.Email,
+                    p.User.FirmName,
+                    p.PackageId,
+                    PackageName = p.Package.Name,
+                    p.Amount,
+                    p.Status,
+                    p.PaymentIntentId,
+                    p.CreatedAt,
+                    p.ExpiryDate
+                });
+            return await PagedAsync(payments, pageNo, pageSize, "Payments found.");
         }
     }
 }

@@ -1,33 +1,12 @@
-using DataLayer.Dtos.AdminDtos.AdminProfileDto;
 using DataLayer.Dtos.AdminDtos.AdminStripeDto;
-using DataLayer.Dtos.AdminDtos.AuthDto;
-using DataLayer.Dtos.AdminDtos.MembershipDto;
-using DataLayer.Dtos.AdminDtos.SubscriberDto;
-using DataLayer.Dtos.BillingDtos;
-using DataLayer.Dtos.CaseDtos;
-using DataLayer.Dtos.CoverTemplateDto;
-using DataLayer.Dtos.Dashboard;
-using DataLayer.Dtos.DownloadDtos;
-using DataLayer.Dtos.FileDto.FinalizeBulkDtos;
-using DataLayer.Dtos.FileDto.FinalizeCaseDtos;
-using DataLayer.Dtos.FileDto;
-using DataLayer.Dtos.MarketingLibraryDto;
-using DataLayer.Dtos.PermissionsDto;
-using DataLayer.Dtos.PlaceHolderDto;
-using DataLayer.Dtos.PoliceTemplateDto;
-using DataLayer.Dtos.ProfileDto;
-using DataLayer.Dtos.ReportDto;
-using DataLayer.Dtos.RoleDto;
-using DataLayer.Dtos.StaffDto;
-using DataLayer.Dtos.UserDto;
 using DataLayer.Utils;
-using EzPrms.Configurations;
 using EzPrms.Models;
-using Newtonsoft.Json.Linq;
 using EzPrms.Models.PrmsPrmsDbContext;
+using Microsoft.EntityFrameworkCore;
 
 namespace DataLayer.Repository.AdminRepo.AdminStripeRepo
 {
+    // The one row of Stripe keys that billing charges with.
     public class AdminStripeRepository : RepositoryBase, IAdminStripeRepository
     {
         public AdminStripeRepository(PrmsDbContext context) : base(context)
@@ -36,12 +15,42 @@ namespace DataLayer.Repository.AdminRepo.AdminStripeRepo
 
         public async Task<ResponseType> CreateOrUpdateSettings(StripeSettingsDto stripeSettingsDto)
         {
-            throw new NotImplementedException();
+            var settings = await _context.StripeSettings.FirstOrDefaultAsync();
+            if (settings is null)
+            {
+                settings = new StripeSetting { Id = Guid.NewGuid() };
+                _context.StripeSettings.Add(settings);
+            }
+
+            settings.PublishableKey = stripeSettingsDto.PublishableKey;
+            settings.SecretKey = stripeSettingsDto.SecretKey;
+            await _context.SaveChangesAsync();
+            return new ResponseType
+            {
+                StatusCode = 200,
+                Title = "Stripe settings saved successfully.",
+                Data = new { settings.Id, settings.PublishableKey, settings.SecretKey }
+            };
         }
 
         public async Task<ResponseType> GetSettings()
         {
-            throw new NotImplementedException();
+            var settings = await _context.StripeSettings.FirstOrDefaultAsync();
+            if (settings is null)
+            {
+                return new ResponseType
+                {
+                    StatusCode = 404,
+                    Title = "Stripe settings not found."
+                };
+            }
+
+            return new ResponseType
+            {
+                StatusCode = 200,
+                Title = "Stripe settings found.",
+                Data = new { settings.Id, settings.PublishableKey, settings.SecretKey }
+            };
         }
     }
 }
