@@ -144,4 +144,18 @@ namespace DataLayer.Dtos.FinalizedDocumentsDto
         public DateTime? FinalizedAt { get; set; }
         public string TemplateNames { get; set; }
     }
+
+    // One row of the passenger (individual) documents list; the paths are object keys.
+    public class FinalizedIndividualDocumentDto
+    {
+        public Guid Id { get; set; }
+        public Guid CaseId { get; set; }
+        public Guid ReportId { get; set; }
+        public string ReportName { get; set; }
+        public string CaseName { get; set; }
+        public string Name { get; set; }
+        public string FilePath { get; set; }
+        public string CoverLetterPath { get; set; }
+        public DateTime CreatedAt { get; set; }
+    }
 }

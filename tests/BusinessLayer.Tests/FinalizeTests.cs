@@ -1,0 +1,290 @@
+using System.Text;
+using BusinessLayer.Services.CoverTemplateService;
+using BusinessLayer.Services.DownloadServices;
+using BusinessLayer.Services.FileServices;
+using BusinessLayer.Services.FinalizedDocumentsServices;
+using BusinessLayer.Services.MarketingLibraryServices;
+using BusinessLayer.Services.PlaceHolderServices;
+using BusinessLayer.Services.PoliceTempalteServices;
+using DataLayer.Dtos.CaseDtos;
+using DataLayer.Dtos.CoverTemplateDto;
+using DataLayer.Dtos.DownloadDtos;
+using DataLayer.Dtos.FileDto.FinalizeBulkDtos;
+using DataLayer.Dtos.FileDto.FinalizeCaseDtos;
+using DataLayer.Dtos.MarketingLibraryDto;
+using DataLayer.Dtos.PlaceHolderDto;
+using DataLayer.Dtos.PoliceTemplateDto;
+using DataLayer.Dtos.ReportDto;
+using DataLayer.Utils;
+using DataLayer.Utils.ObjectStorage;
+using EzPrms.Configurations;
+using EzPrms.Models;
+using EzPrms.Models.PrmsPrmsDbContext;
+using EzPrms.Models.Utils;
+using iTextSharp.text.pdf;
+using Microsoft.AspNetCore.Http;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace BusinessLayer.Tests
+{
+    [Collection("app")]
+    public class FinalizeTests
+    {
+        private readonly AppFixture _app;
+        public FinalizeTests(AppFixture app) => _app = app;
+
+        // Made once for the class through the services: a firm with a "Name" placeholder, a police
+        // template, a cover template with the name's coordinates, one without, a marketing document,
+        // and an uploaded report whose first case (with a passenger) is finalized cover, case, marketing.
+        private class World
+        {
+            public User User;
+            public Guid Cover, PlainCover, Marketing, Report, CaseA, CaseB, PoliceTemplate;
+            public string CoverName, MarketingName, ReportName;
+        }
+        private static Task<World> _world;
+
+        // The strings that a page's content shows (Tj/TJ); this iTextSharp package has no parser
+        // namespace, so no PdfTextExtractor.
+        private static string Text(string url, int page)
+        {
+            var parser = new PdfContentParser(new PrTokeniser(new PdfReader(url).GetPageContent(page)));
+            var text = new StringBuilder();
+            var operands = new List<PdfObject>();
+            while (parser.Parse(operands).Count > 0)
+            {
+                string op = operands[operands.Count - 1].ToString();
+                if (op == "Tj")
+                {
+                    text.Append(((PdfString)operands[0]).ToUnicodeString()).Append('\n');
+                }
+                else if (op == "TJ")
+                {
+                    foreach (var part in ((PdfArray)operands[0]).ArrayList.OfType<PdfString>())
+                    {
+                        text.Append(part.ToUnicodeString());
+                    }
+                    text.Append('\n');
+                }
+            }
+            return text.ToString();
+        }
+
+        private async Task<string> Link(string key)
+        {
+            return await _app.App.Services.GetRequiredService<IObjectStorageService>().GetObject(key, 5);
+        }
+
+        private async Task<T> Db<T>(Func<PrmsDbContext, Task<T>> query)
+        {
+            using var scope = _app.NewScope();
+            return await query(scope.ServiceProvider.GetRequiredService<PrmsDbContext>());
+        }
+
+        private async Task<ResponseType> Call<TService>(Func<TService, Task<ResponseType>> call)
+        {
+            using var scope = _app.NewScope();
+            return await call(scope.ServiceProvider.GetRequiredService<TService>());
+        }
+
+        // Stored names carry the upload's second, so each file gets its own name.
+        private static IFormFile Pdf(string text) => AppFixture.FormFile(AppFixture.MakePdf(1, (1, 72, 300, text)), $"{Guid.NewGuid():N}.pdf");
+
+        private static CoordinateDto NameBox(Guid placeHolderId) => new CoordinateDto
+        {
+            PageNo = 1, X1 = 60, Y1 = 94, X2 = 300, Y2 = 108, CanvasWidth = 612, CanvasHeight = 792,
+            BoxWidth = 200, BoxHeight = 20, PlaceHolderId = placeHolderId
+        };
+
+        // Uploads a report of one-page cases, each with its name in the template's box and its
+        // text below; answers the report and its cases in page order once their PDFs are stored.
+        private async Task<(Guid Report, List<Guid> Cases)> AddReport(World w, params (string Text, string Name)[] cases)
+        {
+            var texts = cases.SelectMany((c, i) => new[] { (i + 1, 400f, 30f, "Page 1 of 1"), (i + 1, 72f, 100f, c.Name), (i + 1, 72f, 300f, c.Text) });
+            var dto = new UploadReportDto { PoliceTemplateId = w.PoliceTemplate, Report = AppFixture.FormFile(AppFixture.MakePdf(cases.Length, texts.ToArray()), $"report-{Guid.NewGuid():N}.pdf") };
+            var result = await Call<IReportService>(s => s.UploadReport(dto, "reports", w.User.Id));
+            Assert.Equal(200, result.StatusCode);
+            foreach (var c in dto.uploadCaseDtos)
+            {
+                await AppFixture.WaitUntil(async () => (await new HttpClient().GetAsync(await Link(c.FilePath))).IsSuccessStatusCode);
+            }
+            var report = (Guid)result.Data;
+            return (report, await Db(db => db.Cases.Where(c => c.ReportId == report).OrderBy(c => c.Pages).Select(c => c.Id).ToListAsync()));
+        }
+
+        private Task<World> WorldAsync() => _world ??= BuildWorld();
+
+        private async Task<World> BuildWorld()
+        {
+            var w = new World { User = await _app.CreateUserAsync($"fin-{Guid.NewGuid():N}@prms.test", "Secret1!") };
+            string tag = Guid.NewGuid().ToString("N");
+            var name = (PlaceHolder)(await Call<IPlaceHolderService>(s => s.CreatePlaceHolder(new CreatePlaceHolderDto { Name = "Name" }, w.User.Id))).Data;
+            var police = new CreatePoliceTemplateDto { Name = "Crash report", PoliceTemplate = Pdf("POLICE"), Coordinates = { NameBox(name.Id) } };
+            w.PoliceTemplate = ((PoliceTemplate)(await Call<IPoliceTemplateService>(s => s.UploadPoliceTemplate(police, "logos", "police-templates", w.User.Id))).Data).Id;
+            Task<ResponseType> Cover(string title, string text, params CoordinateDto[] boxes) => Call<ICoverTemplateService>(s => s.UploadCoverTemplate(
+                new CreateCoverTemplateDto { Name = title, CoverTemplate = Pdf(text), Coordinates = boxes.ToList() }, "cover-templates", w.User.Id));
+            w.CoverName = "cover-" + tag;
+            w.Cover = ((CoverTemplate)(await Cover(w.CoverName, "COVER LETTER", NameBox(name.Id))).Data).Id;
+            w.PlainCover = ((CoverTemplate)(await Cover("plain-" + tag, "PLAIN COVER")).Data).Id;
+            w.MarketingName = "mkt-" + tag;
+            w.Marketing = ((MarketingLibrary)(await Call<IMarketingLbraryService>(s => s.UploadMarketingLibraryTemplate(
+                new CreateMarketingLibraryDto { Name = w.MarketingName, MarketingLibraryTemplate = Pdf("MARKETING SHEET") }, "marketing", w.User.Id))).Data).Id;
+
+            var (report, cases) = await AddReport(w, ("CASE ALPHA", "JOHN SMITH"), ("CASE BETA", "mary ann lee"));
+            (w.Report, w.CaseA, w.CaseB) = (report, cases[0], cases[1]);
+            w.ReportName = await Db(db => db.Reports.Where(r => r.Id == report).Select(r => r.Name).SingleAsync());
+            Assert.Equal(200, (await Call<IFileService>(s => s.AddNewPassenger(new AddNewPassengerDto { CaseId = w.CaseA, Passenger = new JObject { ["Name"] = "Jane Roe" } }))).StatusCode);
+
+            var finalized = await Call<IFileService>(s => s.FinalizeCase(new List<FinalizeCaseDto2>
+            {
+                new() { Id = w.Cover, type = "covertemplate", sequence = 0 },
+                new() { Id = w.CaseA, type = "case", sequence = 1 },
+                new() { Id = w.Marketing, type = "marketinglibrary", sequence = 2 }
+            }));
+            Assert.Equal(200, finalized.StatusCode);
+            await AppFixture.WaitUntil(() => Db(db => db.Cases.AnyAsync(c => c.Id == w.CaseA && c.IsDownloadable)), 60);
+            return w;
+        }
+
+        [Fact]
+        public async Task FinalizeCaseMergesPartsInSequenceAndMakesPassengerDocument()
+        {
+            var w = await WorldAsync();
+            var a = await Db(db => db.Cases.Include(c => c.Passengers).Include(c => c.Report).SingleAsync(c => c.Id == w.CaseA));
+            Assert.Equal(CaseFinalizationEnum.Finalized, a.Status);
+            Assert.NotNull(a.FinalizedAt);
+            Assert.Equal($"{w.CoverName},{w.MarketingName}", a.TemplateNames);
+            Assert.True(a.Report.IsDownloadable);
+
+            string merged = await Link(a.FinalizedDocumentPath);
+            Assert.Equal(3, new PdfReader(merged).NumberOfPages);
+            Assert.Contains("COVER LETTER", Text(merged, 1));
+            Assert.Contains("John Smith", Text(merged, 1));
+            Assert.Contains("CASE ALPHA", Text(merged, 2));
+            Assert.Contains("MARKETING SHEET", Text(merged, 3));
+            Assert.Contains("John Smith", Text(await Link(a.CoverTempaltePath), 1));
+
+            var passenger = Assert.Single(a.Passengers);
+            Assert.Equal("Jane Roe", passenger.Name);
+            string own = await Link(passenger.FilePath);
+            Assert.Contains("Jane Roe", Text(own, 1));
+            Assert.DoesNotContain("John Smith", Text(own, 1));
+            Assert.Contains("CASE ALPHA", Text(own, 2));
+            Assert.Contains("Jane Roe", Text(await Link(passenger.CoverLetterPath), 1));
+        }
+
+        // Only the cases of the asked qualification are finalized; bulk downloads merge what the
+        // report's finalized cases hold, and the export has their split names.
+        [Fact]
+        public async Task BulkFinalizeByQualificationThenBulkDownloadAndExport()
+        {
+            var w = await WorldAsync();
+            var (report, cases) = await AddReport(w, ("BULK ONE", "ANN BELL"), ("BULK TWO", "bob stone jr"), ("BULK THREE", "CY LOW"));
+            for (int i = 0; i < 3; i++)
+            {
+                var status = i == 2 ? QualificationStatuses.Unqualified : QualificationStatuses.Qualified;
+                Assert.Equal(200, (await Call<IFileService>(s => s.QualifyCase(cases[i], status, w.User.Id, ""))).StatusCode);
+            }
+            using var scope = _app.NewScope();
+            var files = scope.ServiceProvider.GetRequiredService<IFileService>();
+            var docs = scope.ServiceProvider.GetRequiredService<IFinalizedDocumentsService>();
+            List<FinalizeBulkDto2> Parts(string qualification) => new()
+            {
+                new() { Id = report, type = "report", sequence = 0, qualificationType = qualification },
+                new() { Id = w.Cover, type = "covertemplate", sequence = 1 },
+                new() { Id = w.Marketing, type = "marketinglibrary", sequence = 2 }
+            };
+
+            var none = await files.FinalizeBulkCases(Parts("StandBy"));
+            Assert.Equal((404, "Cases not found."), (none.StatusCode, none.Title));
+            var empty = await docs.DownloadBulkDocuments(report, "case");
+            Assert.Equal((404, "No cases found! Please try again later."), (empty.StatusCode, empty.Title));
+            Assert.Equal(404, (await docs.ExportExcellData(report)).StatusCode);
+
+            Assert.Equal(200, (await files.FinalizeBulkCases(Parts("Qualified"))).StatusCode);
+            await AppFixture.WaitUntil(() => Db(db => db.Reports.AnyAsync(r => r.Id == report && r.IsDownloadable)), 60);
+            var saved = await Db(db => db.Cases.Where(c => c.ReportId == report).OrderBy(c => c.Pages).ToListAsync());
+            Assert.All(saved.Take(2), c =>
+            {
+                Assert.Equal(CaseFinalizationEnum.Finalized, c.Status);
+                Assert.True(c.IsDownloadable);
+                Assert.Equal($"{w.CoverName},{w.MarketingName}", c.TemplateNames);
+                Assert.NotNull(c.CoverTempaltePath);
+            });
+            Assert.Equal(CaseFinalizationEnum.NotFinalized, saved[2].Status);
+            string second = await Link(saved[1].FinalizedDocumentPath);
+            Assert.Contains("BULK TWO", Text(second, 1));
+            Assert.Contains("Bob Stone Jr", Text(second, 2));
+
+            foreach (var (type, pages) in new[] { ("case", 6), ("coverletter", 2), ("marketinglibrary", 1) })
+            {
+                var bulk = await docs.DownloadBulkDocuments(report, type);
+                Assert.True(200 == bulk.StatusCode, type + ": " + bulk.Title);
+                Assert.Equal(pages, new PdfReader((string)bulk.Data).NumberOfPages);
+            }
+            Assert.StartsWith("finalized-bulk-cases/", await Db(db => db.Reports.Where(r => r.Id == report).Select(r => r.BulkFilePath).SingleAsync()));
+
+            var csv = (string)(await docs.ExportExcellData(report)).Data;
+            var lines = csv.Trim().Split('\n').Select(l => l.Trim()).ToList();
+            Assert.Equal("FirstName,LastName,Pages,Name", lines[0]);
+            // Names read from a report keep the extraction's trailing space, so CsvHelper quotes them.
+            Assert.Equal(new[] { "Ann,\"Bell \",Page# 1-1,\"Ann Bell \"", "Bob,\"Stone Jr \",Page# 2-2,\"Bob Stone Jr \"" }, lines.Skip(1));
+            Assert.Contains("Jane,Roe,Page# 1-1,Jane Roe", (string)(await docs.ExportExcellData(w.Report)).Data);
+        }
+
+        [Fact]
+        public async Task DownloadsPoliceReportAndCoverLetters()
+        {
+            var w = await WorldAsync();
+            using var scope = _app.NewScope();
+            var download = scope.ServiceProvider.GetRequiredService<IDownloadService>();
+
+            var police = await download.DownloadPoliceReport(new DownloadPoliceReportDto { CaseId = w.CaseB });
+            Assert.Equal(200, police.StatusCode);
+            Assert.Contains("CASE BETA", Text((string)police.Data, 1));
+            Assert.Equal(404, (await download.DownloadPoliceReport(new DownloadPoliceReportDto { CaseId = Guid.NewGuid() })).StatusCode);
+
+            var filled = await download.DownloadCoverLetter(new DownloadCoverLetterDto { CaseId = w.CaseB, CoverTemplateId = w.Cover });
+            Assert.Equal(200, filled.StatusCode);
+            Assert.Contains("Mary Ann Lee", Text((string)filled.Data, 1));
+            string stored = await Db(db => db.Cases.Where(c => c.Id == w.CaseB).Select(c => c.CoverTempaltePath).SingleAsync());
+            Assert.StartsWith("cover-templates/", stored);
+
+            var plain = await download.DownloadCoverLetter(new DownloadCoverLetterDto { CaseId = w.CaseB, CoverTemplateId = w.PlainCover });
+            Assert.Equal(200, plain.StatusCode);
+            Assert.Contains("PLAIN COVER", Text((string)plain.Data, 1));
+            Assert.DoesNotContain("Mary", Text((string)plain.Data, 1));
+        }
+
+        [Fact]
+        public async Task FinalizedListsFilterAndSingleFileLinks()
+        {
+            var w = await WorldAsync();
+            using var scope = _app.NewScope();
+            var docs = scope.ServiceProvider.GetRequiredService<IFinalizedDocumentsService>();
+            async Task<JArray> Items(Task<ResponseType> call) => (JArray)JObject.FromObject((await call).Data)["items"];
+
+            var rows = await Items(docs.GetAllFinalizedDocuments(w.User.Id, 0, 10, w.ReportName, DateTime.UtcNow, w.MarketingName));
+            var row = Assert.Single(rows);
+            Assert.Equal(w.CaseA, (Guid)row["CaseId"]);
+            Assert.Equal(w.ReportName, (string)row["ReportName"]);
+            Assert.Empty(await Items(docs.GetAllFinalizedDocuments(w.User.Id, 0, 10, w.ReportName, DateTime.UtcNow.AddDays(-1), null)));
+            Assert.Empty(await Items(docs.GetAllFinalizedDocuments(w.User.Id, 0, 10, w.ReportName, null, "no-such-template")));
+            Assert.Empty(await Items(docs.GetAllFinalizedDocuments(Guid.NewGuid(), 0, 10, null, null, null)));
+
+            var people = await Items(docs.GetAllFinalizedIndividualDocuments(w.User.Id, 0, 10, w.ReportName));
+            Assert.Equal("Jane Roe", (string)Assert.Single(people)["Name"]);
+
+            var single = await docs.DownlaodSingleFile(w.CaseA, "case");
+            Assert.Equal(200, single.StatusCode);
+            Assert.Equal(3, new PdfReader((string)single.Data).NumberOfPages);
+            Assert.Contains("John Smith", Text((string)(await docs.DownlaodSingleFile(w.CaseA, "coverletter")).Data, 1));
+            var missing = await docs.DownlaodSingleFile(w.CaseB, "case");
+            Assert.Equal((404, "File not found."), (missing.StatusCode, missing.Title));
+            Assert.Equal(404, (await docs.DownlaodSingleFile(Guid.NewGuid(), "case")).StatusCode);
+        }
+    }
+}
