@@ -23,6 +23,7 @@ using DataLayer.Dtos.UserDto;
 using DataLayer.Utils;
 using EzPrms.Configurations;
 using EzPrms.Models;
+using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
 using EzPrms.Models.PrmsPrmsDbContext;
 
@@ -36,12 +37,36 @@ namespace DataLayer.Repository.DashboardRepo
 
         public async Task<ResponseType> DashboardStats(string type, DateTime? from, DateTime? to, Guid? userId)
         {
-            throw new NotImplementedException();
+            try
+            {
+                if (userId == null || !await _context.Users.AnyAsync(u => u.Id == userId))
+                {
+                    return new ResponseType { StatusCode = 404, Title = "User not found." };
+                }
+                return new ResponseType
+                {
+                    StatusCode = 200,
+                    Title = "Dashboard stats.",
+                    Data = await CountsAsync(type, from, to, userId)
+                };
+            }
+            catch (Exception)
+            {
+                return new ResponseType { StatusCode = 500, Title = "Some error occurred." };
+            }
         }
 
         public async Task<GlobalDashboardDto> DownloadFileCountsCsv(string type, DateTime? from, DateTime? to, Guid? userId)
         {
-            throw new NotImplementedException();
+            return await CountsAsync(type, from, to, userId);
+        }
+
+        // One user's own data.
+        private Task<GlobalDashboardDto> CountsAsync(string type, DateTime? from, DateTime? to, Guid? userId)
+        {
+            var frame = DashboardCounts.Frame(type, from, to);
+            var userIds = _context.Users.Where(u => u.Id == userId).Select(u => u.Id);
+            return DashboardCounts.CountAsync(_context, userIds, frame.Start, frame.End);
         }
     }
 }
