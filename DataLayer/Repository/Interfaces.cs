@@ -2,7 +2,6 @@ using DataLayer.Dtos.AdminDtos.AdminStripeDto;
 using DataLayer.Dtos.AdminDtos.AuthDto;
 using DataLayer.Dtos.AdminDtos.MembershipDto;
 using DataLayer.Dtos.AdminDtos.SubscriberDto;
-using DataLayer.Dtos.AdminDtos.AdminProfileDto;
 using DataLayer.Dtos.BillingDtos;
 using DataLayer.Dtos.PermissionsDto;
 using DataLayer.Dtos.ProfileDto;

@@ -1,7 +1,5 @@
-using DataLayer.Dtos.AdminDtos.AdminProfileDto;
 using DataLayer.Dtos.AdminDtos.AdminStripeDto;
 using DataLayer.Dtos.AdminDtos.AuthDto;
-using DataLayer.Dtos.AdminDtos.MembershipDto;
 using DataLayer.Dtos.AdminDtos.SubscriberDto;
 using DataLayer.Dtos.BillingDtos;
 using DataLayer.Dtos.CaseDtos;
@@ -26,7 +24,6 @@ using DataLayer.Repository.AdminRepo.AdminAuthRepo;
 using DataLayer.Utils;
 using EzPrms.Configurations;
 using EzPrms.Models;
-using Newtonsoft.Json.Linq;
 using EzPrms.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
 

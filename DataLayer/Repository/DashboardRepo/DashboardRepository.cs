@@ -1,4 +1,3 @@
-using DataLayer.Dtos.AdminDtos.AdminProfileDto;
 using DataLayer.Dtos.AdminDtos.AdminStripeDto;
 using DataLayer.Dtos.AdminDtos.AuthDto;
 using DataLayer.Dtos.AdminDtos.MembershipDto;
@@ -7,7 +6,6 @@ using DataLayer.Dtos.BillingDtos;
 using DataLayer.Dtos.CaseDtos;
 using DataLayer.Dtos.CoverTemplateDto;
 using DataLayer.Dtos.Dashboard;
-using DataLayer.Dtos.DownloadDtos;
 using DataLayer.Dtos.FileDto.FinalizeBulkDtos;
 using DataLayer.Dtos.FileDto.FinalizeCaseDtos;
 using DataLayer.Dtos.FileDto;
@@ -21,10 +19,8 @@ using DataLayer.Dtos.RoleDto;
 using DataLayer.Dtos.StaffDto;
 using DataLayer.Dtos.UserDto;
 using DataLayer.Utils;
-using EzPrms.Configurations;
 using EzPrms.Models;
 using Microsoft.EntityFrameworkCore;
-using Newtonsoft.Json.Linq;
 using EzPrms.Models.PrmsPrmsDbContext;
 
 namespace DataLayer.Repository.DashboardRepo

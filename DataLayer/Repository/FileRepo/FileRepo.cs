@@ -1,17 +1,14 @@
-using DataLayer.Dtos.AdminDtos.AdminProfileDto;
 using DataLayer.Dtos.AdminDtos.AdminStripeDto;
 using DataLayer.Dtos.AdminDtos.AuthDto;
 using DataLayer.Dtos.AdminDtos.MembershipDto;
 using DataLayer.Dtos.AdminDtos.SubscriberDto;
 using DataLayer.Dtos.BillingDtos;
 using DataLayer.Dtos.CaseDtos;
-using DataLayer.Dtos.CoverTemplateDto;
 using DataLayer.Dtos.Dashboard;
 using DataLayer.Dtos.DownloadDtos;
 using DataLayer.Dtos.FileDto.FinalizeBulkDtos;
 using DataLayer.Dtos.FileDto.FinalizeCaseDtos;
 using DataLayer.Dtos.FileDto;
-using DataLayer.Dtos.MarketingLibraryDto;
 using DataLayer.Dtos.PermissionsDto;
 using DataLayer.Dtos.PlaceHolderDto;
 using DataLayer.Dtos.PoliceTemplateDto;

@@ -1,4 +1,3 @@
-using DataLayer.Dtos.AdminDtos.AdminProfileDto;
 using DataLayer.Dtos.AdminDtos.AdminStripeDto;
 using DataLayer.Dtos.AdminDtos.AuthDto;
 using DataLayer.Dtos.AdminDtos.MembershipDto;
@@ -21,9 +20,7 @@ using DataLayer.Dtos.RoleDto;
 using DataLayer.Dtos.StaffDto;
 using DataLayer.Dtos.UserDto;
 using DataLayer.Utils;
-using EzPrms.Configurations;
 using EzPrms.Models;
-using Newtonsoft.Json.Linq;
 using EzPrms.Models.PrmsPrmsDbContext;
 using DataLayer.Dtos.FinalizedDocumentsDto;
 using DataLayer.Utils.ObjectStorage;

@@ -1,4 +1,3 @@
-using DataLayer.Dtos.AdminDtos.AdminProfileDto;
 using DataLayer.Dtos.AdminDtos.AdminStripeDto;
 using DataLayer.Dtos.AdminDtos.AuthDto;
 using DataLayer.Dtos.AdminDtos.MembershipDto;
@@ -14,16 +13,13 @@ using DataLayer.Dtos.FileDto;
 using DataLayer.Dtos.MarketingLibraryDto;
 using DataLayer.Dtos.PermissionsDto;
 using DataLayer.Dtos.PlaceHolderDto;
-using DataLayer.Dtos.PoliceTemplateDto;
 using DataLayer.Dtos.ProfileDto;
 using DataLayer.Dtos.ReportDto;
 using DataLayer.Dtos.RoleDto;
 using DataLayer.Dtos.StaffDto;
 using DataLayer.Dtos.UserDto;
 using DataLayer.Utils;
-using EzPrms.Configurations;
 using EzPrms.Models;
-using Newtonsoft.Json.Linq;
 using EzPrms.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,4 +1,3 @@
-using DataLayer.Dtos.AdminDtos.AdminProfileDto;
 using DataLayer.Dtos.AdminDtos.AdminStripeDto;
 using DataLayer.Dtos.AdminDtos.AuthDto;
 using DataLayer.Dtos.AdminDtos.MembershipDto;
@@ -16,7 +15,6 @@ using DataLayer.Dtos.PermissionsDto;
 using DataLayer.Dtos.PlaceHolderDto;
 using DataLayer.Dtos.PoliceTemplateDto;
 using DataLayer.Dtos.ProfileDto;
-using DataLayer.Dtos.ReportDto;
 using DataLayer.Dtos.RoleDto;
 using DataLayer.Dtos.StaffDto;
 using DataLayer.Dtos.UserDto;
@@ -24,9 +22,7 @@ using DataLayer.EmailConfigurations;
 using DataLayer.Repository.AdminRepo.AdminProfileRepo;
 using DataLayer.Repository.AuthRepo;
 using DataLayer.Utils;
-using EzPrms.Configurations;
 using EzPrms.Models;
-using Newtonsoft.Json.Linq;
 using EzPrms.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
 

@@ -1,4 +1,3 @@
-using DataLayer.Dtos.AdminDtos.AdminProfileDto;
 using DataLayer.Dtos.AdminDtos.AdminStripeDto;
 using DataLayer.Dtos.AdminDtos.AuthDto;
 using DataLayer.Dtos.AdminDtos.MembershipDto;
@@ -17,13 +16,10 @@ using DataLayer.Dtos.PlaceHolderDto;
 using DataLayer.Dtos.PoliceTemplateDto;
 using DataLayer.Dtos.ProfileDto;
 using DataLayer.Dtos.ReportDto;
-using DataLayer.Dtos.RoleDto;
 using DataLayer.Dtos.StaffDto;
 using DataLayer.Dtos.UserDto;
 using DataLayer.Utils;
-using EzPrms.Configurations;
 using EzPrms.Models;
-using Newtonsoft.Json.Linq;
 using EzPrms.Models.PrmsPrmsDbContext;
 using DataLayer.Configurations;
 using Microsoft.EntityFrameworkCore;

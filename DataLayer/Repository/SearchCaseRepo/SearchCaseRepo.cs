@@ -1,4 +1,3 @@
-using DataLayer.Dtos.AdminDtos.AdminProfileDto;
 using DataLayer.Dtos.AdminDtos.AdminStripeDto;
 using DataLayer.Dtos.AdminDtos.AuthDto;
 using DataLayer.Dtos.AdminDtos.MembershipDto;
@@ -22,7 +21,6 @@ using DataLayer.Dtos.StaffDto;
 using DataLayer.Dtos.UserDto;
 using DataLayer.Utils;
 using EzPrms.Configurations;
-using EzPrms.Models;
 using Newtonsoft.Json.Linq;
 using EzPrms.Models.PrmsPrmsDbContext;
 using DataLayer.Dtos.CaseDto;
