@@ -185,6 +185,24 @@ namespace BusinessLayer.Tests
             return stream.ToArray();
         }
 
+        // The strings a page shows (Tj/TJ): this iTextSharp has no PdfTextExtractor.
+        public static string PdfPageText(PdfReader reader, int page)
+        {
+            var parser = new PdfContentParser(new PrTokeniser(reader.GetPageContent(page)));
+            var text = new StringBuilder();
+            var operands = new List<PdfObject>();
+            while (parser.Parse(operands).Count > 0)
+            {
+                var op = operands[^1].ToString();
+                var parts = op == "Tj" ? new[] { operands[0] } : op == "TJ" ? ((PdfArray)operands[0]).ArrayList.Cast<PdfObject>() : null;
+                if (parts != null)
+                {
+                    text.AppendJoin("", parts.OfType<PdfString>().Select(x => x.ToUnicodeString())).Append('\n');
+                }
+            }
+            return text.ToString();
+        }
+
         public static IFormFile FormFile(byte[] bytes, string fileName, string contentType = "application/pdf")
         {
             return new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", fileName)

@@ -188,27 +188,11 @@ namespace BusinessLayer.Tests
 
         private static JsonElement Json(object data) => JsonSerializer.SerializeToElement(data);
 
-        // The strings shown (Tj/TJ): this iTextSharp has no PdfTextExtractor.
         private static async Task<string> PdfText(string url)
         {
             Assert.StartsWith("http", url);
             var reader = new PdfReader(await new HttpClient().GetByteArrayAsync(url));
-            var text = new StringBuilder();
-            for (int page = 1; page <= reader.NumberOfPages; page++)
-            {
-                var parser = new PdfContentParser(new PrTokeniser(reader.GetPageContent(page)));
-                var operands = new List<PdfObject>();
-                while (parser.Parse(operands).Count > 0)
-                {
-                    var op = operands[^1].ToString();
-                    var parts = op == "Tj" ? new[] { operands[0] } : op == "TJ" ? ((PdfArray)operands[0]).ArrayList.Cast<PdfObject>() : null;
-                    if (parts != null)
-                    {
-                        text.AppendJoin("", parts.OfType<PdfString>().Select(x => x.ToUnicodeString())).Append('\n');
-                    }
-                }
-            }
-            return text.ToString();
+            return string.Concat(Enumerable.Range(1, reader.NumberOfPages).Select(page => AppFixture.PdfPageText(reader, page)));
         }
 
         // A verified firm on Basic (paid twice) with staff in Canada; a blocked firm, expired.

@@ -47,31 +47,7 @@ namespace BusinessLayer.Tests
         }
         private static Task<World> _world;
 
-        // The strings that a page's content shows (Tj/TJ); this iTextSharp package has no parser
-        // namespace, so no PdfTextExtractor.
-        private static string Text(string url, int page)
-        {
-            var parser = new PdfContentParser(new PrTokeniser(new PdfReader(url).GetPageContent(page)));
-            var text = new StringBuilder();
-            var operands = new List<PdfObject>();
-            while (parser.Parse(operands).Count > 0)
-            {
-                string op = operands[operands.Count - 1].ToString();
-                if (op == "Tj")
-                {
-                    text.Append(((PdfString)operands[0]).ToUnicodeString()).Append('\n');
-                }
-                else if (op == "TJ")
-                {
-                    foreach (var part in ((PdfArray)operands[0]).ArrayList.OfType<PdfString>())
-                    {
-                        text.Append(part.ToUnicodeString());
-                    }
-                    text.Append('\n');
-                }
-            }
-            return text.ToString();
-        }
+        private static string Text(string url, int page) => AppFixture.PdfPageText(new PdfReader(url), page);
 
         private async Task<string> Link(string key)
         {
