@@ -1,25 +1,5 @@
-using DataLayer.Dtos.AdminDtos.AdminStripeDto;
-using DataLayer.Dtos.AdminDtos.AuthDto;
-using DataLayer.Dtos.AdminDtos.MembershipDto;
-using DataLayer.Dtos.AdminDtos.SubscriberDto;
-using DataLayer.Dtos.BillingDtos;
-using DataLayer.Dtos.CaseDtos;
-using DataLayer.Dtos.CoverTemplateDto;
 using DataLayer.Dtos.Dashboard;
-using DataLayer.Dtos.FileDto.FinalizeBulkDtos;
-using DataLayer.Dtos.FileDto.FinalizeCaseDtos;
-using DataLayer.Dtos.FileDto;
-using DataLayer.Dtos.MarketingLibraryDto;
-using DataLayer.Dtos.PermissionsDto;
-using DataLayer.Dtos.PlaceHolderDto;
-using DataLayer.Dtos.PoliceTemplateDto;
-using DataLayer.Dtos.ProfileDto;
-using DataLayer.Dtos.ReportDto;
-using DataLayer.Dtos.RoleDto;
-using DataLayer.Dtos.StaffDto;
-using DataLayer.Dtos.UserDto;
 using DataLayer.Utils;
-using EzPrms.Models;
 using Microsoft.EntityFrameworkCore;
 using EzPrms.Models.PrmsPrmsDbContext;
 
