@@ -7,7 +7,7 @@ namespace DataLayer.EmailTemplatesHTML
     // the generated password.
     public static class CredentialsEmail
     {
-        public const string Subject = "Your PRMS account";
+        public const string Subject = "Your account";
 
         // A random password with upper and lower case letters, digits and a sign.
         public static string GeneratePassword()

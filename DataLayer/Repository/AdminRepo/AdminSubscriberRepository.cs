@@ -109,7 +109,6 @@ namespace DataLayer.Repository.AdminRepo.AdminSubscriberRepo
                 Password = _passwordEncryption.Encrypt(password),
                 Status = UserStatuses.Verified,
                 IsAdmin = false,
-                IsEmailAuth = true,
                 IsNewProfile = true
             };
             _context.Users.Add(subscriber);

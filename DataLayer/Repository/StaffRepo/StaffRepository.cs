@@ -63,7 +63,6 @@ namespace DataLayer.Repository.StaffRepo
                 Status = UserStatuses.Verified,
                 StaffStatus = StaffStatus.Active,
                 IsAdmin = owner.IsAdmin,
-                IsEmailAuth = true,
                 IsNewProfile = true,
                 OwnerId = owner.Id,
                 RoleId = addStaffDto.RoleId
