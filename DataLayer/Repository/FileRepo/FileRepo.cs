@@ -164,41 +164,36 @@ namespace DataLayer.Repository.FileRepo
         // Passengers are the case's ExtraData, a JSON array.
         public async Task<ResponseType> AddNewPassenger(AddNewPassengerDto addNewPassengerDto)
         {
-            var myCase = await _context.Cases.FirstOrDefaultAsync(c => c.Id == addNewPassengerDto.CaseId);
-            if (myCase == null)
+            return await EditPassengers(addNewPassengerDto.CaseId, "Passenger added successfully.", passengers =>
             {
-                return CaseNotFound();
-            }
-
-            var passengers = Passengers(myCase);
-            passengers.Add(addNewPassengerDto.Passenger);
-            myCase.ExtraData = passengers.ToString(Formatting.None);
-            await _context.SaveChangesAsync();
-
-            return new ResponseType { StatusCode = 200, Title = "Passenger added successfully.", Data = passengers };
+                passengers.Add(addNewPassengerDto.Passenger);
+                return true;
+            });
         }
 
         public async Task<ResponseType> UpdatePassenger(Guid caseId, UpdatePassengerDto updatePassengerDto)
         {
-            var myCase = await _context.Cases.FirstOrDefaultAsync(c => c.Id == caseId);
-            if (myCase == null)
+            return await EditPassengers(caseId, "Passenger updated successfully.", passengers =>
             {
-                return CaseNotFound();
-            }
-
-            var passengers = Passengers(myCase);
-            if (updatePassengerDto.Index < 0 || updatePassengerDto.Index >= passengers.Count)
-            {
-                return new ResponseType { StatusCode = 404, Title = "Passenger not found." };
-            }
-            passengers[updatePassengerDto.Index] = updatePassengerDto.Passenger;
-            myCase.ExtraData = passengers.ToString(Formatting.None);
-            await _context.SaveChangesAsync();
-
-            return new ResponseType { StatusCode = 200, Title = "Passenger updated successfully.", Data = passengers };
+                if (updatePassengerDto.Index < 0 || updatePassengerDto.Index >= passengers.Count) return false;
+                passengers[updatePassengerDto.Index] = updatePassengerDto.Passenger;
+                return true;
+            });
         }
 
         public async Task<ResponseType> RemovePassenger(Guid caseId, RemovePassengerDto removePassengerDto)
+        {
+            return await EditPassengers(caseId, "Passenger removed successfully.", passengers =>
+            {
+                if (removePassengerDto.Index < 0 || removePassengerDto.Index >= passengers.Count) return false;
+                passengers.RemoveAt(removePassengerDto.Index);
+                return true;
+            });
+        }
+
+        // Applies an edit to the case's passengers and saves them; the edit answers false when the
+        // passenger it points at is out of range.
+        private async Task<ResponseType> EditPassengers(Guid caseId, string title, Func<JArray, bool> edit)
         {
             var myCase = await _context.Cases.FirstOrDefaultAsync(c => c.Id == caseId);
             if (myCase == null)
@@ -207,15 +202,14 @@ namespace DataLayer.Repository.FileRepo
             }
 
             var passengers = Passengers(myCase);
-            if (removePassengerDto.Index < 0 || removePassengerDto.Index >= passengers.Count)
+            if (!edit(passengers))
             {
                 return new ResponseType { StatusCode = 404, Title = "Passenger not found." };
             }
-            passengers.RemoveAt(removePassengerDto.Index);
             myCase.ExtraData = passengers.ToString(Formatting.None);
             await _context.SaveChangesAsync();
 
-            return new ResponseType { StatusCode = 200, Title = "Passenger removed successfully.", Data = passengers };
+            return new ResponseType { StatusCode = 200, Title = title, Data = passengers };
         }
 
         public async Task<ResponseType> UpdateCaseType(Guid caseId, UpdateCaseTypeDto updateCaseTypeDto)
