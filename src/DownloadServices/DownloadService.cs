@@ -57,9 +57,9 @@ namespace BusinessLayer.Services.DownloadServices
                 // Extract data from the case (assuming the case contains a JSON field with data)
                 var extractedData = JObject.Parse(getCase.ExtractedData);  // Assuming 'ExtractedData' contains a JSON string
 
-                if (!string.IsNullOrEmpty(getCase.FinalizedDocumentPath))
+                if (!string.IsNullOrEmpty(getCase.CoverTempaltePath))
                 {
-                    _objectStorageService.RemoveObject(getCase.FinalizedDocumentPath);
+                    _objectStorageService.RemoveObject(getCase.CoverTempaltePath);
                 }
 
                 var coverTemplate = await _downloadRepository.GetCovertemplateAsync(downloadCoverLetterDto.CoverTemplateId);

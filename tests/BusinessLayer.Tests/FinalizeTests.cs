@@ -36,8 +36,8 @@ namespace BusinessLayer.Tests
         private readonly AppFixture _app;
         public FinalizeTests(AppFixture app) => _app = app;
 
-        // Made once for the class through the services: a firm with a "Name" placeholder, a police
-        // template, a cover template with the name's coordinates, one without, a marketing document,
+        // Made once for the class through the services: a firm with "Name", "Summary" and "Header"
+        // placeholders, a police template with their boxes on page 1 in that order, a cover template with the name's coordinates, one without, a marketing document,
         // and an uploaded report whose first case (with a passenger) is finalized cover, case, marketing.
         private class World
         {
@@ -69,9 +69,10 @@ namespace BusinessLayer.Tests
         // Stored names carry the upload's second, so each file gets its own name.
         private static IFormFile Pdf(string text) => AppFixture.FormFile(AppFixture.MakePdf(1, (1, 72, 300, text)), $"{Guid.NewGuid():N}.pdf");
 
-        private static CoordinateDto NameBox(Guid placeHolderId) => new CoordinateDto
+        // A page-1 box around the text drawn at X and Top.
+        private static CoordinateDto Box(Guid placeHolderId, float x = 72, float top = 100) => new CoordinateDto
         {
-            PageNo = 1, X1 = 60, Y1 = 94, X2 = 300, Y2 = 108, CanvasWidth = 612, CanvasHeight = 792,
+            PageNo = 1, X1 = x - 12, Y1 = top - 6, X2 = x + 228, Y2 = top + 8, CanvasWidth = 612, CanvasHeight = 792,
             BoxWidth = 200, BoxHeight = 20, PlaceHolderId = placeHolderId
         };
 
@@ -97,13 +98,14 @@ namespace BusinessLayer.Tests
         {
             var w = new World { User = await _app.CreateUserAsync($"fin-{Guid.NewGuid():N}@prms.test", "Secret1!") };
             string tag = Guid.NewGuid().ToString("N");
-            var name = (PlaceHolder)(await Call<IPlaceHolderService>(s => s.CreatePlaceHolder(new CreatePlaceHolderDto { Name = "Name" }, w.User.Id))).Data;
-            var police = new CreatePoliceTemplateDto { Name = "Crash report", PoliceTemplate = Pdf("POLICE"), Coordinates = { NameBox(name.Id) } };
+            async Task<Guid> Field(string field) => ((PlaceHolder)(await Call<IPlaceHolderService>(s => s.CreatePlaceHolder(new CreatePlaceHolderDto { Name = field }, w.User.Id))).Data).Id;
+            Guid name = await Field("Name");
+            var police = new CreatePoliceTemplateDto { Name = "Crash report", PoliceTemplate = Pdf("POLICE"), Coordinates = { Box(name), Box(await Field("Summary"), top: 300), Box(await Field("Header"), 400, 30) } };
             w.PoliceTemplate = ((PoliceTemplate)(await Call<IPoliceTemplateService>(s => s.UploadPoliceTemplate(police, "logos", "police-templates", w.User.Id))).Data).Id;
             Task<ResponseType> Cover(string title, string text, params CoordinateDto[] boxes) => Call<ICoverTemplateService>(s => s.UploadCoverTemplate(
                 new CreateCoverTemplateDto { Name = title, CoverTemplate = Pdf(text), Coordinates = boxes.ToList() }, "cover-templates", w.User.Id));
             w.CoverName = "cover-" + tag;
-            w.Cover = ((CoverTemplate)(await Cover(w.CoverName, "COVER LETTER", NameBox(name.Id))).Data).Id;
+            w.Cover = ((CoverTemplate)(await Cover(w.CoverName, "COVER LETTER", Box(name))).Data).Id;
             w.PlainCover = ((CoverTemplate)(await Cover("plain-" + tag, "PLAIN COVER")).Data).Id;
             w.MarketingName = "mkt-" + tag;
             w.Marketing = ((MarketingLibrary)(await Call<IMarketingLbraryService>(s => s.UploadMarketingLibraryTemplate(
@@ -203,12 +205,15 @@ namespace BusinessLayer.Tests
             }
             Assert.StartsWith("finalized-bulk-cases/", await Db(db => db.Reports.Where(r => r.Id == report).Select(r => r.BulkFilePath).SingleAsync()));
 
-            var csv = (string)(await docs.ExportExcellData(report)).Data;
-            var lines = csv.Trim().Split('\n').Select(l => l.Trim()).ToList();
-            Assert.Equal("FirstName,LastName,Pages,Name", lines[0]);
-            // Names read from a report keep the extraction's trailing space, so CsvHelper quotes them.
-            Assert.Equal(new[] { "Ann,\"Bell \",Page# 1-1,\"Ann Bell \"", "Bob,\"Stone Jr \",Page# 2-2,\"Bob Stone Jr \"" }, lines.Skip(1));
-            Assert.Contains("Jane,Roe,Page# 1-1,Jane Roe", (string)(await docs.ExportExcellData(w.Report)).Data);
+            async Task<List<string>> Csv(Guid id) => ((string)(await docs.ExportExcellData(id)).Data).Trim().Split('\n').Select(l => l.Trim()).ToList();
+            var lines = await Csv(report);
+            // The fields follow the template's box order.
+            Assert.Equal("FirstName,LastName,Pages,Name,Summary,Header", lines[0]);
+            // Values read from a report keep the extraction's trailing space, so CsvHelper quotes them.
+            Assert.Equal(new[] { "Ann,\"Bell \",Page# 1-1,\"Ann Bell \",\"Bulk One \",\"Page 1 Of 1 \"", "Bob,\"Stone Jr \",Page# 2-2,\"Bob Stone Jr \",\"Bulk Two \",\"Page 1 Of 1 \"" }, lines.Skip(1));
+            // A passenger's row is written in its case's column order, so its name is under "Name".
+            var own = await Csv(w.Report);
+            Assert.Equal((lines[0], "Jane,Roe,Page# 1-1,Jane Roe"), (own[0], own[2]));
         }
 
         [Fact]
@@ -223,16 +228,21 @@ namespace BusinessLayer.Tests
             Assert.Contains("CASE BETA", Text((string)police.Data, 1));
             Assert.Equal(404, (await download.DownloadPoliceReport(new DownloadPoliceReportDto { CaseId = Guid.NewGuid() })).StatusCode);
 
-            var filled = await download.DownloadCoverLetter(new DownloadCoverLetterDto { CaseId = w.CaseB, CoverTemplateId = w.Cover });
+            Task<string> CoverPath() => Db(db => db.Cases.Where(c => c.Id == w.CaseA).Select(c => c.CoverTempaltePath).SingleAsync());
+            string previous = await Link(await CoverPath());
+            var filled = await download.DownloadCoverLetter(new DownloadCoverLetterDto { CaseId = w.CaseA, CoverTemplateId = w.Cover });
             Assert.Equal(200, filled.StatusCode);
-            Assert.Contains("Mary Ann Lee", Text((string)filled.Data, 1));
-            string stored = await Db(db => db.Cases.Where(c => c.Id == w.CaseB).Select(c => c.CoverTempaltePath).SingleAsync());
-            Assert.StartsWith("cover-templates/", stored);
+            Assert.Contains("John Smith", Text((string)filled.Data, 1));
+            Assert.StartsWith("cover-templates/", await CoverPath());
+            // The previous cover letter is removed; the finalized document stays.
+            await AppFixture.WaitUntil(async () => !(await new HttpClient().GetAsync(previous)).IsSuccessStatusCode);
+            var single = await scope.ServiceProvider.GetRequiredService<IFinalizedDocumentsService>().DownlaodSingleFile(w.CaseA, "case");
+            Assert.Equal(3, new PdfReader((string)single.Data).NumberOfPages);
 
-            var plain = await download.DownloadCoverLetter(new DownloadCoverLetterDto { CaseId = w.CaseB, CoverTemplateId = w.PlainCover });
+            var plain = await download.DownloadCoverLetter(new DownloadCoverLetterDto { CaseId = w.CaseA, CoverTemplateId = w.PlainCover });
             Assert.Equal(200, plain.StatusCode);
             Assert.Contains("PLAIN COVER", Text((string)plain.Data, 1));
-            Assert.DoesNotContain("Mary", Text((string)plain.Data, 1));
+            Assert.DoesNotContain("John", Text((string)plain.Data, 1));
         }
 
         [Fact]

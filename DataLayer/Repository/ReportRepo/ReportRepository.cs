@@ -25,7 +25,7 @@ namespace DataLayer.Repository.ReportRepo
             List<Coordinate> coordinates = await _context.Coordinates
                 .Include(c => c.PlaceHolder)
                 .Where(c => c.PoliceTemplateId == policeTemplateId)
-                .OrderBy(c => c.PageNo)
+                .OrderBy(c => c.PageNo).ThenBy(c => c.CreatedAt)
                 .ToListAsync();
 
             return new ResponseType { StatusCode = 200, Title = "Coordinates found.", Data = coordinates };
