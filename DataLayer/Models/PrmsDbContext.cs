@@ -31,7 +31,6 @@ namespace EzPrms.Models.PrmsPrmsDbContext
             modelBuilder.Entity<User>().HasIndex(u => u.Email).IsUnique();
             modelBuilder.Entity<User>().HasOne(u => u.Role).WithMany().HasForeignKey(u => u.RoleId).OnDelete(DeleteBehavior.SetNull);
             modelBuilder.Entity<User>().HasOne(u => u.Package).WithMany().HasForeignKey(u => u.PackageId).OnDelete(DeleteBehavior.SetNull);
-            modelBuilder.Entity<Payment>().HasOne(p => p.User).WithMany(u => u.Payments).HasForeignKey(p => p.UserId);
             modelBuilder.Entity<PoliceTemplate>().HasMany(t => t.Coordinates).WithOne().HasForeignKey(c => c.PoliceTemplateId).OnDelete(DeleteBehavior.Cascade);
             modelBuilder.Entity<CoverTemplate>().HasMany(t => t.Coordinates).WithOne().HasForeignKey(c => c.CoverTemplateId).OnDelete(DeleteBehavior.Cascade);
             modelBuilder.Entity<DashboardReport>().HasMany(r => r.Firms).WithMany();

@@ -43,11 +43,9 @@ namespace EzPrms.Models
         public bool IsProcessing { get; set; } = true;
         public bool IsVerified { get; set; }
         public Guid? VerifiedBy { get; set; }
-        public DateTime? VerifiedAt { get; set; }
         public QualificationStatuses? QualificationStatus { get; set; }
         public string QualificationMessage { get; set; }
         public Guid? QualifiedBy { get; set; }
-        public DateTime? QualifiedAt { get; set; }
         public bool IsConverted { get; set; }
         public CaseFinalizationEnum Status { get; set; }
         public DateTime? FinalizedAt { get; set; }
@@ -57,7 +55,6 @@ namespace EzPrms.Models
         public string CoverTempaltePath { get; set; }
         public bool IsDownloadable { get; set; }
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
-        public List<Passenger> Passengers { get; set; } = new();
     }
 
     // A finalized document made for one passenger of a case.

@@ -13,7 +13,6 @@ namespace EzPrms.Models
     {
         public Guid Id { get; set; }
         public Guid RoleId { get; set; }
-        public Role Role { get; set; }
         public Guid AppServiceId { get; set; }
         public AppService AppService { get; set; }
         public bool View { get; set; }

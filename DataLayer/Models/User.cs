@@ -29,6 +29,5 @@ namespace EzPrms.Models
         public int? OtpCode { get; set; }
         public DateTime? OtpExpiry { get; set; }
         public DateTime CreatedAt { get; set; } = DateTime.UtcNow;
-        public List<Payment> Payments { get; set; } = new();
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for Stripe's payment-intents endpoint (POST /v1/payment_intents): Stripe can't be
-// reached here, so this plain HTTP listener on a loopback port answers in its place. It answers
-// every payment unpaid ("requires_payment_method"); only a test that sets AnswerPaid gets
-// "succeeded". Point the setting Stripe:ApiBase at Url to use it.
+// reached here, so this plain HTTP listener on a loopback port answers in its place, taking every
+// request as a payment-intent request. It answers every payment unpaid ("requires_payment_method");
+// only a test that sets AnswerPaid gets "succeeded". Point the setting Stripe:ApiBase at Url to use it.
 using System.Collections.Specialized;
 using System.Net;
 using System.Net.Sockets;
@@ -64,45 +64,21 @@ namespace Stubs.Stripe
 
         private void Answer(HttpListenerContext context)
         {
-            var request = context.Request;
-            object body;
-            if (request.HttpMethod == "POST" && request.Url.AbsolutePath == "/v1/payment_intents")
+            using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
+            var form = HttpUtility.ParseQueryString(reader.ReadToEnd());
+            LastRequest = form;
+            long.TryParse(form["amount"], out var amount);
+            var body = new Dictionary<string, object>
             {
-                using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
-                var form = HttpUtility.ParseQueryString(reader.ReadToEnd());
-                LastRequest = form;
-                long.TryParse(form["amount"], out var amount);
-                body = new Dictionary<string, object>
-                {
-                    ["id"] = "pi_" + Guid.NewGuid().ToString("N")[..24],
-                    ["object"] = "payment_intent",
-                    ["amount"] = amount,
-                    ["currency"] = form["currency"],
-                    ["payment_method"] = form["payment_method"],
-                    ["confirmation_method"] = "automatic",
-                    ["capture_method"] = "automatic",
-                    ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-                    ["livemode"] = false,
-                    ["status"] = AnswerPaid ? "succeeded" : "requires_payment_method"
-                };
-                context.Response.StatusCode = 200;
-            }
-            else
-            {
-                body = new Dictionary<string, object>
-                {
-                    ["error"] = new Dictionary<string, object>
-                    {
-                        ["type"] = "invalid_request_error",
-                        ["message"] = $"Unrecognized request URL ({request.HttpMethod}: {request.Url.AbsolutePath})."
-                    }
-                };
-                context.Response.StatusCode = 404;
-            }
+                ["id"] = "pi_" + Guid.NewGuid().ToString("N")[..24],
+                ["amount"] = amount,
+                ["currency"] = form["currency"],
+                ["payment_method"] = form["payment_method"],
+                ["status"] = AnswerPaid ? "succeeded" : "requires_payment_method"
+            };
 
             var bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(body));
             context.Response.ContentType = "application/json";
-            context.Response.Headers["Request-Id"] = "req_standin";
             context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes);
             context.Response.Close();

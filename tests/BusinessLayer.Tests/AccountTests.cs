@@ -11,9 +11,9 @@ using DataLayer.Utils;
 using EzPrms.Models;
 using EzPrms.Models.PrmsPrmsDbContext;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static BusinessLayer.Tests.AppFixture;
 
 namespace BusinessLayer.Tests
 {
@@ -31,16 +31,16 @@ namespace BusinessLayer.Tests
             var auth = Get<IAuthservice>(scope);
             var reg = await auth.RegisterUser(new User { FirstName = "Reg", Email = email, Password = "Pass1!" });
             Assert.Equal(200, reg.StatusCode);
-            Assert.Equal(409, await S(auth.RegisterUser(new User { FirstName = "Two", Email = email, Password = "x" })));
+            await Is(409, auth.RegisterUser(new User { FirstName = "Two", Email = email, Password = "x" }));
             var id = (Guid)JObject.FromObject(reg.Data)["userId"];
             await _app.WaitForMail(id.ToString());
 
             var login = Creds(email, "Pass1!");
-            Assert.Equal(409, await S(auth.Login(login)));
-            Assert.Equal(200, await S(auth.ResendEmail(new ResendEmailDto { Email = email })));
-            Assert.Equal(404, await S(auth.VerifyAccount(Guid.NewGuid())));
-            Assert.Equal(200, await S(auth.VerifyAccount(id)));
-            Assert.Equal(409, await S(auth.ResendEmail(new ResendEmailDto { Email = email })));
+            await Is(409, auth.Login(login));
+            await Is(200, auth.ResendEmail(new ResendEmailDto { Email = email }));
+            await Is(404, auth.VerifyAccount(Guid.NewGuid()));
+            await Is(200, auth.VerifyAccount(id));
+            await Is(409, auth.ResendEmail(new ResendEmailDto { Email = email }));
             AssertToken(await auth.Login(login));
         }
 
@@ -61,7 +61,7 @@ namespace BusinessLayer.Tests
             Assert.Null(data["Password"]);
             Assert.Equal("Clerk", (string)data["Role"]["Name"]);
             Assert.Equal("Files", (string)data["Role"]["Permissions"][0]["AppServiceName"]);
-            Assert.Equal(404, await S(Get<IAuthservice>(scope).Me(Guid.NewGuid())));
+            await Is(404, Get<IAuthservice>(scope).Me(Guid.NewGuid()));
         }
 
         // The right code works once.
@@ -73,14 +73,14 @@ namespace BusinessLayer.Tests
             using var scope = _app.NewScope();
             var auth = Get<IAuthservice>(scope);
             var login = Creds(user.Email, "Pass1!");
-            int code = await Mailed(user.Email, async () => Assert.Equal(201, await S(auth.Login(login))));
+            int code = await Mailed(user.Email, () => Is(201, auth.Login(login)));
 
             login.Is2Fa = true;
             login.OtpCode = code + 1;
-            Assert.Equal(403, await S(auth.Login(login)));
+            await Is(403, auth.Login(login));
             login.OtpCode = code;
             AssertToken(await auth.Login(login));
-            Assert.Equal(403, await S(auth.Login(login)));
+            await Is(403, auth.Login(login));
         }
 
         [Fact]
@@ -92,7 +92,7 @@ namespace BusinessLayer.Tests
             var login = Creds(user.Email, "Pass1!");
             using (var first = _app.NewScope())
             {
-                Assert.Equal(201, await S(Get<IAuthservice>(first).Login(login)));
+                await Is(201, Get<IAuthservice>(first).Login(login));
             }
             login.Is2Fa = true;
             login.OtpCode = Texted(phone);
@@ -109,12 +109,12 @@ namespace BusinessLayer.Tests
             var user = await _app.CreateUserAsync(Email("reset"), "Old1!");
             using var scope = _app.NewScope();
             var auth = Get<IAuthservice>(scope);
-            Assert.Equal(404, await S(auth.ResetPassword(Email("nobody"))));
+            await Is(404, auth.ResetPassword(Email("nobody")));
             int code = await Mailed(user.Email, () => auth.ResetPassword(user.Email));
 
-            Assert.Equal(403, await S(auth.VerifyResetPasswordOtp(Reset(user.Email, code + 1, "New1!"))));
-            Assert.Equal(200, await S(auth.VerifyResetPasswordOtp(Reset(user.Email, code, "New1!"))));
-            Assert.Equal(403, await S(auth.Login(Creds(user.Email, "Old1!"))));
+            await Is(403, auth.VerifyResetPasswordOtp(Reset(user.Email, code + 1, "New1!")));
+            await Is(200, auth.VerifyResetPasswordOtp(Reset(user.Email, code, "New1!")));
+            await Is(403, auth.Login(Creds(user.Email, "Old1!")));
             AssertToken(await auth.Login(Creds(user.Email, "New1!")));
         }
 
@@ -126,13 +126,13 @@ namespace BusinessLayer.Tests
             using var scope = _app.NewScope();
             var adminAuth = Get<IAdminAuthService>(scope);
             var auth = Get<IAuthservice>(scope);
-            Assert.Equal(404, await S(adminAuth.Login(new AdminLoginDto { Email = user.Email, Password = "Pass1!" })));
-            Assert.Equal(404, await S(auth.Login(Creds(admin.Email, "Admin1!"))));
-            Assert.Equal(404, await S(auth.ResetPassword(admin.Email)));
-            Assert.Equal(404, await S(adminAuth.ResetPassword(user.Email)));
+            await Is(404, adminAuth.Login(new AdminLoginDto { Email = user.Email, Password = "Pass1!" }));
+            await Is(404, auth.Login(Creds(admin.Email, "Admin1!")));
+            await Is(404, auth.ResetPassword(admin.Email));
+            await Is(404, adminAuth.ResetPassword(user.Email));
 
             int code = await Mailed(admin.Email, () => adminAuth.ResetPassword(admin.Email));
-            Assert.Equal(200, await S(adminAuth.VerifyResetPasswordOtp(Reset(admin.Email, code, "Admin2!"))));
+            await Is(200, adminAuth.VerifyResetPasswordOtp(Reset(admin.Email, code, "Admin2!")));
             AssertToken(await adminAuth.Login(new AdminLoginDto { Email = admin.Email, Password = "Admin2!" }));
         }
 
@@ -143,8 +143,8 @@ namespace BusinessLayer.Tests
             using var scope = _app.NewScope();
             var profile = Get<IProfileService>(scope);
             var dto = new UpdateUserDto { FirstName = "Ann", LastName = "Lee", Phone = "+1555777", FirmName = "Lee Law", Country = "Canada" };
-            Assert.Equal(200, await S(profile.UpdateProfile(dto, user.Id)));
-            Assert.Equal(404, await S(profile.UpdateProfile(dto, Guid.NewGuid())));
+            await Is(200, profile.UpdateProfile(dto, user.Id));
+            await Is(404, profile.UpdateProfile(dto, Guid.NewGuid()));
             var data = JObject.FromObject((await profile.GetUser(user.Id)).Data);
             Assert.Equal("Lee Law", (string)data["FirmName"]);
             Assert.Equal(user.Email, (string)data["Email"]);
@@ -159,7 +159,7 @@ namespace BusinessLayer.Tests
             var profile = Get<IProfileService>(scope);
             Assert.True((bool)JObject.FromObject((await profile.SetNewProfile(user.Id)).Data)["isNewProfile"]);
             var dto = new SetNewProfileDto { FirstName = "Sam", LastName = "Roe", Phone = "+1555888", Country = "USA", Password = "Mine1!" };
-            Assert.Equal(200, await S(profile.SetNewProfile(dto, user.Id)));
+            await Is(200, profile.SetNewProfile(dto, user.Id));
             Assert.False((bool)JObject.FromObject((await profile.SetNewProfile(user.Id)).Data)["isNewProfile"]);
             AssertToken(await Get<IAuthservice>(scope).Login(Creds(user.Email, "Mine1!")));
         }
@@ -170,9 +170,9 @@ namespace BusinessLayer.Tests
             var user = await _app.CreateUserAsync(Email("pw"), "Old1!");
             using var scope = _app.NewScope();
             var profile = Get<IProfileService>(scope);
-            Assert.Equal(403, await S(profile.ChangePassword(Pw("Wrong1!", "New1!"), user.Id)));
-            Assert.Equal(409, await S(profile.ChangePassword(Pw("Old1!", "Old1!"), user.Id)));
-            Assert.Equal(200, await S(profile.ChangePassword(Pw("Old1!", "New1!"), user.Id)));
+            await Is(403, profile.ChangePassword(Pw("Wrong1!", "New1!"), user.Id));
+            await Is(409, profile.ChangePassword(Pw("Old1!", "Old1!"), user.Id));
+            await Is(200, profile.ChangePassword(Pw("Old1!", "New1!"), user.Id));
             AssertToken(await Get<IAuthservice>(scope).Login(Creds(user.Email, "New1!")));
         }
 
@@ -185,16 +185,16 @@ namespace BusinessLayer.Tests
             using var scope = _app.NewScope();
             var profile = Get<IProfileService>(scope);
             int code = await Mailed(user.Email, () => profile.GenerateTwoFactorEmailOtp(user.Id));
-            Assert.Equal(403, await S(profile.VerifyTwoFactorEmailOtp(user.Id, code + 1)));
-            Assert.Equal(200, await S(profile.VerifyTwoFactorEmailOtp(user.Id, code)));
+            await Is(403, profile.VerifyTwoFactorEmailOtp(user.Id, code + 1));
+            await Is(200, profile.VerifyTwoFactorEmailOtp(user.Id, code));
             Assert.True((await Load(user.Id)).IsEmailAuth);
 
             code = await Mailed(user.Email, () => profile.DisableTwoFactorEmailOtp(user.Id));
-            Assert.Equal(200, await S(profile.ConfirmDisableTwoFactorEmailOtp(user.Id, code)));
+            await Is(200, profile.ConfirmDisableTwoFactorEmailOtp(user.Id, code));
             Assert.False((await Load(user.Id)).IsEmailAuth);
 
-            Assert.Equal(200, await S(profile.GenerateTwoFactorPhoneOtp(user.Id)));
-            Assert.Equal(200, await S(profile.VerifyTwoFactorPhoneOtp(user.Id, Texted(phone))));
+            await Is(200, profile.GenerateTwoFactorPhoneOtp(user.Id));
+            await Is(200, profile.VerifyTwoFactorPhoneOtp(user.Id, Texted(phone)));
             Assert.True((await Load(user.Id)).IsPhoneAuth);
         }
 
@@ -206,22 +206,22 @@ namespace BusinessLayer.Tests
             await Edit(admin.Id, u => u.Phone = phone);
             using var scope = _app.NewScope();
             var profile = Get<IAdminProfileService>(scope);
-            Assert.Equal(409, await S(profile.GenerateTwoFactorOtp(admin.Id, "fax")));
-            Assert.Equal(200, await S(profile.GenerateTwoFactorOtp(admin.Id, "phone")));
-            Assert.Equal(200, await S(profile.VerifyTwoFactorOtp(admin.Id, Texted(phone), "phone")));
+            await Is(409, profile.GenerateTwoFactorOtp(admin.Id, "fax"));
+            await Is(200, profile.GenerateTwoFactorOtp(admin.Id, "phone"));
+            await Is(200, profile.VerifyTwoFactorOtp(admin.Id, Texted(phone), "phone"));
             Assert.True((await Load(admin.Id)).IsPhoneAuth);
 
             var adminAuth = Get<IAdminAuthService>(scope);
             var login = new AdminLoginDto { Email = admin.Email, Password = "Admin1!" };
-            Assert.Equal(201, await S(adminAuth.Login(login)));
+            await Is(201, adminAuth.Login(login));
             login.Is2Fa = true;
             login.OtpCode = Texted(phone);
             AssertToken(await adminAuth.Login(login));
 
-            Assert.Equal(200, await S(profile.GenerateTwoFactorOtp(admin.Id, "phone")));
-            Assert.Equal(200, await S(profile.VerifyTwoFactorOtp(admin.Id, Texted(phone), "phone")));
+            await Is(200, profile.GenerateTwoFactorOtp(admin.Id, "phone"));
+            await Is(200, profile.VerifyTwoFactorOtp(admin.Id, Texted(phone), "phone"));
             int code = await Mailed(admin.Email, () => profile.GenerateTwoFactorOtp(admin.Id, "email"));
-            Assert.Equal(200, await S(profile.VerifyTwoFactorOtp(admin.Id, code, "email")));
+            await Is(200, profile.VerifyTwoFactorOtp(admin.Id, code, "email"));
             var stored = await Load(admin.Id);
             Assert.True(stored.IsEmailAuth && !stored.IsPhoneAuth);
         }
@@ -229,8 +229,6 @@ namespace BusinessLayer.Tests
         private static ChangePasswordDto Pw(string current, string next) => new() { CurrentPassword = current, Passowrd = next };
         private static LoginUserDto Creds(string email, string password) => new() { Email = email, Password = password };
         private static ResetPasswordDto Reset(string email, int code, string password) => new() { Email = email, OtpCode = code, Password = password };
-        private static async Task<int> S(Task<ResponseType> call) => (await call).StatusCode;
-        private static T Get<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
         private static string Email(string prefix) => $"{prefix}-{Guid.NewGuid():N}@prms.test";
         private static string Phone() => "+1" + Random.Shared.NextInt64(1000000000, 9999999999);
 

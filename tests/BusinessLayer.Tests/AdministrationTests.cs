@@ -23,6 +23,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Stubs.Stripe;
 using Xunit;
+using static BusinessLayer.Tests.AppFixture;
 
 namespace BusinessLayer.Tests
 {
@@ -33,11 +34,9 @@ namespace BusinessLayer.Tests
         public AdministrationTests(AppFixture app) => _app = app;
 
         private static string Mail(string who) => $"{who}-{Guid.NewGuid():N}@prms.test";
-        private static T Get<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
         private static JToken D(ResponseType r) => JToken.FromObject(r.Data);
         private static int Total(ResponseType r) => (int)D(r)["totalCount"];
         private static IEnumerable<string> Items(ResponseType r, string field) => D(r)["items"].Select(x => (string)x[field]);
-        private static async Task Is(int status, Task<ResponseType> call) => Assert.Equal(status, (await call).StatusCode);
         private static PrmsDbContext Db(IServiceScope scope) => Get<PrmsDbContext>(scope);
         private static User Stored(IServiceScope scope, string email) => Db(scope).Users.AsNoTracking().Single(u => u.Email == email);
 

@@ -5,6 +5,8 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using BusinessLayer.Services.AuthServices;
+using DataLayer.Utils;
+using DataLayer.Utils.ObjectStorage;
 using DataLayer.Utils.TokenClaims;
 using EzPrms.Configurations;
 using EzPrms.Models;
@@ -91,6 +93,29 @@ namespace BusinessLayer.Tests
         }
 
         public IServiceScope NewScope() => App.Services.CreateScope();
+
+        public static T Get<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
+
+        public static async Task Is(int status, Task<ResponseType> call) => Assert.Equal(status, (await call).StatusCode);
+
+        // Runs the call on a service of a scope of its own.
+        public async Task<R> Call<T, R>(Func<T, Task<R>> call)
+        {
+            using var scope = NewScope();
+            return await call(Get<T>(scope));
+        }
+
+        public Task<ResponseType> Call<T>(Func<T, Task<ResponseType>> call) => Call<T, ResponseType>(call);
+
+        // The text of each page of the stored PDF at a key or a link; null while it is not there.
+        public async Task<string[]> StoredPdfPages(string keyOrLink)
+        {
+            var url = keyOrLink.StartsWith("http") ? keyOrLink : await App.Services.GetRequiredService<IObjectStorageService>().GetObject(keyOrLink, 5);
+            using var response = await new HttpClient().GetAsync(url);
+            if (!response.IsSuccessStatusCode) return null;
+            var reader = new PdfReader(await response.Content.ReadAsByteArrayAsync());
+            return Enumerable.Range(1, reader.NumberOfPages).Select(page => PdfPageText(reader, page)).ToArray();
+        }
 
         public string SmtpOutput
         {

@@ -1,4 +1,3 @@
-using System.Net.Http;
 using BusinessLayer.Services.FileServices;
 using BusinessLayer.Services.PlaceHolderServices;
 using BusinessLayer.Services.PoliceTempalteServices;
@@ -10,11 +9,9 @@ using DataLayer.Dtos.PlaceHolderDto;
 using DataLayer.Dtos.PoliceTemplateDto;
 using DataLayer.Dtos.ReportDto;
 using DataLayer.Utils;
-using DataLayer.Utils.ObjectStorage;
 using EzPrms.Configurations;
 using EzPrms.Models;
 using EzPrms.Models.PrmsPrmsDbContext;
-using iTextSharp.text.pdf;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -61,17 +58,9 @@ namespace BusinessLayer.Tests
             Assert.Equal(200, result.StatusCode);
             foreach (var c in dto.uploadCaseDtos)
             {
-                await AppFixture.WaitUntil(async () => await StoredPagesAsync(c.FilePath) > 0);
+                await AppFixture.WaitUntil(async () => await _app.StoredPdfPages(c.FilePath) != null);
             }
             return (Guid)result.Data;
-        }
-
-        // The page count of a stored PDF (by key or link), 0 when it is not there.
-        private async Task<int> StoredPagesAsync(string keyOrLink)
-        {
-            var url = keyOrLink.StartsWith("http") ? keyOrLink : await _app.App.Services.GetRequiredService<IObjectStorageService>().GetObject(keyOrLink, 5);
-            using var response = await new HttpClient().GetAsync(url);
-            return response.IsSuccessStatusCode ? new PdfReader(await response.Content.ReadAsByteArrayAsync()).NumberOfPages : 0;
         }
 
         private async Task<Report> ReportAsync(Guid reportId)
@@ -95,8 +84,8 @@ namespace BusinessLayer.Tests
             Assert.Equal(new[] { "CN-1001", "CN-1002" }, cases.Select(c => c.CaseNo.Trim()));
             Assert.Equal("2023-07-01", JObject.Parse(cases[1].ExtractedData)["Accident Date"].ToString().Trim());
             Assert.All(cases, c => Assert.Equal(("[]", CaseExtractionMethod.Automatic, false), (c.ExtraData, c.CaseExtractionMethod, c.IsProcessing)));
-            Assert.Equal(2, await StoredPagesAsync(cases[0].FilePath));
-            Assert.Equal(1, await StoredPagesAsync(cases[1].FilePath));
+            Assert.Equal(2, (await _app.StoredPdfPages(cases[0].FilePath)).Length);
+            Assert.Equal(1, (await _app.StoredPdfPages(cases[1].FilePath)).Length);
 
             // A second upload in the same process starts Python again.
             var second = await ReportAsync(await UploadAsync(user, templateId));
@@ -167,7 +156,7 @@ namespace BusinessLayer.Tests
             var forNew = Json(await files.ViewReportForNewCaseById(reportId));
             Assert.Equal(3, (int)forNew["TotalPages"]);
             Assert.Equal(new[] { "Accident Date", "Case No", "Name" }, forNew["PlaceHolders"].Select(p => (string)p["Name"]).Order());
-            Assert.Equal(3, await StoredPagesAsync((string)forNew["Link"]));
+            Assert.Equal(3, (await _app.StoredPdfPages((string)forNew["Link"])).Length);
 
             Assert.Equal(404, (await files.ViewReportById(Guid.NewGuid(), 0, 10)).StatusCode);
             Assert.Equal(404, (await files.ViewReportForNewCaseById(Guid.NewGuid())).StatusCode);
@@ -194,7 +183,7 @@ namespace BusinessLayer.Tests
             Assert.Equal(("Jane Roe", "CN-77", "2023-01-02", "Auto"), ((string)view["ClientName"], (string)view["CaseNo"], (string)view["ExtractedData"]["Accident Date"], (string)view["CaseType"]));
             Assert.Equal((true, user.Id, true), ((bool)view["IsVerified"], (Guid)view["VerifiedBy"], (bool)view["IsConverted"]));
             Assert.Equal(((int)QualificationStatuses.Qualified, "ok", user.Id), ((int)view["QualificationStatus"], (string)view["QualificationMessage"], (Guid)view["QualifiedBy"]));
-            Assert.Equal(2, await StoredPagesAsync((string)view["Link"]));
+            Assert.Equal(2, (await _app.StoredPdfPages((string)view["Link"])).Length);
 
             var unknown = Guid.NewGuid();
             var answers = new[]
@@ -244,7 +233,7 @@ namespace BusinessLayer.Tests
             var stored = report.Cases.Single(c => c.Id == manual.Id);
             Assert.Equal(("Manual Person", "CN-9", "2-3", CaseExtractionMethod.Manual), (stored.ClientName, stored.CaseNo, stored.Pages, stored.CaseExtractionMethod));
             Assert.Equal((3, 1), (report.TotalCases, report.ExtractedManually));
-            Assert.Equal(2, await StoredPagesAsync(stored.FilePath));
+            Assert.Equal(2, (await _app.StoredPdfPages(stored.FilePath)).Length);
         }
 
         [Fact]

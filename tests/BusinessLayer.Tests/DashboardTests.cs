@@ -15,10 +15,10 @@ using EzPrms.Configurations;
 using EzPrms.Models;
 using EzPrms.Models.PrmsPrmsDbContext;
 using EzPrms.Models.Utils;
-using iTextSharp.text.pdf;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 using static BusinessLayer.Services.ReportService.PdfReportGenerator;
+using static BusinessLayer.Tests.AppFixture;
 
 namespace BusinessLayer.Tests
 {
@@ -99,7 +99,6 @@ namespace BusinessLayer.Tests
 
             var csv = (string)(await service.DownloadFileCountsCsv("week", null, null, firm.Id)).Data;
             Assert.Contains("Stat,Value\r\nUploaded Files,2", csv);
-            Assert.Equal(404, (await Get<IAdminDashboardRepository>(scope).DashboardStats("week", null, null, Guid.NewGuid())).StatusCode);
         }
 
         [Fact]
@@ -184,15 +183,12 @@ namespace BusinessLayer.Tests
         private static async Task<ViewDashboardStats> FirmStatsAsync(IServiceScope scope, Guid firmId)
             => (ViewDashboardStats)(await Get<IAdminDashboardRepository>(scope).DashboardStats("year", null, null, firmId)).Data;
 
-        private static T Get<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
-
         private static JsonElement Json(object data) => JsonSerializer.SerializeToElement(data);
 
-        private static async Task<string> PdfText(string url)
+        private async Task<string> PdfText(string url)
         {
             Assert.StartsWith("http", url);
-            var reader = new PdfReader(await new HttpClient().GetByteArrayAsync(url));
-            return string.Concat(Enumerable.Range(1, reader.NumberOfPages).Select(page => AppFixture.PdfPageText(reader, page)));
+            return string.Concat(await _app.StoredPdfPages(url));
         }
 
         // A verified firm on Basic (paid twice) with staff in Canada; a blocked firm, expired.

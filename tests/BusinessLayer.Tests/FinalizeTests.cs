@@ -16,12 +16,10 @@ using DataLayer.Dtos.PlaceHolderDto;
 using DataLayer.Dtos.PoliceTemplateDto;
 using DataLayer.Dtos.ReportDto;
 using DataLayer.Utils;
-using DataLayer.Utils.ObjectStorage;
 using EzPrms.Configurations;
 using EzPrms.Models;
 using EzPrms.Models.PrmsPrmsDbContext;
 using EzPrms.Models.Utils;
-using iTextSharp.text.pdf;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -47,24 +45,7 @@ namespace BusinessLayer.Tests
         }
         private static Task<World> _world;
 
-        private static string Text(string url, int page) => AppFixture.PdfPageText(new PdfReader(url), page);
-
-        private async Task<string> Link(string key)
-        {
-            return await _app.App.Services.GetRequiredService<IObjectStorageService>().GetObject(key, 5);
-        }
-
-        private async Task<T> Db<T>(Func<PrmsDbContext, Task<T>> query)
-        {
-            using var scope = _app.NewScope();
-            return await query(scope.ServiceProvider.GetRequiredService<PrmsDbContext>());
-        }
-
-        private async Task<ResponseType> Call<TService>(Func<TService, Task<ResponseType>> call)
-        {
-            using var scope = _app.NewScope();
-            return await call(scope.ServiceProvider.GetRequiredService<TService>());
-        }
+        private Task<T> Db<T>(Func<PrmsDbContext, Task<T>> query) => _app.Call(query);
 
         // Stored names carry the upload's second, so each file gets its own name.
         private static IFormFile Pdf(string text) => AppFixture.FormFile(AppFixture.MakePdf(1, (1, 72, 300, text)), $"{Guid.NewGuid():N}.pdf");
@@ -82,11 +63,11 @@ namespace BusinessLayer.Tests
         {
             var texts = cases.SelectMany((c, i) => new[] { (i + 1, 400f, 30f, "Page 1 of 1"), (i + 1, 72f, 100f, c.Name), (i + 1, 72f, 300f, c.Text) });
             var dto = new UploadReportDto { PoliceTemplateId = w.PoliceTemplate, Report = AppFixture.FormFile(AppFixture.MakePdf(cases.Length, texts.ToArray()), $"report-{Guid.NewGuid():N}.pdf") };
-            var result = await Call<IReportService>(s => s.UploadReport(dto, "reports", w.User.Id));
+            var result = await _app.Call<IReportService>(s => s.UploadReport(dto, "reports", w.User.Id));
             Assert.Equal(200, result.StatusCode);
             foreach (var c in dto.uploadCaseDtos)
             {
-                await AppFixture.WaitUntil(async () => (await new HttpClient().GetAsync(await Link(c.FilePath))).IsSuccessStatusCode);
+                await AppFixture.WaitUntil(async () => await _app.StoredPdfPages(c.FilePath) != null);
             }
             var report = (Guid)result.Data;
             return (report, await Db(db => db.Cases.Where(c => c.ReportId == report).OrderBy(c => c.Pages).Select(c => c.Id).ToListAsync()));
@@ -98,25 +79,25 @@ namespace BusinessLayer.Tests
         {
             var w = new World { User = await _app.CreateUserAsync($"fin-{Guid.NewGuid():N}@prms.test", "Secret1!") };
             string tag = Guid.NewGuid().ToString("N");
-            async Task<Guid> Field(string field) => ((PlaceHolder)(await Call<IPlaceHolderService>(s => s.CreatePlaceHolder(new CreatePlaceHolderDto { Name = field }, w.User.Id))).Data).Id;
+            async Task<Guid> Field(string field) => ((PlaceHolder)(await _app.Call<IPlaceHolderService>(s => s.CreatePlaceHolder(new CreatePlaceHolderDto { Name = field }, w.User.Id))).Data).Id;
             Guid name = await Field("Name");
             var police = new CreatePoliceTemplateDto { Name = "Crash report", PoliceTemplate = Pdf("POLICE"), Coordinates = { Box(name), Box(await Field("Summary"), top: 300), Box(await Field("Header"), 400, 30) } };
-            w.PoliceTemplate = ((PoliceTemplate)(await Call<IPoliceTemplateService>(s => s.UploadPoliceTemplate(police, "logos", "police-templates", w.User.Id))).Data).Id;
-            Task<ResponseType> Cover(string title, string text, params CoordinateDto[] boxes) => Call<ICoverTemplateService>(s => s.UploadCoverTemplate(
+            w.PoliceTemplate = ((PoliceTemplate)(await _app.Call<IPoliceTemplateService>(s => s.UploadPoliceTemplate(police, "logos", "police-templates", w.User.Id))).Data).Id;
+            Task<ResponseType> Cover(string title, string text, params CoordinateDto[] boxes) => _app.Call<ICoverTemplateService>(s => s.UploadCoverTemplate(
                 new CreateCoverTemplateDto { Name = title, CoverTemplate = Pdf(text), Coordinates = boxes.ToList() }, "cover-templates", w.User.Id));
             w.CoverName = "cover-" + tag;
             w.Cover = ((CoverTemplate)(await Cover(w.CoverName, "COVER LETTER", Box(name))).Data).Id;
             w.PlainCover = ((CoverTemplate)(await Cover("plain-" + tag, "PLAIN COVER")).Data).Id;
             w.MarketingName = "mkt-" + tag;
-            w.Marketing = ((MarketingLibrary)(await Call<IMarketingLbraryService>(s => s.UploadMarketingLibraryTemplate(
+            w.Marketing = ((MarketingLibrary)(await _app.Call<IMarketingLbraryService>(s => s.UploadMarketingLibraryTemplate(
                 new CreateMarketingLibraryDto { Name = w.MarketingName, MarketingLibraryTemplate = Pdf("MARKETING SHEET") }, "marketing", w.User.Id))).Data).Id;
 
             var (report, cases) = await AddReport(w, ("CASE ALPHA", "JOHN SMITH"), ("CASE BETA", "mary ann lee"));
             (w.Report, w.CaseA, w.CaseB) = (report, cases[0], cases[1]);
             w.ReportName = await Db(db => db.Reports.Where(r => r.Id == report).Select(r => r.Name).SingleAsync());
-            Assert.Equal(200, (await Call<IFileService>(s => s.AddNewPassenger(new AddNewPassengerDto { CaseId = w.CaseA, Passenger = new JObject { ["Name"] = "Jane Roe" } }))).StatusCode);
+            Assert.Equal(200, (await _app.Call<IFileService>(s => s.AddNewPassenger(new AddNewPassengerDto { CaseId = w.CaseA, Passenger = new JObject { ["Name"] = "Jane Roe" } }))).StatusCode);
 
-            var finalized = await Call<IFileService>(s => s.FinalizeCase(new List<FinalizeCaseDto2>
+            var finalized = await _app.Call<IFileService>(s => s.FinalizeCase(new List<FinalizeCaseDto2>
             {
                 new() { Id = w.Cover, type = "covertemplate", sequence = 0 },
                 new() { Id = w.CaseA, type = "case", sequence = 1 },
@@ -131,27 +112,27 @@ namespace BusinessLayer.Tests
         public async Task FinalizeCaseMergesPartsInSequenceAndMakesPassengerDocument()
         {
             var w = await WorldAsync();
-            var a = await Db(db => db.Cases.Include(c => c.Passengers).Include(c => c.Report).SingleAsync(c => c.Id == w.CaseA));
+            var a = await Db(db => db.Cases.Include(c => c.Report).SingleAsync(c => c.Id == w.CaseA));
             Assert.Equal(CaseFinalizationEnum.Finalized, a.Status);
             Assert.NotNull(a.FinalizedAt);
             Assert.Equal($"{w.CoverName},{w.MarketingName}", a.TemplateNames);
             Assert.True(a.Report.IsDownloadable);
 
-            string merged = await Link(a.FinalizedDocumentPath);
-            Assert.Equal(3, new PdfReader(merged).NumberOfPages);
-            Assert.Contains("COVER LETTER", Text(merged, 1));
-            Assert.Contains("John Smith", Text(merged, 1));
-            Assert.Contains("CASE ALPHA", Text(merged, 2));
-            Assert.Contains("MARKETING SHEET", Text(merged, 3));
-            Assert.Contains("John Smith", Text(await Link(a.CoverTempaltePath), 1));
+            var merged = await _app.StoredPdfPages(a.FinalizedDocumentPath);
+            Assert.Equal(3, merged.Length);
+            Assert.Contains("COVER LETTER", merged[0]);
+            Assert.Contains("John Smith", merged[0]);
+            Assert.Contains("CASE ALPHA", merged[1]);
+            Assert.Contains("MARKETING SHEET", merged[2]);
+            Assert.Contains("John Smith", (await _app.StoredPdfPages(a.CoverTempaltePath))[0]);
 
-            var passenger = Assert.Single(a.Passengers);
+            var passenger = Assert.Single(await Db(db => db.Passengers.Where(p => p.CaseId == w.CaseA).ToListAsync()));
             Assert.Equal("Jane Roe", passenger.Name);
-            string own = await Link(passenger.FilePath);
-            Assert.Contains("Jane Roe", Text(own, 1));
-            Assert.DoesNotContain("John Smith", Text(own, 1));
-            Assert.Contains("CASE ALPHA", Text(own, 2));
-            Assert.Contains("Jane Roe", Text(await Link(passenger.CoverLetterPath), 1));
+            var own = await _app.StoredPdfPages(passenger.FilePath);
+            Assert.Contains("Jane Roe", own[0]);
+            Assert.DoesNotContain("John Smith", own[0]);
+            Assert.Contains("CASE ALPHA", own[1]);
+            Assert.Contains("Jane Roe", (await _app.StoredPdfPages(passenger.CoverLetterPath))[0]);
         }
 
         // Only the cases of the asked qualification are finalized; bulk downloads merge what the
@@ -164,7 +145,7 @@ namespace BusinessLayer.Tests
             for (int i = 0; i < 3; i++)
             {
                 var status = i == 2 ? QualificationStatuses.Unqualified : QualificationStatuses.Qualified;
-                Assert.Equal(200, (await Call<IFileService>(s => s.QualifyCase(cases[i], status, w.User.Id, ""))).StatusCode);
+                Assert.Equal(200, (await _app.Call<IFileService>(s => s.QualifyCase(cases[i], status, w.User.Id, ""))).StatusCode);
             }
             using var scope = _app.NewScope();
             var files = scope.ServiceProvider.GetRequiredService<IFileService>();
@@ -193,15 +174,15 @@ namespace BusinessLayer.Tests
                 Assert.NotNull(c.CoverTempaltePath);
             });
             Assert.Equal(CaseFinalizationEnum.NotFinalized, saved[2].Status);
-            string second = await Link(saved[1].FinalizedDocumentPath);
-            Assert.Contains("BULK TWO", Text(second, 1));
-            Assert.Contains("Bob Stone Jr", Text(second, 2));
+            var second = await _app.StoredPdfPages(saved[1].FinalizedDocumentPath);
+            Assert.Contains("BULK TWO", second[0]);
+            Assert.Contains("Bob Stone Jr", second[1]);
 
             foreach (var (type, pages) in new[] { ("case", 6), ("coverletter", 2), ("marketinglibrary", 1) })
             {
                 var bulk = await docs.DownloadBulkDocuments(report, type);
                 Assert.True(200 == bulk.StatusCode, type + ": " + bulk.Title);
-                Assert.Equal(pages, new PdfReader((string)bulk.Data).NumberOfPages);
+                Assert.Equal(pages, (await _app.StoredPdfPages((string)bulk.Data)).Length);
             }
             Assert.StartsWith("finalized-bulk-cases/", await Db(db => db.Reports.Where(r => r.Id == report).Select(r => r.BulkFilePath).SingleAsync()));
 
@@ -225,24 +206,25 @@ namespace BusinessLayer.Tests
 
             var police = await download.DownloadPoliceReport(new DownloadPoliceReportDto { CaseId = w.CaseB });
             Assert.Equal(200, police.StatusCode);
-            Assert.Contains("CASE BETA", Text((string)police.Data, 1));
+            Assert.Contains("CASE BETA", (await _app.StoredPdfPages((string)police.Data))[0]);
             Assert.Equal(404, (await download.DownloadPoliceReport(new DownloadPoliceReportDto { CaseId = Guid.NewGuid() })).StatusCode);
 
             Task<string> CoverPath() => Db(db => db.Cases.Where(c => c.Id == w.CaseA).Select(c => c.CoverTempaltePath).SingleAsync());
-            string previous = await Link(await CoverPath());
+            string previous = await CoverPath();
             var filled = await download.DownloadCoverLetter(new DownloadCoverLetterDto { CaseId = w.CaseA, CoverTemplateId = w.Cover });
             Assert.Equal(200, filled.StatusCode);
-            Assert.Contains("John Smith", Text((string)filled.Data, 1));
+            Assert.Contains("John Smith", (await _app.StoredPdfPages((string)filled.Data))[0]);
             Assert.StartsWith("cover-templates/", await CoverPath());
             // The previous cover letter is removed; the finalized document stays.
-            await AppFixture.WaitUntil(async () => !(await new HttpClient().GetAsync(previous)).IsSuccessStatusCode);
+            await AppFixture.WaitUntil(async () => await _app.StoredPdfPages(previous) == null);
             var single = await scope.ServiceProvider.GetRequiredService<IFinalizedDocumentsService>().DownlaodSingleFile(w.CaseA, "case");
-            Assert.Equal(3, new PdfReader((string)single.Data).NumberOfPages);
+            Assert.Equal(3, (await _app.StoredPdfPages((string)single.Data)).Length);
 
             var plain = await download.DownloadCoverLetter(new DownloadCoverLetterDto { CaseId = w.CaseA, CoverTemplateId = w.PlainCover });
             Assert.Equal(200, plain.StatusCode);
-            Assert.Contains("PLAIN COVER", Text((string)plain.Data, 1));
-            Assert.DoesNotContain("John", Text((string)plain.Data, 1));
+            var plainPage = (await _app.StoredPdfPages((string)plain.Data))[0];
+            Assert.Contains("PLAIN COVER", plainPage);
+            Assert.DoesNotContain("John", plainPage);
         }
 
         [Fact]
@@ -266,8 +248,8 @@ namespace BusinessLayer.Tests
 
             var single = await docs.DownlaodSingleFile(w.CaseA, "case");
             Assert.Equal(200, single.StatusCode);
-            Assert.Equal(3, new PdfReader((string)single.Data).NumberOfPages);
-            Assert.Contains("John Smith", Text((string)(await docs.DownlaodSingleFile(w.CaseA, "coverletter")).Data, 1));
+            Assert.Equal(3, (await _app.StoredPdfPages((string)single.Data)).Length);
+            Assert.Contains("John Smith", (await _app.StoredPdfPages((string)(await docs.DownlaodSingleFile(w.CaseA, "coverletter")).Data))[0]);
             var missing = await docs.DownlaodSingleFile(w.CaseB, "case");
             Assert.Equal((404, "File not found."), (missing.StatusCode, missing.Title));
             Assert.Equal(404, (await docs.DownlaodSingleFile(Guid.NewGuid(), "case")).StatusCode);

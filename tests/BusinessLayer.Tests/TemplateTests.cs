@@ -10,12 +10,12 @@ using DataLayer.Dtos.PlaceHolderDto;
 using DataLayer.Dtos.PoliceTemplateDto;
 using DataLayer.Dtos.PoliceTemplateDto.UpdatePoliceTemplateDto;
 using DataLayer.Utils;
-using DataLayer.Utils.ObjectStorage;
 using EzPrms.Models;
 using EzPrms.Models.PrmsPrmsDbContext;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static BusinessLayer.Tests.AppFixture;
 
 namespace BusinessLayer.Tests
 {
@@ -34,7 +34,7 @@ namespace BusinessLayer.Tests
             var tag = Guid.NewGuid().ToString("N")[..8];
             var id = await NewPlaceHolder(user, "Client " + tag);
             await NewPlaceHolder(user, "Date " + tag);
-            Assert.Equal(409, await Code(H(s => s.CreatePlaceHolder(new CreatePlaceHolderDto { Name = "CLIENT " + tag }, user.Id))));
+            await Is(409, H(s => s.CreatePlaceHolder(new CreatePlaceHolderDto { Name = "CLIENT " + tag }, user.Id)));
             await NewPlaceHolder(other, "Client " + tag);
 
             var page = J(await H(s => s.GetAllPlaceHolders(user.Id, 0, 10, "client")));
@@ -44,15 +44,15 @@ namespace BusinessLayer.Tests
             Assert.Equal((2, 2), ((int)page["totalCount"], (int)page["totalPages"]));
             Assert.Equal("Date " + tag, (string)page["items"][0]["Name"]);
 
-            Assert.Equal(404, await Code(H(s => s.GetPlaceHolder(other.Id, id))));
-            Assert.Equal(409, await Code(H(s => s.UpdatePlaceHolderById(new UpdatePlaceHolderDto { Id = id, Name = "date " + tag }))));
-            Assert.Equal(200, await Code(H(s => s.UpdatePlaceHolderById(new UpdatePlaceHolderDto { Id = id, Name = "Insured " + tag }))));
+            await Is(404, H(s => s.GetPlaceHolder(other.Id, id)));
+            await Is(409, H(s => s.UpdatePlaceHolderById(new UpdatePlaceHolderDto { Id = id, Name = "date " + tag })));
+            await Is(200, H(s => s.UpdatePlaceHolderById(new UpdatePlaceHolderDto { Id = id, Name = "Insured " + tag })));
             Assert.Equal("Insured " + tag, ((PlaceHolder)(await H(s => s.GetPlaceHolder(user.Id, id))).Data).Name);
 
-            Assert.Equal(403, await Code(H(s => s.DeletePlaceHolderById(id, "wrong", user.Id))));
-            Assert.Equal(200, await Code(H(s => s.DeletePlaceHolderById(id, Password, user.Id))));
-            Assert.Equal(404, await Code(H(s => s.GetPlaceHolder(user.Id, id))));
-            Assert.Equal(404, await Code(H(s => s.DeletePlaceHolderById(id, Password, user.Id))));
+            await Is(403, H(s => s.DeletePlaceHolderById(id, "wrong", user.Id)));
+            await Is(200, H(s => s.DeletePlaceHolderById(id, Password, user.Id)));
+            await Is(404, H(s => s.GetPlaceHolder(user.Id, id)));
+            await Is(404, H(s => s.DeletePlaceHolderById(id, Password, user.Id)));
         }
 
         [Fact]
@@ -73,7 +73,7 @@ namespace BusinessLayer.Tests
             var uploaded = await P(s => s.UploadPoliceTemplate(dto, "logos", "police-templates", user.Id));
             Assert.Equal(200, uploaded.StatusCode);
             var id = ((PoliceTemplate)uploaded.Data).Id;
-            await AssertStored(dto.FilePath);
+            Assert.NotNull(await _app.StoredPdfPages(dto.FilePath));
 
             // The query goes to the name by default and to the file path with filterBy 2; a "to" date takes in its day.
             var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
@@ -89,7 +89,7 @@ namespace BusinessLayer.Tests
             Assert.Equal(0, await Count(user.Id, null, 0, null, null, null, yesterday));
             Assert.Equal(0, await Count(other.Id, name, 0, null, null, null, null));
 
-            Assert.Equal(404, await Code(P(s => s.GetTemplateById(id, other.Id))));
+            await Is(404, P(s => s.GetTemplateById(id, other.Id)));
             var template = (PoliceTemplate)(await P(s => s.GetTemplateById(id, user.Id))).Data;
             Assert.Equal((name, 3), (template.Name, template.TotalPages));
             Assert.Equal(new[] { "Client", "Date" }, template.Coordinates.Select(c => c.PlaceHolder.Name));
@@ -99,25 +99,25 @@ namespace BusinessLayer.Tests
             clientBox.X1 = 99;
             var update = new UpdatePoliceTemplateDto { Id = id, Name = name + " v2", Coordinates = { clientBox, Box(3, client) } };
             var stray = new UpdatePoliceTemplateDto { Id = id, Coordinates = { Box(3, date), Box(1, date, Guid.NewGuid()) } };
-            Assert.Equal(404, await Code(P(s => s.UpdatePoliceTemplate(stray, user.Id))));
-            Assert.Equal(404, await Code(P(s => s.UpdatePoliceTemplate(update, other.Id))));
-            Assert.Equal(200, await Code(P(s => s.UpdatePoliceTemplate(update, user.Id))));
+            await Is(404, P(s => s.UpdatePoliceTemplate(stray, user.Id)));
+            await Is(404, P(s => s.UpdatePoliceTemplate(update, other.Id)));
+            await Is(200, P(s => s.UpdatePoliceTemplate(update, user.Id)));
             template = (PoliceTemplate)(await P(s => s.GetTemplateById(id, user.Id))).Data;
             Assert.Equal(name + " v2", template.Name);
             Assert.Equal(new[] { (1, 99d), (2, 10d), (3, 10d) }, template.Coordinates.Select(c => (c.PageNo, c.X1.Value)));
             Assert.True(template.UpdatedAt > template.CreatedAt);
 
             var dateBox = template.Coordinates[1].Id;
-            Assert.Equal(200, await Code(P(s => s.DeleteCoordinatesForPlaceHolder(dateBox))));
-            Assert.Equal(404, await Code(P(s => s.DeleteCoordinatesForPlaceHolder(dateBox))));
+            await Is(200, P(s => s.DeleteCoordinatesForPlaceHolder(dateBox)));
+            await Is(404, P(s => s.DeleteCoordinatesForPlaceHolder(dateBox)));
             template = (PoliceTemplate)(await P(s => s.GetTemplateById(id, user.Id))).Data;
             Assert.Equal(new[] { 1, 3 }, template.Coordinates.Select(c => c.PageNo));
 
-            Assert.Equal(403, await Code(P(s => s.DeleteTemplateById(id, "wrong", user.Id))));
-            Assert.Equal(404, await Code(P(s => s.DeleteTemplateById(id, Password, other.Id))));
-            Assert.Equal(200, await Code(P(s => s.DeleteTemplateById(id, Password, user.Id))));
-            Assert.Equal(404, await Code(P(s => s.GetTemplateById(id, user.Id))));
-            Assert.Equal(0, await Call<PrmsDbContext, int>(c => Task.FromResult(c.Coordinates.Count(x => x.PoliceTemplateId == id))));
+            await Is(403, P(s => s.DeleteTemplateById(id, "wrong", user.Id)));
+            await Is(404, P(s => s.DeleteTemplateById(id, Password, other.Id)));
+            await Is(200, P(s => s.DeleteTemplateById(id, Password, user.Id)));
+            await Is(404, P(s => s.GetTemplateById(id, user.Id)));
+            Assert.Equal(0, await _app.Call<PrmsDbContext, int>(c => Task.FromResult(c.Coordinates.Count(x => x.PoliceTemplateId == id))));
         }
 
         [Fact]
@@ -137,7 +137,7 @@ namespace BusinessLayer.Tests
             var uploaded = await C(s => s.UploadCoverTemplate(dto, "cover-templates", user.Id));
             Assert.Equal(200, uploaded.StatusCode);
             var id = ((CoverTemplate)uploaded.Data).Id;
-            await AssertStored(dto.FilePath);
+            Assert.NotNull(await _app.StoredPdfPages(dto.FilePath));
 
             var today = DateTime.UtcNow.ToString("yyyy-MM-dd");
             var page = J(await C(s => s.GetAllCoverTemplates(user.Id, 0, 10, name, 0, today, today, today, today)));
@@ -149,7 +149,7 @@ namespace BusinessLayer.Tests
             var moved = Box(1, client, template.Coordinates[0].Id);
             moved.Y1 = 300;
             var update = new UpdateCoverTemplateDto { Id = id, Name = name + " v2", Coordinates = { moved, Box(1, date) } };
-            Assert.Equal(200, await Code(C(s => s.UpdateCoverTemplate(update, user.Id))));
+            await Is(200, C(s => s.UpdateCoverTemplate(update, user.Id)));
             template = (CoverTemplate)(await C(s => s.GetCoverTemplateById(id, user.Id))).Data;
             Assert.Equal(name + " v2", template.Name);
             Assert.Equal(new[] { ("Client", 300d), ("Date", 20d) }, template.Coordinates.Select(c => (c.PlaceHolder.Name, c.Y1.Value)));
@@ -159,14 +159,14 @@ namespace BusinessLayer.Tests
             var preview = J(await C(s => s.GetCoverTemplateByIdWithCaseDetails(new CoverLetterViewDto { CoverTemplateId = id, CaseId = caseId })));
             Assert.Equal(pdf, await new HttpClient().GetByteArrayAsync((string)preview["Url"]));
             Assert.Equal(new[] { "Jane Roe", null }, preview["Coordinates"].Select(c => (string)c["Value"]));
-            Assert.Equal(404, await Code(C(s => s.GetCoverTemplateByIdWithCaseDetails(new CoverLetterViewDto { CoverTemplateId = id, CaseId = Guid.NewGuid() }))));
-            Assert.Equal(404, await Code(C(s => s.GetCoverTemplateByIdWithCaseDetails(new CoverLetterViewDto { CoverTemplateId = Guid.NewGuid(), CaseId = caseId }))));
+            await Is(404, C(s => s.GetCoverTemplateByIdWithCaseDetails(new CoverLetterViewDto { CoverTemplateId = id, CaseId = Guid.NewGuid() })));
+            await Is(404, C(s => s.GetCoverTemplateByIdWithCaseDetails(new CoverLetterViewDto { CoverTemplateId = Guid.NewGuid(), CaseId = caseId })));
 
-            Assert.Equal(403, await Code(C(s => s.DeleteCoverTemplateById(id, "wrong", user.Id))));
+            await Is(403, C(s => s.DeleteCoverTemplateById(id, "wrong", user.Id)));
             var deleted = await C(s => s.DeleteCoverTemplateById(id, Password, user.Id));
             Assert.Equal(dto.FilePath, ((DeleteCoverTemplateDto)deleted.Data).FilePath);
-            Assert.Equal(404, await Code(C(s => s.GetCoverTemplateById(id, user.Id))));
-            Assert.Equal(404, await Code(C(s => s.DeleteCoverTemplateById(id, Password, user.Id))));
+            await Is(404, C(s => s.GetCoverTemplateById(id, user.Id)));
+            await Is(404, C(s => s.DeleteCoverTemplateById(id, Password, user.Id)));
         }
 
         [Fact]
@@ -180,7 +180,7 @@ namespace BusinessLayer.Tests
                 var dto = new CreateMarketingLibraryDto { Name = name, MarketingLibraryTemplate = AppFixture.FormFile(AppFixture.MakePdf(1), name[..5] + ".pdf") };
                 var result = await M(s => s.UploadMarketingLibraryTemplate(dto, "marketing", user.Id));
                 Assert.Equal(200, result.StatusCode);
-                await AssertStored(dto.FilePath);
+                Assert.NotNull(await _app.StoredPdfPages(dto.FilePath));
                 ids.Add(((MarketingLibrary)result.Data).Id);
             }
 
@@ -195,10 +195,10 @@ namespace BusinessLayer.Tests
             Assert.Equal(ids, all.Select(x => (Guid)x["Id"]));
 
             Assert.Equal("Flyer " + tag, ((MarketingLibrary)(await M(s => s.GetMarketingLibraryById(ids[1]))).Data).Name);
-            Assert.Equal(403, await Code(M(s => s.DeleteMarketingLibraryById(ids[1], "wrong", user.Id))));
+            await Is(403, M(s => s.DeleteMarketingLibraryById(ids[1], "wrong", user.Id)));
             var deleted = await M(s => s.DeleteMarketingLibraryById(ids[1], Password, user.Id));
             Assert.StartsWith("marketing/Flyer_", ((DeleteMarketingLibraryDto)deleted.Data).FilePath);
-            Assert.Equal(404, await Code(M(s => s.GetMarketingLibraryById(ids[1]))));
+            await Is(404, M(s => s.GetMarketingLibraryById(ids[1])));
         }
 
         [Fact]
@@ -221,25 +221,16 @@ namespace BusinessLayer.Tests
             CanvasWidth = 612, CanvasHeight = 792, BoxWidth = 100, BoxHeight = 20, PlaceHolderId = placeHolderId
         };
 
-        private static async Task<int> Code(Task<ResponseType> call) => (await call).StatusCode;
-
         private static JToken J(ResponseType result)
         {
             Assert.Equal(200, result.StatusCode);
             return JToken.FromObject(result.Data);
         }
 
-        private async Task<R> Call<T, R>(Func<T, Task<R>> call)
-        {
-            using var scope = _app.NewScope();
-            return await call(scope.ServiceProvider.GetRequiredService<T>());
-        }
-
-        private Task<ResponseType> Call<T>(Func<T, Task<ResponseType>> call) => Call<T, ResponseType>(call);
-        private Task<ResponseType> H(Func<IPlaceHolderService, Task<ResponseType>> call) => Call(call);
-        private Task<ResponseType> P(Func<IPoliceTemplateService, Task<ResponseType>> call) => Call(call);
-        private Task<ResponseType> C(Func<ICoverTemplateService, Task<ResponseType>> call) => Call(call);
-        private Task<ResponseType> M(Func<IMarketingLbraryService, Task<ResponseType>> call) => Call(call);
+        private Task<ResponseType> H(Func<IPlaceHolderService, Task<ResponseType>> call) => _app.Call(call);
+        private Task<ResponseType> P(Func<IPoliceTemplateService, Task<ResponseType>> call) => _app.Call(call);
+        private Task<ResponseType> C(Func<ICoverTemplateService, Task<ResponseType>> call) => _app.Call(call);
+        private Task<ResponseType> M(Func<IMarketingLbraryService, Task<ResponseType>> call) => _app.Call(call);
 
         private Task<User> NewUser() => _app.CreateUserAsync($"tpl-{Guid.NewGuid():N}@prms.test", Password);
 
@@ -250,14 +241,8 @@ namespace BusinessLayer.Tests
             return ((PlaceHolder)result.Data).Id;
         }
 
-        private async Task AssertStored(string key)
-        {
-            var url = await _app.App.Services.GetRequiredService<IObjectStorageService>().GetObject(key);
-            Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(await new HttpClient().GetByteArrayAsync(url), 0, 4));
-        }
-
         // A case of a report on a police template of the user's, made straight in the database.
-        private Task<Guid> NewCase(User user, string extractedData) => Call<PrmsDbContext, Guid>(async context =>
+        private Task<Guid> NewCase(User user, string extractedData) => _app.Call<PrmsDbContext, Guid>(async context =>
         {
             var template = new PoliceTemplate { Name = "For case", FilePath = "police-templates/x.pdf", UserId = user.Id };
             var report = new Report { Name = "Report", FilePath = "reports/x.pdf", PoliceTemplate = template, UserId = user.Id, ReportDate = DateTime.UtcNow };

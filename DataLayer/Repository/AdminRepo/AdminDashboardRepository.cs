@@ -21,11 +21,6 @@ namespace DataLayer.Repository.AdminRepo.AdminDashboardRepo
         {
             try
             {
-                if (organizationId.HasValue && !await _context.Users.AnyAsync(u => u.Id == organizationId && !u.IsAdmin))
-                {
-                    return new ResponseType { StatusCode = 404, Title = "Firm not found." };
-                }
-
                 var frame = DashboardCounts.Frame(type, from, to);
                 var users = ScopeUsers(organizationId);
                 var userIds = users.Select(u => u.Id);

@@ -136,7 +136,6 @@ namespace DataLayer.Repository.FileRepo
 
             myCase.IsVerified = true;
             myCase.VerifiedBy = userId;
-            myCase.VerifiedAt = DateTime.UtcNow;
             await _context.SaveChangesAsync();
 
             return new ResponseType { StatusCode = 200, Title = "Case verified successfully." };
@@ -257,11 +256,9 @@ namespace DataLayer.Repository.FileRepo
                     myCase.IsProcessing,
                     myCase.IsVerified,
                     myCase.VerifiedBy,
-                    myCase.VerifiedAt,
                     myCase.QualificationStatus,
                     myCase.QualificationMessage,
                     myCase.QualifiedBy,
-                    myCase.QualifiedAt,
                     myCase.IsConverted,
                     myCase.Status,
                     myCase.CreatedAt,
@@ -340,7 +337,6 @@ namespace DataLayer.Repository.FileRepo
             myCase.QualificationStatus = status;
             myCase.QualificationMessage = message;
             myCase.QualifiedBy = userId;
-            myCase.QualifiedAt = DateTime.UtcNow;
             await _context.SaveChangesAsync();
 
             return new ResponseType { StatusCode = 200, Title = "Case qualification updated successfully." };
