@@ -85,7 +85,7 @@ namespace BusinessLayer.Tests
             Assert.Equal("2023-07-01", JObject.Parse(cases[1].ExtractedData)["Accident Date"].ToString().Trim());
             Assert.All(cases, c => Assert.Equal(("[]", CaseExtractionMethod.Automatic, false), (c.ExtraData, c.CaseExtractionMethod, c.IsProcessing)));
             Assert.Equal(2, (await _app.StoredPdfPages(cases[0].FilePath)).Length);
-            Assert.Equal(1, (await _app.StoredPdfPages(cases[1].FilePath)).Length);
+            Assert.Single(await _app.StoredPdfPages(cases[1].FilePath));
 
             // A second upload in the same process starts Python again.
             var second = await ReportAsync(await UploadAsync(user, templateId));
