@@ -35,8 +35,9 @@ namespace BusinessLayer.Tests
         public FinalizeTests(AppFixture app) => _app = app;
 
         // Made once for the class through the services: a firm with "Name", "Summary" and "Header"
-        // placeholders, a police template with their boxes on page 1 in that order, a cover template with the name's coordinates, one without, a marketing document,
-        // and an uploaded report whose first case (with a passenger) is finalized cover, case, marketing.
+        // placeholders, a police template with their boxes on page 1 in that order, a cover template
+        // with the name's coordinates, one without, a marketing document, and an uploaded report
+        // whose first case (with a passenger) is finalized cover, case, marketing.
         private class World
         {
             public User User;
