@@ -146,9 +146,9 @@ namespace BusinessLayer
 
     public class PasswordEncryption : IPasswordEncryption
     {
-        public string Encrypt(string plainText)
+        public string Hash(string plainText)
         {
-            return PasswordConfigurations.Encrypt(plainText);
+            return PasswordConfigurations.Hash(plainText);
         }
     }
 }

@@ -1,9 +1,9 @@
 namespace DataLayer.Utils
 {
-    // The services' password encryption, handed in by the business layer for repositories that
+    // The services' password hashing, handed in by the business layer for repositories that
     // make a password themselves (new staff and subscribers).
     public interface IPasswordEncryption
     {
-        string Encrypt(string plainText);
+        string Hash(string plainText);
     }
 }

@@ -24,7 +24,7 @@ namespace BusinessLayer.Services.AuthServices
 
         public async Task<ResponseType> RegisterUser(User user)
         {
-            user.Password = PasswordConfigurations.Encrypt(user.Password);
+            user.Password = PasswordConfigurations.Hash(user.Password);
             return await _authRepository.RegisterUser(user);
         }
         
@@ -37,7 +37,7 @@ namespace BusinessLayer.Services.AuthServices
             }
             var user = (User)response.Data;
 
-            if (loginUserDto.Password != PasswordConfigurations.Decrypt(user.Password))
+            if (!PasswordConfigurations.Verify(loginUserDto.Password, user.Password))
             {
                 return new ResponseType
                 {
@@ -128,7 +128,7 @@ namespace BusinessLayer.Services.AuthServices
 
         public async Task<ResponseType> VerifyResetPasswordOtp(ResetPasswordDto resetPasswordDto)
         {
-            resetPasswordDto.Password = PasswordConfigurations.Encrypt(resetPasswordDto.Password);
+            resetPasswordDto.Password = PasswordConfigurations.Hash(resetPasswordDto.Password);
             return await _authRepository.VerifyResetPasswordOtp(resetPasswordDto);
         }
 
@@ -191,6 +191,26 @@ namespace BusinessLayer.Services.AuthServices
             }
 
             return Convert.ToBase64String(cipherTextBytes);
+        }
+
+        // Passwords are stored as a salted PBKDF2 hash, "salt$hash", which can't be turned back into the password.
+        public static string Hash(string password)
+        {
+            byte[] salt = RandomNumberGenerator.GetBytes(16);
+            byte[] hash = Rfc2898DeriveBytes.Pbkdf2(password, salt, 100000, HashAlgorithmName.SHA256, 32);
+            return Convert.ToBase64String(salt) + "$" + Convert.ToBase64String(hash);
+        }
+
+        // Checks a password against its stored hash; a value stored encrypted before hashing is decrypted to compare.
+        public static bool Verify(string password, string stored)
+        {
+            string[] parts = stored.Split('$');
+            if (parts.Length != 2)
+            {
+                return password == Decrypt(stored);
+            }
+            byte[] hash = Rfc2898DeriveBytes.Pbkdf2(password ?? string.Empty, Convert.FromBase64String(parts[0]), 100000, HashAlgorithmName.SHA256, 32);
+            return CryptographicOperations.FixedTimeEquals(hash, Convert.FromBase64String(parts[1]));
         }
 
         public static string Decrypt(string encryptedText)

@@ -98,7 +98,7 @@ namespace BusinessLayer.Services.CoverTemplateService
         public async Task<ResponseType> DeleteCoverTemplateById(Guid coverTemplateId, string password, Guid userId)
         {
             var user = await _coverTemplateRepository.GetUserAsync(userId);
-            if (password == AuthServices.PasswordConfigurations.Decrypt(user.Password))
+            if (AuthServices.PasswordConfigurations.Verify(password, user.Password))
             {
 
                 var response = await _coverTemplateRepository.DeleteCoverTemplateById(coverTemplateId);
@@ -111,6 +111,7 @@ namespace BusinessLayer.Services.CoverTemplateService
                     if (cover.FilePath != null)
                     {
                         RemoveFileFromServer(cover.FilePath);
+                        await _objectStorageService.RemoveObject(cover.FilePath);
                     }
                 }
 

@@ -73,7 +73,7 @@ namespace BusinessLayer.Services.MarketingLibraryServices
         public async Task<ResponseType> DeleteMarketingLibraryById(Guid marketingLibraryId,string password,Guid userId)
         {
             var userResult = await _marketingLbraryRepository.GetUserAsync(userId);
-            if (password != PasswordConfigurations.Decrypt(userResult.Password))
+            if (!PasswordConfigurations.Verify(password, userResult.Password))
             {
                 return new ResponseType
                 {
@@ -89,6 +89,7 @@ namespace BusinessLayer.Services.MarketingLibraryServices
                 if (!string.IsNullOrEmpty(marketingLibraryTemplate.FilePath))
                 {
                     RemoveFileFromServer(marketingLibraryTemplate.FilePath);
+                    await _objectStorageService.RemoveObject(marketingLibraryTemplate.FilePath);
                 }
             }
 

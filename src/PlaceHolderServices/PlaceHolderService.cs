@@ -24,13 +24,18 @@ namespace BusinessLayer.Services.PlaceHolderServices
         public async Task<ResponseType> DeletePlaceHolderById(Guid placeholderId, string password, Guid userId)
         {
             var userResult = await _placeholderRepository.GetUserAsync(userId);
-            if (password != PasswordConfigurations.Decrypt(userResult.Password))
+            if (!PasswordConfigurations.Verify(password, userResult.Password))
             {
                 return new ResponseType
                 {
                     StatusCode = 403,
                     Title = "Provided password is invalid"
                 };
+            }
+            var placeHolder = await _placeholderRepository.GetPlaceHolder(userId, placeholderId);
+            if (placeHolder.StatusCode != 200)
+            {
+                return placeHolder;
             }
 
             return await _placeholderRepository.DeletePlaceHolderById(placeholderId);

@@ -93,7 +93,7 @@ namespace BusinessLayer.Services.PoliceTemplateServices
         public async Task<ResponseType> DeleteTemplateById(Guid templateId, string password,Guid userId)
         {
             var userResult = await _policeTemplateRepository.GetUserAsync(userId);
-            if (password != PasswordConfigurations.Decrypt(userResult.Password))
+            if (!PasswordConfigurations.Verify(password, userResult.Password))
             {
                 return new ResponseType
                 {
@@ -109,12 +109,14 @@ namespace BusinessLayer.Services.PoliceTemplateServices
                 if (!string.IsNullOrEmpty(data.FilePath))
                 {
                     RemoveFileFromServer(data.FilePath);
+                    await _objectStorageService.RemoveObject(data.FilePath);
                 }
 
                 //Remove the logo.
                 if (!string.IsNullOrEmpty(data.LogoPath))
                 {
                     RemoveFileFromServer(data.LogoPath);
+                    await _objectStorageService.RemoveObject(data.LogoPath);
                 }
 
                 result.Data = null;

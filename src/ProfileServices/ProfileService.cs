@@ -67,7 +67,7 @@ namespace BusinessLayer.Services.ProfileServices
 
         public async Task<ResponseType> SetNewProfile(SetNewProfileDto setNewProfileDto, Guid userId)
         {
-           setNewProfileDto.Password = PasswordConfigurations.Encrypt(setNewProfileDto.Password);
+           setNewProfileDto.Password = PasswordConfigurations.Hash(setNewProfileDto.Password);
             return await _profileRepository.SetNewProfile(setNewProfileDto,userId);
         }
 
@@ -77,7 +77,7 @@ namespace BusinessLayer.Services.ProfileServices
             if(user is not null)
             {
                 // Check if tne cureent provided password is correct or not.
-                if (changePasswordDto.CurrentPassword != PasswordConfigurations.Decrypt(user.Password))
+                if (!PasswordConfigurations.Verify(changePasswordDto.CurrentPassword, user.Password))
                 {
                     return new ResponseType
                     {
@@ -86,7 +86,7 @@ namespace BusinessLayer.Services.ProfileServices
                     };
                 }
                 // Check if the provided new password is the same as the current password or not
-                if(changePasswordDto.Passowrd == PasswordConfigurations.Decrypt(user.Password))
+                if(PasswordConfigurations.Verify(changePasswordDto.Passowrd, user.Password))
                 {
                     return new ResponseType
                     {
@@ -96,7 +96,7 @@ namespace BusinessLayer.Services.ProfileServices
                 }
                 else
                 {
-                user.Password = PasswordConfigurations.Encrypt(changePasswordDto.Passowrd);
+                user.Password = PasswordConfigurations.Hash(changePasswordDto.Passowrd);
                 return await _profileRepository.ChangePassword(user);
                 }
                 

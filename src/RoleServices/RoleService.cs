@@ -30,8 +30,8 @@ public class RoleService : IRoleService
     public async Task<ResponseType> DeleteRole(Guid roleId, string password, Guid userId)
     {
         User role = await _roleRepo.GetUserAsync(userId);
-        string rolepassword = PasswordConfigurations.Decrypt(role.Password); // converting for matching
-        if (password != rolepassword)
+        bool rolepassword = PasswordConfigurations.Verify(password, role.Password); // matching against the stored hash
+        if (!rolepassword)
         {
             return new ResponseType { StatusCode = 403, Title = "Provided password is invalid" };
         }

@@ -27,8 +27,8 @@ public class StaffService : IStaffService
     public async Task<ResponseType> DeleteStaff(Guid staffId, string password, Guid userId)
     {
         User staff = await _staffRepository.GetUserAsync(userId);
-        string staffPassword = PasswordConfigurations.Decrypt(staff.Password); // converting for matching
-        if (password != staffPassword)
+        bool staffPassword = PasswordConfigurations.Verify(password, staff.Password); // matching against the stored hash
+        if (!staffPassword)
         {
             return new ResponseType { StatusCode = 403, Title = "Provided password is invalid" };
         }

@@ -34,6 +34,9 @@ namespace BusinessLayer.Tests
             await Is(409, auth.RegisterUser(new User { FirstName = "Two", Email = email, Password = "x" }));
             var id = (Guid)JObject.FromObject(reg.Data)["userId"];
             await _app.WaitForMail(id.ToString());
+            // Stored as a one-way hash: the key doesn't give the password back.
+            var stored = await _app.Call<PrmsDbContext, string>(c => c.Users.Where(u => u.Id == id).Select(u => u.Password).SingleAsync());
+            Assert.ThrowsAny<FormatException>(() => PasswordConfigurations.Decrypt(stored));
 
             var login = Creds(email, "Pass1!");
             await Is(409, auth.Login(login));

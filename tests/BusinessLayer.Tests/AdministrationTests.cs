@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using BusinessLayer.Services.AdminServices.AdminMembershipServices;
 using BusinessLayer.Services.AdminServices.AdminPaymentsServices;
 using BusinessLayer.Services.AdminServices.AdminStripeServices;
@@ -39,6 +40,14 @@ namespace BusinessLayer.Tests
         private static IEnumerable<string> Items(ResponseType r, string field) => D(r)["items"].Select(x => (string)x[field]);
         private static PrmsDbContext Db(IServiceScope scope) => Get<PrmsDbContext>(scope);
         private static User Stored(IServiceScope scope, string email) => Db(scope).Users.AsNoTracking().Single(u => u.Email == email);
+
+        // The password that the credentials mail to this address carries.
+        private async Task<string> MailedPassword(string email)
+        {
+            var pattern = new Regex(Regex.Escape(email) + @"</b></p>\s*<p>Password: <b>([^<]+)</b>");
+            await WaitUntil(() => Task.FromResult(pattern.IsMatch(_app.SmtpOutput)), 10);
+            return pattern.Match(_app.SmtpOutput).Groups[1].Value;
+        }
 
         [Fact]
         public async Task RoleIsCreatedListedRenamedGrantedAndDeleted()
@@ -96,7 +105,7 @@ namespace BusinessLayer.Tests
 
             var stored = Stored(scope, email);
             Assert.True(stored.OwnerId == owner.Id && stored.IsNewProfile && stored.Status == UserStatuses.Verified);
-            await _app.WaitForMail(PasswordConfigurations.Decrypt(stored.Password));
+            Assert.True(PasswordConfigurations.Verify(await MailedPassword(email), stored.Password));
 
             Assert.Equal(2, Total(await staff.ViewStaff(0, 10, owner.Id, null, null, null)));
             Assert.Equal(new[] { email }, Items(await staff.ViewStaff(0, 10, owner.Id, "dana mil", null, null), "Email"));
@@ -128,7 +137,7 @@ namespace BusinessLayer.Tests
             await Is(409, subs.AddSubscriber(new AddSubscriberDto { Email = email }));
             var stored = Stored(scope, email);
             Assert.True(stored.OwnerId == null && !stored.IsAdmin && stored.IsNewProfile && stored.Status == UserStatuses.Verified);
-            await _app.WaitForMail(PasswordConfigurations.Decrypt(stored.Password));
+            Assert.True(PasswordConfigurations.Verify(await MailedPassword(email), stored.Password));
 
             // Admins and the firm's staff are not subscribers.
             var staffEmail = Mail("firmstaff");

@@ -156,7 +156,7 @@ namespace BusinessLayer.Tests
                 FirstName = "Test",
                 LastName = "User",
                 Email = email,
-                Password = PasswordConfigurations.Encrypt(password),
+                Password = PasswordConfigurations.Hash(password),
                 Phone = "+15550100",
                 FirmName = firmName,
                 Country = "USA",

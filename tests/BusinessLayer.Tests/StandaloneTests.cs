@@ -10,13 +10,15 @@ namespace BusinessLayer.Tests
     // Jobs that need no data layer.
     public class StandaloneTests
     {
+        // Hashes are salted; a password stored encrypted before hashing still verifies.
         [Fact]
-        public void PasswordEncryptionRoundTrips()
+        public void PasswordHashesVerify()
         {
+            var hash = PasswordConfigurations.Hash("S3cret!");
+            Assert.NotEqual(hash, PasswordConfigurations.Hash("S3cret!"));
+            Assert.True(PasswordConfigurations.Verify("S3cret!", hash) && !PasswordConfigurations.Verify("Other1!", hash));
             var encrypted = PasswordConfigurations.Encrypt("S3cret!");
-            Assert.NotEqual("S3cret!", encrypted);
-            Assert.Equal("S3cret!", PasswordConfigurations.Decrypt(encrypted));
-            Assert.NotEqual("S3cret!", PasswordConfigurations.Decrypt(PasswordConfigurations.Encrypt("Other1!")));
+            Assert.True(PasswordConfigurations.Verify("S3cret!", encrypted) && !PasswordConfigurations.Verify("Other1!", encrypted));
         }
 
         // The revenue and qualification charts come as BMP (ScottPlot's default format), the

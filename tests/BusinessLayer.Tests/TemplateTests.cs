@@ -50,6 +50,7 @@ namespace BusinessLayer.Tests
             Assert.Equal("Insured " + tag, ((PlaceHolder)(await H(s => s.GetPlaceHolder(user.Id, id))).Data).Name);
 
             await Is(403, H(s => s.DeletePlaceHolderById(id, "wrong", user.Id)));
+            await Is(404, H(s => s.DeletePlaceHolderById(id, Password, other.Id)));
             await Is(200, H(s => s.DeletePlaceHolderById(id, Password, user.Id)));
             await Is(404, H(s => s.GetPlaceHolder(user.Id, id)));
             await Is(404, H(s => s.DeletePlaceHolderById(id, Password, user.Id)));
@@ -198,6 +199,7 @@ namespace BusinessLayer.Tests
             await Is(403, M(s => s.DeleteMarketingLibraryById(ids[1], "wrong", user.Id)));
             var deleted = await M(s => s.DeleteMarketingLibraryById(ids[1], Password, user.Id));
             Assert.StartsWith("marketing/Flyer_", ((DeleteMarketingLibraryDto)deleted.Data).FilePath);
+            Assert.Null(await _app.StoredPdfPages(((DeleteMarketingLibraryDto)deleted.Data).FilePath));
             await Is(404, M(s => s.GetMarketingLibraryById(ids[1])));
         }
 

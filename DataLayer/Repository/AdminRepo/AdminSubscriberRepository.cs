@@ -106,7 +106,7 @@ namespace DataLayer.Repository.AdminRepo.AdminSubscriberRepo
                 Phone = addSubscriberDto.Phone,
                 FirmName = addSubscriberDto.FirmName,
                 Country = addSubscriberDto.Country,
-                Password = _passwordEncryption.Encrypt(password),
+                Password = _passwordEncryption.Hash(password),
                 Status = UserStatuses.Verified,
                 IsAdmin = false,
                 IsNewProfile = true

@@ -57,7 +57,7 @@ namespace DataLayer.Repository.StaffRepo
                 LastName = addStaffDto.LastName,
                 Email = addStaffDto.Email,
                 Phone = addStaffDto.Phone,
-                Password = _passwordEncryption.Encrypt(password),
+                Password = _passwordEncryption.Hash(password),
                 FirmName = owner.FirmName,
                 Country = owner.Country,
                 Status = UserStatuses.Verified,

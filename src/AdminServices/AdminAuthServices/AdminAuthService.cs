@@ -39,7 +39,7 @@ namespace BusinessLayer.Services.AdminServices.AdminAuthServices
                 };
             }
 
-            if (adminLoginDto.Password != PasswordConfigurations.Decrypt(user.Password))
+            if (!PasswordConfigurations.Verify(adminLoginDto.Password, user.Password))
             {
                 return new ResponseType
                 {
@@ -93,7 +93,7 @@ namespace BusinessLayer.Services.AdminServices.AdminAuthServices
 
         public async Task<ResponseType> VerifyResetPasswordOtp(ResetPasswordDto resetPasswordDto)
         {
-            resetPasswordDto.Password = PasswordConfigurations.Encrypt(resetPasswordDto.Password);
+            resetPasswordDto.Password = PasswordConfigurations.Hash(resetPasswordDto.Password);
             return await _adminAuthRepository.VerifyResetPasswordOtp(resetPasswordDto);
         }
 

@@ -46,7 +46,7 @@ namespace BusinessLayer.Services.AdminServices.AdminProfileServices
 
         public async Task<ResponseType> SetNewProfile(SetNewProfileDto setNewProfileDto, Guid userId)
         {
-            setNewProfileDto.Password = PasswordConfigurations.Encrypt(setNewProfileDto.Password);
+            setNewProfileDto.Password = PasswordConfigurations.Hash(setNewProfileDto.Password);
             return await _adminProfileRepository.SetNewProfile(setNewProfileDto, userId);
         }
 
@@ -56,7 +56,7 @@ namespace BusinessLayer.Services.AdminServices.AdminProfileServices
             if (user is { })
             {
 
-                if (changePasswordDto.CurrentPassword != PasswordConfigurations.Decrypt(user.Password))
+                if (!PasswordConfigurations.Verify(changePasswordDto.CurrentPassword, user.Password))
                 {
                     return new ResponseType
                     {
@@ -65,7 +65,7 @@ namespace BusinessLayer.Services.AdminServices.AdminProfileServices
                     };
                 }
 
-                user.Password = PasswordConfigurations.Encrypt(changePasswordDto.Passowrd);
+                user.Password = PasswordConfigurations.Hash(changePasswordDto.Passowrd);
                 return await _adminProfileRepository.ChangePassword(user);
             }
             return new ResponseType

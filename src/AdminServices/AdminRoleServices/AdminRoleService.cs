@@ -34,7 +34,7 @@ namespace BusinessLayer.Services.AdminServices.AdminRoleServices
         {
 
             var user = await _adminRoleRepository.GetUserAsync(userId);
-            if (password != PasswordConfigurations.Decrypt(user.Password))
+            if (!PasswordConfigurations.Verify(password, user.Password))
             {
                 return new ResponseType
                 {

@@ -21,7 +21,7 @@ namespace BusinessLayer.Services.AdminServices.AdminStaffServices
         public async Task<ResponseType> DeleteStaff(Guid staffId, string password, Guid userId)
         {
             var user = await _adminStaffRepository.GetUserAsync(userId);
-            if (password != PasswordConfigurations.Decrypt(user.Password))
+            if (!PasswordConfigurations.Verify(password, user.Password))
             {
                 return new ResponseType
                 {

@@ -21,7 +21,7 @@ namespace BusinessLayer.Services.AdminServices.AdminSubscriberServices
         public async Task<ResponseType> DeleteSubscriber(Guid subscriberId, string password, Guid userId)
         {
             var user = await _adminSubscriberRepository.GetUserAsync(userId);
-            if (password != PasswordConfigurations.Decrypt(user.Password))
+            if (!PasswordConfigurations.Verify(password, user.Password))
             {
                 return new ResponseType
                 {
