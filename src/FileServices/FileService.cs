@@ -101,16 +101,16 @@ namespace BusinessLayer.Services.FileServices
                 string qualificationType = flist.Where(x => x.type == "report").FirstOrDefault().qualificationType;
 
                 List<Case> getCases = await _fileRepo.GetCasePathsAsync(ReportId, qualificationType);
+                if (getCases.Count == 0)
+                {
+                    return new ResponseType() { StatusCode = 404, Title = "Cases not found." };
+                }
                 var reportSelect = await _context.Reports.Where(r => r.Id == ReportId).FirstOrDefaultAsync();
                 reportSelect.IsDownloadable = false;
                 _context.Reports.Update(reportSelect);
                 await _context.SaveChangesAsync();
                 _logger.LogInformation("1 - Report set to be processing");
 
-                if (getCases.Count == 0)
-                {
-                    return new ResponseType() { StatusCode = 404, Title = "Cases not found." };
-                }
                 BackgroundJob.Enqueue(() => ProcessJobOnBulkFinalizing(flist));
                 return new ResponseType() { StatusCode = 200, Title = "Cases finalized successfully." };
             }
@@ -136,7 +136,7 @@ namespace BusinessLayer.Services.FileServices
 
                 var policeTemplateCoordinate = await _context.Coordinates.Include(x=>x.PlaceHolder).Where(x => x.PoliceTemplateId == c.Report.PoliceTemplateId).ToListAsync();
                 List<string> Pdfpaths = new List<string>();
-                List<List<string>> PassengersPdfPathsList = new List<List<string>>();
+                List<List<string>> PassengersPdfPathsList = passengersData.Select(x => new List<string>()).ToList();
                 List<string> PassengersCoverLetters = new List<string>();
 
                 string ttempCoverTemplatePath = string.Empty;
@@ -150,7 +150,7 @@ namespace BusinessLayer.Services.FileServices
                         Pdfpaths.Add(casePath);
                         for (int j = 0; j < passengersData.Count(); j++)
                         {
-                            PassengersPdfPathsList.Add(new List<string>() { casePath });
+                            PassengersPdfPathsList[j].Add(casePath);
                         }
                     }
 
@@ -209,10 +209,10 @@ namespace BusinessLayer.Services.FileServices
                 string finalizedPath = _config["FilePaths:FinalizedCases"];
                 string finalizedcoverPath = _config["FilePaths:CoverTemplates"];
 
-                int count = 0;
                 // Save All passengers PDF
                 foreach (var lists in PassengersPdfPathsList.Where(x => !x.Contains("false")))
                 {
+                    int count = PassengersPdfPathsList.IndexOf(lists);
                     var resultPdfPath = await MergePDFs(lists,"Passenger-" + GenerateRandomNumber() + c.CaseName);
                     var PassengerPath = await SaveFinalizedCaseToServer(resultPdfPath, finalizedPath, c.CaseName);
                     if (PassengerPath != "false")
@@ -224,8 +224,7 @@ namespace BusinessLayer.Services.FileServices
                             serverCover = await SaveFinalizedCaseToServer(PassengersCoverLetters[count], finalizedcoverPath, c.CaseName);
                         }
                         JObject local = (JObject)passengersData[count];
-                        await _fileRepo.AddPassenger(c, PassengerPath, local["Name"].Value<string>(), serverCover);
-                        count++;
+                        await _fileRepo.AddPassenger(c, PassengerPath, local["Name"]?.Value<string>(), serverCover);
                     }
                 }
 
@@ -396,13 +395,17 @@ namespace BusinessLayer.Services.FileServices
             string finalizedPath = _config["FilePaths:FinalizedCases"];
             string finalizedcoverPath = _config["FilePaths:CoverTemplates"];
 
-            int count = 0;
             // Save All passengers PDF
             foreach (var lists in PassengersPdfPathsList.Where(x => !x.Contains("false")))
             {
+                int count = PassengersPdfPathsList.IndexOf(lists);
                 int rnd = GenerateRandomNumber();
                 var resultPdfPath = await MergePDFs(lists, "Passenger-" + rnd + myCase.CaseName);
                 var PassengerPath = await SaveFinalizedCaseToServer(resultPdfPath, finalizedPath, myCase.CaseName);
+                if (PassengerPath == "false")
+                {
+                    continue;
+                }
                 string finalPath = PassengerPath;
                 var coverLetterPath = count < PassengersCoverLetters.Count ? PassengersCoverLetters[count] : string.Empty;
                 string serverCover = string.Empty;
@@ -421,7 +424,6 @@ namespace BusinessLayer.Services.FileServices
                     passengerName = string.Empty;
                 }
                 await _fileRepo.AddPassenger(myCase, finalPath, passengerName, serverCover);
-                count++;
             }
 
             var filePath = await MergePDFs(Pdfpaths, "Case-" + GenerateRandomNumber() + myCase.CaseName);
@@ -435,7 +437,7 @@ namespace BusinessLayer.Services.FileServices
                     {
                         var caseDetail = await dbContext.Cases.Include(c => c.Report).Where(c => c.Id == myCase.Id).FirstOrDefaultAsync();
                         caseDetail.FinalizedDocumentPath = finalPath;
-                        caseDetail.CoverTempaltePath = serverCoverTemplatePath;
+                        caseDetail.CoverTempaltePath = serverCoverTemplatePath == "false" ? null : serverCoverTemplatePath;
                         caseDetail.IsDownloadable = true;
                         dbContext.Cases.Update(caseDetail);
                         var report = await dbContext.Reports.Where(r => r.Id == caseDetail.Report.Id).FirstOrDefaultAsync();
@@ -515,10 +517,10 @@ namespace BusinessLayer.Services.FileServices
                                             font = new Font(BaseFont.CreateFont("Times-Roman", "Cp1252", false), 8.5f);
                                             if (field.PlaceHolder.Name.ToLower() == "name")
                                             {
-                                                string name = extractedData[field.PlaceHolder.Name].Value<string>().Trim();
-                                                name = name + ",";
                                                 try
                                                 {
+                                                    string name = extractedData[field.PlaceHolder.Name].Value<string>().Trim();
+                                                    name = name + ",";
                                                     columnText.AddText(new Phrase(name, font));
                                                 }
                                                 catch (System.Exception)
@@ -559,6 +561,10 @@ namespace BusinessLayer.Services.FileServices
             catch (Exception ex)
             {
                 Console.WriteLine("An exception occurred: " + ex.Message);
+                if (System.IO.File.Exists(outputPdfPath))
+                {
+                    System.IO.File.Delete(outputPdfPath);
+                }
                 return "false";
             }
         }
@@ -733,8 +739,9 @@ namespace BusinessLayer.Services.FileServices
                     return;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.LogError(ex, "Saving the manual case failed: " + caseId);
                 return;
             }
             finally
@@ -775,6 +782,7 @@ namespace BusinessLayer.Services.FileServices
             }
             catch (Exception)
             {
+                throw;
             }
 
             return outputStream;
