@@ -57,11 +57,6 @@ namespace BusinessLayer.Services.DownloadServices
                 // Extract data from the case (assuming the case contains a JSON field with data)
                 var extractedData = JObject.Parse(getCase.ExtractedData);  // Assuming 'ExtractedData' contains a JSON string
 
-                if (!string.IsNullOrEmpty(getCase.CoverTempaltePath))
-                {
-                    _objectStorageService.RemoveObject(getCase.CoverTempaltePath);
-                }
-
                 var coverTemplate = await _downloadRepository.GetCovertemplateAsync(downloadCoverLetterDto.CoverTemplateId);
                 var coverTempaltePath= await _objectStorageService.GetObject(coverTemplate.FilePath);
                 // Call the method to overlay the text from the case on the PDF
@@ -78,8 +73,20 @@ namespace BusinessLayer.Services.DownloadServices
                 var finalPath = await SaveFinalizedCaseToServer(tempCoverTemplatePath, finalizedPath);
                 if (finalPath != "false")
                 {
+                    if (!string.IsNullOrEmpty(getCase.CoverTempaltePath))
+                    {
+                        _objectStorageService.RemoveObject(getCase.CoverTempaltePath);
+                    }
                     getCase.CoverTempaltePath = finalPath;
                     await _downloadRepository.UpdateCaseAsync(getCase);
+                }
+                else
+                {
+                    return new ResponseType
+                    {
+                        StatusCode = 500,
+                        Title = "Error while generating the cover letter."
+                    };
                 }
 
                 if (File.Exists(tempCoverTemplatePath))
@@ -198,9 +205,9 @@ namespace BusinessLayer.Services.DownloadServices
                                                 if (coordinate.PlaceHolder.Name.ToLower() == "name")
                                                 {
                                                     // Extract the value of the name element from the data
-                                                    // Assuming the extractedData JObject is available and the name element is present,
+                                                    // (null when the data has no name element, which is then not shown below),
                                                     // add a comma after name
-                                                    var nameElement = extractedData[coordinate.PlaceHolder.Name]!.Value<string>().Trim();
+                                                    var nameElement = extractedData[coordinate.PlaceHolder.Name]?.Value<string>().Trim();
                                                     nameElement = nameElement + ",";
 
                                                     // Define the offsets to adjust the position
@@ -266,6 +273,10 @@ namespace BusinessLayer.Services.DownloadServices
             {
                 // Handle exceptions when handling file operations
                 Console.WriteLine("An exception occurred: " + ex.Message);
+                if (File.Exists(outputPdfPath))
+                {
+                    File.Delete(outputPdfPath);
+                }
                 return "false";
             }
         }
