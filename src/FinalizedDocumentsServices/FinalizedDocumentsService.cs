@@ -75,15 +75,15 @@ namespace BusinessLayer.Services.FinalizedDocumentsServices
 
                         var finalPath = await SaveFinalizedCaseToServer(mergedTempPath, finalizedPath);
 
-                        //clear the existing file
-                        if (report.BulkFilePath != null)
-                        {
-                            await _objectStorageService.RemoveObject(report.BulkFilePath);
-                        }
                         // Only a successful upload replaces the stored BulkFilePath. The response
                         // carries a link from GetObject rather than the raw object path.
                         if(finalPath  != "false") 
                         {
+                            //clear the existing file
+                            if (report.BulkFilePath != null)
+                            {
+                                await _objectStorageService.RemoveObject(report.BulkFilePath);
+                            }
                             report.BulkFilePath = finalPath;
                             await _finalizedDocumentsRepo.UpdateReportAsync(report);
                             return new ResponseType { StatusCode = 200, Title = "Bulk report found.", Data = finalPath = await _objectStorageService.GetObject(finalPath!, 30) };
@@ -282,13 +282,18 @@ namespace BusinessLayer.Services.FinalizedDocumentsServices
                         foreach (var extraJson in extraJsonArray)
                         {
                             dynamic extraExpando = new ExpandoObject();
+                            // The row starts with the first row's columns, which the CSV header
+                            // follows, so its values land under their own names.
+                            foreach (var key in ((IDictionary<string, object>)firstElement).Keys)
+                            {
+                                ((IDictionary<string, object>)extraExpando)[key] = "";
+                            }
 
                             // The cast requires every element to be a JSON object whose values
                             // convert to strings.
                             IDictionary<string, string> extraObject = ((JObject)extraJson).ToObject<IDictionary<string, string>>();
                             // The lookup is case-sensitive, so only the exact key "Name" fills
-                            // FirstName and LastName. Without it, the row has no name columns of
-                            // its own.
+                            // FirstName and LastName. Without it, the name columns stay empty.
                             if (extraObject.TryGetValue("Name", out string nameValue))
                             {
                                 string name = nameValue; // The value of the "Name" key
