@@ -20,6 +20,7 @@ using EzPrms.Configurations;
 using EzPrms.Models;
 using EzPrms.Models.PrmsPrmsDbContext;
 using EzPrms.Models.Utils;
+using Hangfire;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -36,12 +37,13 @@ namespace BusinessLayer.Tests
 
         // Made once for the class through the services: a firm with "Name", "Summary" and "Header"
         // placeholders, a police template with their boxes on page 1 in that order, a cover template
-        // with the name's coordinates, one without, a marketing document, and an uploaded report
-        // whose first case (with a passenger) is finalized cover, case, marketing.
+        // with the name's coordinates, one with two name boxes, one without, a marketing document,
+        // and an uploaded report whose first case (with a passenger) is finalized cover, case,
+        // marketing.
         private class World
         {
             public User User;
-            public Guid Cover, PlainCover, Marketing, Report, CaseA, CaseB, PoliceTemplate;
+            public Guid Cover, TwoNames, PlainCover, Marketing, Report, CaseA, CaseB, PoliceTemplate;
             public string CoverName, MarketingName, ReportName;
         }
         private static Task<World> _world;
@@ -89,6 +91,7 @@ namespace BusinessLayer.Tests
             w.CoverName = "cover-" + tag;
             w.Cover = ((CoverTemplate)(await Cover(w.CoverName, "COVER LETTER", Box(name))).Data).Id;
             w.PlainCover = ((CoverTemplate)(await Cover("plain-" + tag, "PLAIN COVER")).Data).Id;
+            w.TwoNames = ((CoverTemplate)(await Cover("two-" + tag, "TWO NAMES", Box(name), Box(name, top: 200))).Data).Id;
             w.MarketingName = "mkt-" + tag;
             w.Marketing = ((MarketingLibrary)(await _app.Call<IMarketingLbraryService>(s => s.UploadMarketingLibraryTemplate(
                 new CreateMarketingLibraryDto { Name = w.MarketingName, MarketingLibraryTemplate = Pdf("MARKETING SHEET") }, "marketing", w.User.Id))).Data).Id;
@@ -153,19 +156,26 @@ namespace BusinessLayer.Tests
             var docs = scope.ServiceProvider.GetRequiredService<IFinalizedDocumentsService>();
             List<FinalizeBulkDto2> Parts(string qualification) => new()
             {
-                new() { Id = report, type = "report", sequence = 0, qualificationType = qualification },
-                new() { Id = w.Cover, type = "covertemplate", sequence = 1 },
+                new() { Id = report, type = "report", sequence = 1, qualificationType = qualification },
+                new() { Id = w.Cover, type = "covertemplate", sequence = 0 },
                 new() { Id = w.Marketing, type = "marketinglibrary", sequence = 2 }
             };
 
-            var none = await files.FinalizeBulkCases(Parts("StandBy"));
-            Assert.Equal((404, "Cases not found."), (none.StatusCode, none.Title));
+            // The second case has two passengers, one without a name; the cover comes first.
+            foreach (var rider in new[] { new JObject { ["Header"] = "HDR", ["Name"] = "Al Poe" }, new JObject { ["Summary"] = "S2" } })
+            {
+                await AppFixture.Is(200, _app.Call<IFileService>(s => s.AddNewPassenger(new AddNewPassengerDto { CaseId = cases[1], Passenger = rider })));
+            }
             var empty = await docs.DownloadBulkDocuments(report, "case");
             Assert.Equal((404, "No cases found! Please try again later."), (empty.StatusCode, empty.Title));
             Assert.Equal(404, (await docs.ExportExcellData(report)).StatusCode);
 
             Assert.Equal(200, (await files.FinalizeBulkCases(Parts("Qualified"))).StatusCode);
             await AppFixture.WaitUntil(() => Db(db => db.Reports.AnyAsync(r => r.Id == report && r.IsDownloadable)), 60);
+            // Nothing to finalize leaves the report downloadable.
+            var none = await files.FinalizeBulkCases(Parts("StandBy"));
+            Assert.Equal((404, "Cases not found."), (none.StatusCode, none.Title));
+            Assert.True(await Db(db => db.Reports.AnyAsync(r => r.Id == report && r.IsDownloadable)));
             var saved = await Db(db => db.Cases.Where(c => c.ReportId == report).OrderBy(c => c.Pages).ToListAsync());
             Assert.All(saved.Take(2), c =>
             {
@@ -176,8 +186,13 @@ namespace BusinessLayer.Tests
             });
             Assert.Equal(CaseFinalizationEnum.NotFinalized, saved[2].Status);
             var second = await _app.StoredPdfPages(saved[1].FinalizedDocumentPath);
-            Assert.Contains("BULK TWO", second[0]);
-            Assert.Contains("Bob Stone Jr", second[1]);
+            Assert.Contains("Bob Stone Jr", second[0]);
+            Assert.Contains("BULK TWO", second[1]);
+            var riders = await Db(db => db.Passengers.Where(p => p.CaseId == cases[1]).OrderBy(p => p.Name).ToListAsync());
+            Assert.Equal(new[] { null, "Al Poe" }, riders.Select(p => p.Name));
+            var al = await _app.StoredPdfPages(riders[1].FilePath);
+            Assert.Equal(3, al.Length);
+            Assert.Contains("Al Poe", al[0]);
 
             foreach (var (type, pages) in new[] { ("case", 6), ("coverletter", 2), ("marketinglibrary", 1) })
             {
@@ -192,10 +207,11 @@ namespace BusinessLayer.Tests
             // The fields follow the template's box order.
             Assert.Equal("FirstName,LastName,Pages,Name,Summary,Header", lines[0]);
             // Values read from a report keep the extraction's trailing space, so CsvHelper quotes them.
-            Assert.Equal(new[] { "Ann,\"Bell \",Page# 1-1,\"Ann Bell \",\"Bulk One \",\"Page 1 Of 1 \"", "Bob,\"Stone Jr \",Page# 2-2,\"Bob Stone Jr \",\"Bulk Two \",\"Page 1 Of 1 \"" }, lines.Skip(1));
-            // A passenger's row is written in its case's column order, so its name is under "Name".
+            // A passenger's row follows its case's, in the header's columns.
+            Assert.Equal(new[] { "Ann,\"Bell \",Page# 1-1,\"Ann Bell \",\"Bulk One \",\"Page 1 Of 1 \"", "Bob,\"Stone Jr \",Page# 2-2,\"Bob Stone Jr \",\"Bulk Two \",\"Page 1 Of 1 \"",
+                "Al,Poe,Page# 2-2,Al Poe,,HDR", ",,Page# 2-2,,S2," }, lines.Skip(1));
             var own = await Csv(w.Report);
-            Assert.Equal((lines[0], "Jane,Roe,Page# 1-1,Jane Roe"), (own[0], own[2]));
+            Assert.Equal((lines[0], "Jane,Roe,Page# 1-1,Jane Roe,,"), (own[0], own[2]));
         }
 
         [Fact]
@@ -226,6 +242,29 @@ namespace BusinessLayer.Tests
             var plainPage = (await _app.StoredPdfPages((string)plain.Data))[0];
             Assert.Contains("PLAIN COVER", plainPage);
             Assert.DoesNotContain("John", plainPage);
+
+            // A second name box is left blank for a case without a name; a letter that cannot be
+            // made is an error, and the case keeps its previous one.
+            var files = AppFixture.Get<IFileService>(scope);
+            await files.UpdateCaseDetails(w.CaseB, new JObject { ["Summary"] = "BETA" });
+            var two = await download.DownloadCoverLetter(new DownloadCoverLetterDto { CaseId = w.CaseB, CoverTemplateId = w.TwoNames });
+            Assert.Contains("TWO NAMES", (await _app.StoredPdfPages((string)two.Data))[0]);
+            await files.UpdateCaseDetails(w.CaseB, new JObject { ["Name"] = null });
+            await AppFixture.Is(500, download.DownloadCoverLetter(new DownloadCoverLetterDto { CaseId = w.CaseB, CoverTemplateId = w.Cover }));
+            Assert.NotNull(await _app.StoredPdfPages((string)two.Data));
+        }
+
+        // A manual case whose pages run past the report's end is not stored cut short.
+        [Fact]
+        public async Task ManualCasePastTheReportsEndIsNotStored()
+        {
+            var w = await WorldAsync();
+            using var scope = _app.NewScope();
+            _app.SignIn(scope.ServiceProvider, w.User);
+            var dto = new AddMannualCaseDto { reportId = w.Report, StartPage = 2, EndPage = 3, caseData = new JObject { ["Name"] = "Late Page" } };
+            var added = (Case)(await AppFixture.Get<IFileService>(scope).AddManualCase(dto)).Data;
+            await AppFixture.WaitUntil(() => Task.FromResult(JobStorage.Current.GetMonitoringApi().SucceededJobs(0, 500).Any(j => j.Value.Job.Args.Contains(added.Id))));
+            Assert.Null(await _app.StoredPdfPages(added.FilePath));
         }
 
         [Fact]
