@@ -17,6 +17,9 @@ namespace BusinessLayer.Services.ReportService
     public class ReportService : IReportService
     {
         private static bool _isPythonInitialized = false;
+        // The engine is process-wide and shut down after each report, so one report at a time
+        // uses it, from Initialize to Shutdown.
+        private static readonly SemaphoreSlim _pythonLock = new SemaphoreSlim(1, 1);
         private readonly IReportRepository _reportRepository;
         private readonly IConfiguration _configuration;
         private readonly IObjectStorageService _objectStorageService;
@@ -107,19 +110,24 @@ namespace BusinessLayer.Services.ReportService
                 _logger.LogInformation("Report Saved");
                 uploadReportDto.uploadCaseDtos = new List<UploadReportDto.UploadCaseDto>();
 
+                // The case uploads are awaited once the engine is shut down: Initialize, every
+                // Python call and Shutdown have to stay on one thread, so nothing is awaited between.
+                List<Task> caseUploads = new List<Task>();
+                string filePath = null;
+                await _pythonLock.WaitAsync();
                 // Timer for measuring Python initialization and processing
                 var pythonInitStopwatch = Stopwatch.StartNew();
 
-                _logger.LogInformation("Initializing Python...");
-                InitializePythonRunTime();
-                // Initialize has to come before Py.GIL and Py.Import. The finally block shuts the
-                // engine down after each report.
-                PythonEngine.Initialize(); // This is where Python gets initialized!
-
-                _logger.LogInformation($"Python initialized in {pythonInitStopwatch.ElapsedMilliseconds} ms");
-
                 try
                 {
+                    _logger.LogInformation("Initializing Python...");
+                    InitializePythonRunTime();
+                    // Initialize has to come before Py.GIL and Py.Import. The finally block shuts the
+                    // engine down after each report.
+                    PythonEngine.Initialize(); // This is where Python gets initialized!
+
+                    _logger.LogInformation($"Python initialized in {pythonInitStopwatch.ElapsedMilliseconds} ms");
+
                     using (Py.GIL())
                     {
                         dynamic fitz = Py.Import("fitz");
@@ -128,7 +136,7 @@ namespace BusinessLayer.Services.ReportService
 
                         // PyMuPDF opens the report from a path, so the upload is copied to a temp
                         // file first. The same file is later read by iTextSharp for each case.
-                        string filePath = Path.GetTempFileName();
+                        filePath = Path.GetTempFileName();
                         using (var fileStream = new FileStream(filePath, FileMode.Create))
                         {
                             uploadReportDto.Report!.CopyTo(fileStream);
@@ -168,11 +176,10 @@ namespace BusinessLayer.Services.ReportService
                                                 int start = pageNumber + 1;
                                                 int end = pageNumber + (numofpages);
                                                 caseObj.Pages = $"{start}-{end}";
-                                                // SaveCase is async void, so this call returns at
-                                                // its first await, which is the upload. The upload
-                                                // then runs on without being awaited, and any
-                                                // failure in it never reaches this method.
-                                                SaveCase(filePath, start, end, fileName, caseObj, coordinates);
+                                                // SaveCase returns at its first await, which is the
+                                                // upload. The uploads are awaited below, and a
+                                                // failure in any case fails the report.
+                                                caseUploads.Add(SaveCase(filePath, start, end, fileName, caseObj, coordinates));
                                                 uploadReportDto.uploadCaseDtos.Add(caseObj);
                                                 totalCases += 1;
                                                 pagesCount = 0;
@@ -200,7 +207,6 @@ namespace BusinessLayer.Services.ReportService
                             File.Delete(filePath);
                         }
                         _logger.LogInformation($"temp file deleted in {pythonInitStopwatch.ElapsedMilliseconds} ms");
-                        return new ResponseType() { StatusCode = StatusCodes.Status200OK, Title = "File uploaded successfully.", Data = uploadReportDto };
                     }
                 }
                 catch (Exception ex)
@@ -210,10 +216,22 @@ namespace BusinessLayer.Services.ReportService
                 }
                 finally
                 {
-                    // Runs on both the success and the failure path, including after the early
-                    // return, so the next report initialises Python again.
+                    // Runs on both the success and the failure path, so the next report
+                    // initialises Python again.
                     PythonEngine.Shutdown(); // Ensure Python shuts down
+                    _pythonLock.Release();
+                    RemoveFileFromServer(filePath);
                 }
+                try
+                {
+                    await Task.WhenAll(caseUploads);
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex.Message);
+                    return new ResponseType() { StatusCode = 500, Title = ex.Message };
+                }
+                return new ResponseType() { StatusCode = StatusCodes.Status200OK, Title = "File uploaded successfully.", Data = uploadReportDto };
         }
         static string CapitalizeEachWord(string input)
         {
@@ -240,7 +258,7 @@ namespace BusinessLayer.Services.ReportService
 
             return new string(chars);
         }
-        private async void SaveCase(string filePath, int startPage, int endPage, string reportName, UploadReportDto.UploadCaseDto caseObj, List<Coordinate> coordinates)
+        private async Task SaveCase(string filePath, int startPage, int endPage, string reportName, UploadReportDto.UploadCaseDto caseObj, List<Coordinate> coordinates)
         {
             CasesCounter++;
             var casesPath = _configuration["FilePaths:Cases"];
@@ -298,12 +316,16 @@ namespace BusinessLayer.Services.ReportService
                         ContentType = "application/pdf" // For PDF files
                     };
 
-                    await _objectStorageService.CreateObject(casesPath, destFile, fileName, false);
+                    var result = await _objectStorageService.CreateObject(casesPath, destFile, fileName, false);
+                    if (result.StatusCode != 200)
+                    {
+                        throw new IOException(result.Message);
+                    }
                 }
             }
             catch (Exception ex)
             {
-                return;
+                throw;
             }
             finally
             {
@@ -334,7 +356,7 @@ namespace BusinessLayer.Services.ReportService
 
                             // Every page in the range must exist in the source. A marker total
                             // that runs past the end of the document throws, and the catch below
-                            // returns whatever was written up to that point.
+                            // passes the error on, so the report fails.
                             for (int page = startPage; page <= endPage; page++)
                             {
                                 PdfImportedPage pdfImportedPage = pdfCopy.GetImportedPage(reader, page);
@@ -346,7 +368,7 @@ namespace BusinessLayer.Services.ReportService
             }
             catch (Exception ex)
             {
-
+                throw;
             }
 
             return memoryStream;
@@ -360,43 +382,49 @@ namespace BusinessLayer.Services.ReportService
             // The document is reopened here for every template field, so a case with N fields
             // opens its file N times.
             dynamic doc = fitz.fitz.open(pdfPath);
-            dynamic page = doc[pageNo]; // Access the requested page
-            // mediabox[2] and mediabox[3] are taken as width and height. That holds when the
-            // mediabox origin is at 0,0.
-            float pageWidth = page.mediabox[2]; // Get PDF width
-            float pageHeight = page.mediabox[3]; // Get PDF height
-
-            //Get Actual X and Y Coordinates of Pdf from a Css View port coordinate system
-            // x1 & y1 are the start coordinates from cropper that are sent from portal
-            // x2 & y2 are the wnd coordinates from cropper that are sent from portal
-            // the canvas with & height is also sent from portal to convert the given point to an actual pdf height
-            float realX1 = x1 / canvas_width * pageWidth;
-            float realY1 = y1 / canvas_height * pageHeight;
-            float realX2 = x2 / canvas_width * pageWidth;
-            float realY2 = y2 / canvas_height * pageHeight;
-            string caseText = "";
-            // find a list of words given start and end coordinate points
-            foreach (dynamic word in page.get_text("words"))
+            try
             {
-                float wordX0 = word[0];
-                float wordY0 = word[1];
-                // A word is kept when its top-left corner lies inside the region, even if the rest
-                // of the word runs past it. Words are added in PyMuPDF's order, each followed by a
-                // space.
-                if (realX1 <= wordX0 && wordX0 <= realX2 && realY1 <= wordY0 && wordY0 <= realY2)
+                dynamic page = doc[pageNo]; // Access the requested page
+                // mediabox[2] and mediabox[3] are taken as width and height. That holds when the
+                // mediabox origin is at 0,0.
+                float pageWidth = page.mediabox[2]; // Get PDF width
+                float pageHeight = page.mediabox[3]; // Get PDF height
+
+                //Get Actual X and Y Coordinates of Pdf from a Css View port coordinate system
+                // x1 & y1 are the start coordinates from cropper that are sent from portal
+                // x2 & y2 are the wnd coordinates from cropper that are sent from portal
+                // the canvas with & height is also sent from portal to convert the given point to an actual pdf height
+                float realX1 = x1 / canvas_width * pageWidth;
+                float realY1 = y1 / canvas_height * pageHeight;
+                float realX2 = x2 / canvas_width * pageWidth;
+                float realY2 = y2 / canvas_height * pageHeight;
+                string caseText = "";
+                // find a list of words given start and end coordinate points
+                foreach (dynamic word in page.get_text("words"))
                 {
-                    // Index 4 of a PyMuPDF "words" tuple is the word's text. Indexes 0 and 1 are
-                    // its x0 and y0.
-                    caseText += (string)word[4] + " ";
+                    float wordX0 = word[0];
+                    float wordY0 = word[1];
+                    // A word is kept when its top-left corner lies inside the region, even if the rest
+                    // of the word runs past it. Words are added in PyMuPDF's order, each followed by a
+                    // space.
+                    if (realX1 <= wordX0 && wordX0 <= realX2 && realY1 <= wordY0 && wordY0 <= realY2)
+                    {
+                        // Index 4 of a PyMuPDF "words" tuple is the word's text. Indexes 0 and 1 are
+                        // its x0 and y0.
+                        caseText += (string)word[4] + " ";
+                    }
+                }
+                return caseText;
+            }
+            finally
+            {
+                if (doc != null)
+                {
+                    doc.close();
+                    doc.Dispose();
+
                 }
             }
-            if (doc != null)
-            {
-                doc.close();
-                doc.Dispose();
-
-            }
-            return caseText;
         }
         private void VerifyOrCreateDirectory(string dir)
         {

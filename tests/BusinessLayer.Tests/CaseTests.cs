@@ -32,7 +32,7 @@ namespace BusinessLayer.Tests
             (2, 400, 30, "Page 2 of 2"),
             (3, 400, 30, "Page 1 of 1"), (3, 72, 100, "mary jones"), (3, 72, 150, "CN-1002"), (3, 72, 200, "2023-07-01"));
 
-        private async Task<(User User, Guid TemplateId)> UserWithTemplateAsync()
+        private async Task<(User User, Guid TemplateId)> UserWithTemplateAsync(int pageNo = 1)
         {
             var user = await _app.CreateUserAsync($"case-{Guid.NewGuid():N}@prms.test", "Secret1!");
             using var scope = _app.NewScope();
@@ -42,7 +42,7 @@ namespace BusinessLayer.Tests
             foreach (var name in new[] { "Name", "Case No", "Accident Date" })
             {
                 var placeHolder = (PlaceHolder)(await placeHolders.CreatePlaceHolder(new CreatePlaceHolderDto { Name = name }, user.Id)).Data;
-                dto.Coordinates.Add(new CoordinateDto { PageNo = 1, X1 = 60, Y1 = top - 6, X2 = 300, Y2 = top + 8, CanvasWidth = 612, CanvasHeight = 792, BoxWidth = 240, BoxHeight = 14, PlaceHolderId = placeHolder.Id });
+                dto.Coordinates.Add(new CoordinateDto { PageNo = pageNo, X1 = 60, Y1 = top - 6, X2 = 300, Y2 = top + 8, CanvasWidth = 612, CanvasHeight = 792, BoxWidth = 240, BoxHeight = 14, PlaceHolderId = placeHolder.Id });
                 top += 50;
             }
             var template = await scope.ServiceProvider.GetRequiredService<IPoliceTemplateService>().UploadPoliceTemplate(dto, "logos", "police-templates", user.Id);
@@ -87,14 +87,21 @@ namespace BusinessLayer.Tests
             Assert.Equal(2, (await _app.StoredPdfPages(cases[0].FilePath)).Length);
             Assert.Single(await _app.StoredPdfPages(cases[1].FilePath));
 
-            // A second upload in the same process starts Python again.
-            var second = await ReportAsync(await UploadAsync(user, templateId));
-            Assert.Equal(new[] { "CN-1001", "CN-1002" }, second.Cases.Select(c => c.CaseNo.Trim()));
+            // Two more uploads at once take Python in turn, each starting it again.
+            foreach (var id in await Task.WhenAll(UploadAsync(user, templateId), UploadAsync(user, templateId)))
+                Assert.Equal(new[] { "CN-1001", "CN-1002" }, (await ReportAsync(id)).Cases.Select(c => c.CaseNo.Trim()));
 
             using var scope = _app.NewScope();
             var missing = await scope.ServiceProvider.GetRequiredService<IReportService>().UploadReport(
                 new UploadReportDto { PoliceTemplateId = Guid.NewGuid(), Report = AppFixture.FormFile(ReportPdf(), "r.pdf") }, "reports", user.Id);
             Assert.Equal(404, missing.StatusCode);
+
+            // The one-page case has no page 2 for the template's boxes: the upload fails and stores no report.
+            var (other, pageTwo) = await UserWithTemplateAsync(2);
+            var failed = await scope.ServiceProvider.GetRequiredService<IReportService>().UploadReport(
+                new UploadReportDto { PoliceTemplateId = pageTwo, Report = AppFixture.FormFile(ReportPdf(), "r.pdf") }, "reports", other.Id);
+            Assert.Equal(500, failed.StatusCode);
+            Assert.False(await scope.ServiceProvider.GetRequiredService<PrmsDbContext>().Reports.AnyAsync(r => r.UserId == other.Id));
         }
 
         [Fact]
