@@ -392,6 +392,7 @@ public class PdfReportGenerator
             {
                 // Any failure while rendering, reading or uploading ends with an empty string. The
                 // finally block still removes the temporary file.
+                Console.WriteLine(ex.Message);
                 return "";
             }
             finally
@@ -404,10 +405,11 @@ public class PdfReportGenerator
 
             return fileUrl;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
             // The outer catch covers the user lookup and anything else before the inner try, so
             // callers never see an exception. They must check for an empty string.
+            Console.WriteLine(ex.Message);
             return "";
         }
     }
@@ -460,13 +462,9 @@ public class PdfReportGenerator
             // For each category row
             for (int i = 0; i < labels.Length; i++)
             {
-                // Each category row is a nested table placed in one cell of the outer table. Its
-                // column count matches the outer table.
-                var categoryRow = new Table(stats.Count + 1)
-                    .SetWidth(UnitValue.CreatePercentValue(100));
-
+                // Each category is one row of the table, so its bars line up under their headers.
                 // Row label
-                categoryRow.AddCell(new Cell()
+                table.AddCell(new Cell()
                     .Add(new Paragraph(labels[i]))
                     .SetBackgroundColor(ColorConstants.BLUE)
                     .SetFontSize(10)
@@ -495,11 +493,8 @@ public class PdfReportGenerator
                         .SetBorder(Border.NO_BORDER);
 
                     // A zero value gives a zero-height cell with no border.
-                    categoryRow.AddCell(barCell);
+                    table.AddCell(barCell);
                 }
-
-                // The nested row table fills a single cell in the outer table.
-                table.AddCell(new Cell().Add(categoryRow));
             }
 
             // ---- Add Table and Footer ----

@@ -120,6 +120,13 @@ namespace BusinessLayer.Tests
             var userText = await PdfText(await pdf.GenerateAndUploadPdfReport(new() { Report(staff, new ViewDashboardStats(), userStats) }, "dash-pdf", types, $"{Guid.NewGuid()}.pdf", true));
             Assert.All(new[] { $"Firm Name: {staff.FirmName}", "Document & Case Analytics", "5\nTotal Pages", "Timeframe Report" }, t => Assert.Contains(t, userText));
             Assert.DoesNotContain("Good Morning", userText);
+
+            // Each category of the firm stats graph is a row of its own, so its label has the first column's width.
+            var path = Path.GetTempFileName();
+            using (var doc = new iText.Layout.Document(new iText.Kernel.Pdf.PdfDocument(new iText.Kernel.Pdf.PdfWriter(path))))
+                pdf.AddFirmStatsGraph(doc, Report(firm, stats, null));
+            Assert.Contains("DashStaff\nPolice Report\nCover Template\nMkt Library\nFinalized Cases\n", PdfPageText(new iTextSharp.text.pdf.PdfReader(path), 1));
+            File.Delete(path);
         }
 
         [Fact]
