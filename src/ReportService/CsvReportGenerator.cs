@@ -234,6 +234,9 @@ namespace BusinessLayer.Services.ReportService
                                 csv.NextRecord();
                             }
                         }
+                        csv.NextRecord();
+                        csv.NextRecord();
+                        csv.NextRecord();
                     }
 
                     if (reportTypes.Contains(ReportTypes.MonthlyReport))

@@ -201,9 +201,18 @@ namespace BusinessLayer.Services.ReportService
 
                 // Both the PDF and the CSV rename must report 200. A null result also counts as
                 // failure, because null?.StatusCode is not 200. The record is only updated after
-                // both renames succeed.
+                // both renames succeed. A rename that went through is undone, so storage keeps
+                // the title that the record still holds.
                 if (res0?.StatusCode != 200 || c?.StatusCode != 200)
                 {
+                    if (res0?.StatusCode == 200)
+                    {
+                        await _objectStorageService.RenameObject("", updateReportDto.Title + ".pdf", report.Title + ".pdf", true);
+                    }
+                    if (c?.StatusCode == 200)
+                    {
+                        await _objectStorageService.RenameObject("", updateReportDto.Title + ".csv", report.Title + ".csv", true);
+                    }
                     return new ResponseType
                     {
                         Title = "Some Error Occured! please try again later!",

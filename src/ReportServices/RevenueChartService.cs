@@ -61,7 +61,8 @@ namespace BusinessLayer.Services.ReportServices
                 HashSet<string> uniqueLabels = new HashSet<string>();
                 for (int i = 0; i < labels.Length; i++)
                 {
-                    string month = labels[i];
+                    // The same month of another year is a month of its own and keeps its label.
+                    string month = data[i].DateTime.ToString("yyyy-MM");
                     if (uniqueLabels.Contains(month))
                     {
                         labels[i] = "";
