@@ -382,49 +382,43 @@ namespace BusinessLayer.Services.ReportService
             // The document is reopened here for every template field, so a case with N fields
             // opens its file N times.
             dynamic doc = fitz.fitz.open(pdfPath);
-            try
-            {
-                dynamic page = doc[pageNo]; // Access the requested page
-                // mediabox[2] and mediabox[3] are taken as width and height. That holds when the
-                // mediabox origin is at 0,0.
-                float pageWidth = page.mediabox[2]; // Get PDF width
-                float pageHeight = page.mediabox[3]; // Get PDF height
+            dynamic page = doc[pageNo]; // Access the requested page
+            // mediabox[2] and mediabox[3] are taken as width and height. That holds when the
+            // mediabox origin is at 0,0.
+            float pageWidth = page.mediabox[2]; // Get PDF width
+            float pageHeight = page.mediabox[3]; // Get PDF height
 
-                //Get Actual X and Y Coordinates of Pdf from a Css View port coordinate system
-                // x1 & y1 are the start coordinates from cropper that are sent from portal
-                // x2 & y2 are the wnd coordinates from cropper that are sent from portal
-                // the canvas with & height is also sent from portal to convert the given point to an actual pdf height
-                float realX1 = x1 / canvas_width * pageWidth;
-                float realY1 = y1 / canvas_height * pageHeight;
-                float realX2 = x2 / canvas_width * pageWidth;
-                float realY2 = y2 / canvas_height * pageHeight;
-                string caseText = "";
-                // find a list of words given start and end coordinate points
-                foreach (dynamic word in page.get_text("words"))
-                {
-                    float wordX0 = word[0];
-                    float wordY0 = word[1];
-                    // A word is kept when its top-left corner lies inside the region, even if the rest
-                    // of the word runs past it. Words are added in PyMuPDF's order, each followed by a
-                    // space.
-                    if (realX1 <= wordX0 && wordX0 <= realX2 && realY1 <= wordY0 && wordY0 <= realY2)
-                    {
-                        // Index 4 of a PyMuPDF "words" tuple is the word's text. Indexes 0 and 1 are
-                        // its x0 and y0.
-                        caseText += (string)word[4] + " ";
-                    }
-                }
-                return caseText;
-            }
-            finally
+            //Get Actual X and Y Coordinates of Pdf from a Css View port coordinate system
+            // x1 & y1 are the start coordinates from cropper that are sent from portal
+            // x2 & y2 are the wnd coordinates from cropper that are sent from portal
+            // the canvas with & height is also sent from portal to convert the given point to an actual pdf height
+            float realX1 = x1 / canvas_width * pageWidth;
+            float realY1 = y1 / canvas_height * pageHeight;
+            float realX2 = x2 / canvas_width * pageWidth;
+            float realY2 = y2 / canvas_height * pageHeight;
+            string caseText = "";
+            // find a list of words given start and end coordinate points
+            foreach (dynamic word in page.get_text("words"))
             {
-                if (doc != null)
+                float wordX0 = word[0];
+                float wordY0 = word[1];
+                // A word is kept when its top-left corner lies inside the region, even if the rest
+                // of the word runs past it. Words are added in PyMuPDF's order, each followed by a
+                // space.
+                if (realX1 <= wordX0 && wordX0 <= realX2 && realY1 <= wordY0 && wordY0 <= realY2)
                 {
-                    doc.close();
-                    doc.Dispose();
-
+                    // Index 4 of a PyMuPDF "words" tuple is the word's text. Indexes 0 and 1 are
+                    // its x0 and y0.
+                    caseText += (string)word[4] + " ";
                 }
             }
+            if (doc != null)
+            {
+                doc.close();
+                doc.Dispose();
+
+            }
+            return caseText;
         }
         private void VerifyOrCreateDirectory(string dir)
         {
