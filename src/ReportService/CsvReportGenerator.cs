@@ -163,7 +163,7 @@ namespace BusinessLayer.Services.ReportService
                         // WriteRecord never emits a header row, so header rows are written as
                         // records with string values. Only the values and their order reach the
                         // file; the property names of these anonymous objects do not.
-                        csv.WriteRecord(new { CountryColumn = "Firm Name", UserCountColumn = "User Name", PoliceReportCount = "Police Template Count", CoverTemplateCount = "Cover Template Count", MarketingLibraryCount = "Marketing Library Count", FinalizedDocumentsCount = "Finalized Documents Count" });
+                        csv.WriteRecord(new { FirmNameColumn = "Firm Name", UserNameColumn = "User Name", PoliceReportCount = "Police Template Count", CoverTemplateCount = "Cover Template Count", MarketingLibraryCount = "Marketing Library Count", FinalizedDocumentsCount = "Finalized Documents Count" });
                         csv.NextRecord();
                         foreach (var report in reports)
                         {
@@ -214,7 +214,7 @@ namespace BusinessLayer.Services.ReportService
                     {
                         csv.WriteRecord(new { SectionTitle = "Revenue" });
                         csv.NextRecord();
-                        csv.WriteRecord(new { SubscriptionNameColumn = "Firm Name", PriceColumn = "Month", InternalDurationColumn = "Year", DescriptionColumn = "Expected Revenue", ExternalDurationColumn = "Actual Revenue" });
+                        csv.WriteRecord(new { FirmNameColumn = "Firm Name", MonthColumn = "Month", YearColumn = "Year", ExpectedRevenueColumn = "Expected Revenue", ActualRevenueColumn = "Actual Revenue" });
                         csv.NextRecord();
                         foreach (var report in reports)
                         {

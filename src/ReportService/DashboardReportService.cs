@@ -194,22 +194,22 @@ namespace BusinessLayer.Services.ReportService
                 }
 
                 //200 success code
-                dynamic? res0 = await _objectStorageService.RenameObject("", report.Title + ".pdf", updateReportDto.Title + ".pdf", true);
+                dynamic? pdfRename = await _objectStorageService.RenameObject("", report.Title + ".pdf", updateReportDto.Title + ".pdf", true);
 
-                dynamic? c = await _objectStorageService.RenameObject("", report.Title + ".csv", updateReportDto.Title + ".csv", true);
+                dynamic? csvRename = await _objectStorageService.RenameObject("", report.Title + ".csv", updateReportDto.Title + ".csv", true);
 
 
                 // Both the PDF and the CSV rename must report 200. A null result also counts as
                 // failure, because null?.StatusCode is not 200. The record is only updated after
                 // both renames succeed. A rename that went through is undone, so storage keeps
                 // the title that the record still holds.
-                if (res0?.StatusCode != 200 || c?.StatusCode != 200)
+                if (pdfRename?.StatusCode != 200 || csvRename?.StatusCode != 200)
                 {
-                    if (res0?.StatusCode == 200)
+                    if (pdfRename?.StatusCode == 200)
                     {
                         await _objectStorageService.RenameObject("", updateReportDto.Title + ".pdf", report.Title + ".pdf", true);
                     }
-                    if (c?.StatusCode == 200)
+                    if (csvRename?.StatusCode == 200)
                     {
                         await _objectStorageService.RenameObject("", updateReportDto.Title + ".csv", report.Title + ".csv", true);
                     }
@@ -224,17 +224,17 @@ namespace BusinessLayer.Services.ReportService
                 // Each rename result is read as a dictionary; a missing "Url" key leaves that part
                 // of the stored URL empty rather than failing.
                 string pdfUrl = "";
-                var res0Dictionary = (IDictionary<string, object>)res0;
-                if (res0Dictionary.ContainsKey("Url"))
+                var pdfRenameDictionary = (IDictionary<string, object>)pdfRename;
+                if (pdfRenameDictionary.ContainsKey("Url"))
                 {
-                    pdfUrl = res0Dictionary["Url"] as string ?? "";
+                    pdfUrl = pdfRenameDictionary["Url"] as string ?? "";
                 }
 
                 string csvUrl = "";
-                var cDictionary = (IDictionary<string, object>)c;
-                if (cDictionary.ContainsKey("Url"))
+                var csvRenameDictionary = (IDictionary<string, object>)csvRename;
+                if (csvRenameDictionary.ContainsKey("Url"))
                 {
-                    csvUrl = cDictionary["Url"] as string ?? "";
+                    csvUrl = csvRenameDictionary["Url"] as string ?? "";
                 }
                 report.Title = updateReportDto.Title;
                 // URL is stored as "csvUrl,pdfUrl", CSV first. For example "a.csv,a.pdf". Readers

@@ -65,10 +65,10 @@ public class PdfReportGenerator
             // If no user matches, both parts are null and the name becomes a single space.
             fullName = $"{user?.FirstName} {user?.LastName}";
             
-            string tempFilePath = Path.GetTempPath();
+            string tempDirectory = Path.GetTempPath();
             // A GUID file name keeps concurrent report requests from overwriting each other's
             // temporary file.
-            string localFilePath = Path.Combine(tempFilePath, $"Report_{Guid.NewGuid()}.pdf");
+            string localFilePath = Path.Combine(tempDirectory, $"Report_{Guid.NewGuid()}.pdf");
             string fileUrl = "";
 
             try

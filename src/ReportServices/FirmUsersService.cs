@@ -42,7 +42,7 @@ namespace BusinessLayer.Services.ReportServices
 
             return imageBytes;
         }
-        public byte[] GenerateTimelineChart(List<MonthlyReportDto> usersData)
+        public byte[] GenerateTimelineChart(List<MonthlyReportDto> monthlyData)
         {
             Plot plot = new Plot();
             var palette = new ScottPlot.Palettes.Category10();
@@ -52,10 +52,10 @@ namespace BusinessLayer.Services.ReportServices
 
             int position = 0;
             DateTime? lastDate = null;
-            bool showPerDay = usersData.Count > 31;
+            bool showPerDay = monthlyData.Count > 31;
             var barSpacing = 0.25f;
-            var firstUpdate = usersData.First().DateTime;
-            var lastupdate = usersData.Last().DateTime;
+            var firstUpdate = monthlyData.First().DateTime;
+            var lastupdate = monthlyData.Last().DateTime;
             var label = "";
             var legendItems = new List<(string, Color)>
         {
@@ -64,7 +64,7 @@ namespace BusinessLayer.Services.ReportServices
             ("Converted Cases", palette.GetColor(2))
         };
 
-            foreach (var item in usersData)
+            foreach (var item in monthlyData)
             {
                 if (showPerDay)
                 {
@@ -79,14 +79,14 @@ namespace BusinessLayer.Services.ReportServices
                 }
                 else
                 {
-                    bool isFirst = item == usersData.First();
-                    bool isLast = item == usersData.Last();
+                    bool isFirst = item == monthlyData.First();
+                    bool isLast = item == monthlyData.Last();
                     bool isFirstOfMonth = item.DateTime.Day == 1;
                     bool isNewMonth = lastDate.HasValue && item.DateTime.Month != lastDate.Value.Month;
-                    bool isOdd = usersData.First().DateTime.Day % 2 != 0;
+                    bool isOdd = monthlyData.First().DateTime.Day % 2 != 0;
                     bool isEven = item.DateTime.Day % 2 == (isOdd ? 0 : 1);
                     bool isCloseToMonthOrAnyEdge = false;
-                    if(usersData.Count > 20)
+                    if(monthlyData.Count > 20)
                     {
                         
                         isCloseToMonthOrAnyEdge = (item.DateTime - firstUpdate).Days <= 2 ||

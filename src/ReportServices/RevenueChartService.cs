@@ -79,15 +79,15 @@ namespace BusinessLayer.Services.ReportServices
             }
             
 
-            double[] yesData = data.Select(x => (double)x.QualifiedCounts).ToArray();
-            double[] noData = data.Select(x => (double)x.UnQualifiedCounts).ToArray();
-            double[] troubleData = data.Select(x => (double)x.StandByCounts).ToArray();
+            double[] qualifiedData = data.Select(x => (double)x.QualifiedCounts).ToArray();
+            double[] unQualifiedData = data.Select(x => (double)x.UnQualifiedCounts).ToArray();
+            double[] standByData = data.Select(x => (double)x.StandByCounts).ToArray();
 
             double[] xPositions = Enumerable.Range(0, data.Count).Select(i => (double)i).ToArray();
 
-            var qualifiedScatter = plot.Add.Scatter(xPositions, yesData);
-            var notQualifiedScatter = plot.Add.Scatter(xPositions, noData);
-            var standByScatter = plot.Add.Scatter(xPositions, troubleData);
+            var qualifiedScatter = plot.Add.Scatter(xPositions, qualifiedData);
+            var notQualifiedScatter = plot.Add.Scatter(xPositions, unQualifiedData);
+            var standByScatter = plot.Add.Scatter(xPositions, standByData);
 
             qualifiedScatter.LegendText = "Qualified";
             qualifiedScatter.Color = Colors.Blue;
@@ -122,7 +122,7 @@ namespace BusinessLayer.Services.ReportServices
             plot.Axes.Bottom.Max = xPositions.Length - 0.5;
 
             plot.Axes.Left.Min = 0;
-            plot.Axes.Left.Max = Math.Max(Math.Max(yesData.Max(), troubleData.Max()), noData.Max()) * 1.1;
+            plot.Axes.Left.Max = Math.Max(Math.Max(qualifiedData.Max(), standByData.Max()), unQualifiedData.Max()) * 1.1;
 
             plot.ShowLegend(Alignment.UpperRight);
             plot.HideGrid();

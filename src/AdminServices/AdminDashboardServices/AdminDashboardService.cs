@@ -24,7 +24,7 @@ namespace BusinessLayer.Services.AdminServices.AdminDashboardServices
         {
             var data = await _adminDashboardRepository.DownloadFileCountsCsv(type, from, to, organizationId);
 
-            var item = new List<object>
+            var csvRecords = new List<object>
             {
                 new { Stat = "Uploaded Files", Value = data.UploadedFiles },
                 new { Stat = "Total Pages", Value = data.TotalPages },
@@ -40,7 +40,7 @@ namespace BusinessLayer.Services.AdminServices.AdminDashboardServices
                 new { Stat = "Converted Cases", Value = data.Converted }
             };
 
-            var csvData = WriteCsv(item);
+            var csvData = WriteCsv(csvRecords);
             return new ResponseType
             {
                 StatusCode = 200,
