@@ -139,7 +139,7 @@ namespace BusinessLayer.Services.FileServices
                 List<List<string>> PassengersPdfPathsList = passengersData.Select(x => new List<string>()).ToList();
                 List<string> PassengersCoverLetters = new List<string>();
 
-                string ttempCoverTemplatePath = string.Empty;
+                string tempCoverTemplatePath = string.Empty;
                 for (int i = 0; i < flist.Count(); i++)
                 {
                     var GetItem = flist.Where(x => x.sequence == i).FirstOrDefault();
@@ -156,13 +156,13 @@ namespace BusinessLayer.Services.FileServices
 
                     if (GetItem.type == "covertemplate")
                     {
-                        var tCoverTemplateServerePath = await _objectStorageService.GetObject(_fileRepo.GetCovertemplateAsync(GetItem.Id).Result.FilePath, 30);
+                        var coverTemplateUrl = await _objectStorageService.GetObject(_fileRepo.GetCovertemplateAsync(GetItem.Id).Result.FilePath, 30);
                         ResponseType responseType = await _fileRepo.GetCoordinatesForCoverTemplate(GetItem.Id);
 
                         if (responseType.StatusCode == 200)
                         {
-                            List<Coordinate> tcoordinates = (List<Coordinate>)responseType.Data;
-                            foreach (var placeHolder in tcoordinates)
+                            List<Coordinate> coverTemplateCoordinates = (List<Coordinate>)responseType.Data;
+                            foreach (var placeHolder in coverTemplateCoordinates)
                             {
                                 if (policeTemplateCoordinate.Any(x => x.PlaceHolder.Name.ToLower() == placeHolder.PlaceHolder.Name.ToLower()))
                                 {
@@ -180,18 +180,17 @@ namespace BusinessLayer.Services.FileServices
 
                                     JObject eachPassanger = (JObject)passengersData[j];
 
-                                    var ress = await WriteTextOnPdf(tCoverTemplateServerePath, tcoordinates, eachPassanger);
-                                    PassengersPdfPathsList[j].Add(ress);
-                                    PassengersCoverLetters.Add(ress);
+                                    var passengerCoverLetter = await WriteTextOnPdf(coverTemplateUrl, coverTemplateCoordinates, eachPassanger);
+                                    PassengersPdfPathsList[j].Add(passengerCoverLetter);
+                                    PassengersCoverLetters.Add(passengerCoverLetter);
                                 }
                             }
-                            var resstemp = await WriteTextOnPdf(tCoverTemplateServerePath, tcoordinates, extractedData);
-                            ttempCoverTemplatePath = resstemp;
-                            Pdfpaths.Add(ttempCoverTemplatePath);
+                            tempCoverTemplatePath = await WriteTextOnPdf(coverTemplateUrl, coverTemplateCoordinates, extractedData);
+                            Pdfpaths.Add(tempCoverTemplatePath);
                         }
                         else
                         {
-                            Pdfpaths.Add(tCoverTemplateServerePath);
+                            Pdfpaths.Add(coverTemplateUrl);
                         }
                     }
 
@@ -223,8 +222,8 @@ namespace BusinessLayer.Services.FileServices
                         {
                             serverCover = await SaveFinalizedCaseToServer(PassengersCoverLetters[count], finalizedcoverPath, c.CaseName);
                         }
-                        JObject local = (JObject)passengersData[count];
-                        await _fileRepo.AddPassenger(c, PassengerPath, local["Name"]?.Value<string>(), serverCover);
+                        JObject passenger = (JObject)passengersData[count];
+                        await _fileRepo.AddPassenger(c, PassengerPath, passenger["Name"]?.Value<string>(), serverCover);
                     }
                 }
 
@@ -234,7 +233,7 @@ namespace BusinessLayer.Services.FileServices
                 if (filePath != "false")
                 {
                     var finalPath = await SaveFinalizedCaseToServer(filePath, finalizedPath, c.CaseName);
-                    var serverCoverTemplatePath = await SaveFinalizedCaseToServer(ttempCoverTemplatePath, finalizedPath, c.CaseName);
+                    var serverCoverTemplatePath = await SaveFinalizedCaseToServer(tempCoverTemplatePath, finalizedPath, c.CaseName);
                     if (finalPath != "false")
                     {
                         c.FinalizedDocumentPath = finalPath;
@@ -245,11 +244,11 @@ namespace BusinessLayer.Services.FileServices
                 Pdfpaths.Clear();
                 PassengersPdfPathsList.Clear();
 
-                if (System.IO.File.Exists(ttempCoverTemplatePath))
+                if (System.IO.File.Exists(tempCoverTemplatePath))
                 {
-                    System.IO.File.Delete(ttempCoverTemplatePath);
+                    System.IO.File.Delete(tempCoverTemplatePath);
                 }
-                ttempCoverTemplatePath = string.Empty;
+                tempCoverTemplatePath = string.Empty;
             }
             var report = await _context.Reports.FirstOrDefaultAsync(r => r.Id == ReportId);
             report.IsDownloadable = true;
@@ -284,9 +283,9 @@ namespace BusinessLayer.Services.FileServices
             List<string> PassengersCoverLetters = new List<string>();
             var myCase = await _fileRepo.GetCaseAsync(finalizeCaseDto.Where(x => x.type == "case").FirstOrDefault().Id);
             var policeTemplateCoordinate = await _context.Coordinates.Include(x => x.PlaceHolder).Where(x => x.PoliceTemplateId == myCase.Report.PoliceTemplateId).ToListAsync();
-            JObject ttextractedData = JObject.Parse(myCase.ExtractedData);
+            JObject extractedData = JObject.Parse(myCase.ExtractedData);
             JArray passengersData = JArray.Parse(myCase.ExtraData);
-            string ttempCoverTemplatePath = string.Empty;
+            string tempCoverTemplatePath = string.Empty;
             for (int i = 0; i < finalizeCaseDto.Count(); i++)
             {
                 var GetItem = finalizeCaseDto.Where(x => x.sequence == i).FirstOrDefault();
@@ -310,13 +309,13 @@ namespace BusinessLayer.Services.FileServices
 
                 if (GetItem.type == "covertemplate")
                 {
-                    var tCoverTemplateServerePath = await _objectStorageService.GetObject(_fileRepo.GetCovertemplateAsync(GetItem.Id).Result.FilePath, 30);
+                    var coverTemplateUrl = await _objectStorageService.GetObject(_fileRepo.GetCovertemplateAsync(GetItem.Id).Result.FilePath, 30);
                     ResponseType responseType = await _fileRepo.GetCoordinatesForCoverTemplate(GetItem.Id);
 
                     if (responseType.StatusCode == 200)
                     {
-                        List<Coordinate> tcoordinates = (List<Coordinate>)responseType.Data;
-                        foreach (var placeHolder in tcoordinates)
+                        List<Coordinate> coverTemplateCoordinates = (List<Coordinate>)responseType.Data;
+                        foreach (var placeHolder in coverTemplateCoordinates)
                         {
                             if (policeTemplateCoordinate.Any(x => x.PlaceHolder.Name.ToLower() == placeHolder.PlaceHolder.Name.ToLower()))
                             {
@@ -334,8 +333,8 @@ namespace BusinessLayer.Services.FileServices
 
                                 JObject eachPassanger = (JObject)passengersData[j];
 
-                                var ress = await WriteTextOnPdf(tCoverTemplateServerePath, tcoordinates, eachPassanger);
-                                coverLettersList.Add(ress);
+                                var passengerCoverLetter = await WriteTextOnPdf(coverTemplateUrl, coverTemplateCoordinates, eachPassanger);
+                                coverLettersList.Add(passengerCoverLetter);
                             }
                             if (coverLettersList.Any())
                             {
@@ -360,16 +359,15 @@ namespace BusinessLayer.Services.FileServices
                             }
 
                         }
-                        var resstemp = await WriteTextOnPdf(tCoverTemplateServerePath, tcoordinates, ttextractedData);
-                        ttempCoverTemplatePath = resstemp;
-                        Pdfpaths.Add(ttempCoverTemplatePath);
+                        tempCoverTemplatePath = await WriteTextOnPdf(coverTemplateUrl, coverTemplateCoordinates, extractedData);
+                        Pdfpaths.Add(tempCoverTemplatePath);
                     }
                     else
                     {
-                        Pdfpaths.Add(tCoverTemplateServerePath);
+                        Pdfpaths.Add(coverTemplateUrl);
                         // Add template to all passengers list
                         // For Store PDF In Database
-                        PassengersPdfPathsList.ForEach(x => x.Add(tCoverTemplateServerePath));
+                        PassengersPdfPathsList.ForEach(x => x.Add(coverTemplateUrl));
                     }
                 }
 
@@ -399,38 +397,36 @@ namespace BusinessLayer.Services.FileServices
             foreach (var lists in PassengersPdfPathsList.Where(x => !x.Contains("false")))
             {
                 int count = PassengersPdfPathsList.IndexOf(lists);
-                int rnd = GenerateRandomNumber();
-                var resultPdfPath = await MergePDFs(lists, "Passenger-" + rnd + myCase.CaseName);
+                var resultPdfPath = await MergePDFs(lists, "Passenger-" + GenerateRandomNumber() + myCase.CaseName);
                 var PassengerPath = await SaveFinalizedCaseToServer(resultPdfPath, finalizedPath, myCase.CaseName);
                 if (PassengerPath == "false")
                 {
                     continue;
                 }
-                string finalPath = PassengerPath;
                 var coverLetterPath = count < PassengersCoverLetters.Count ? PassengersCoverLetters[count] : string.Empty;
                 string serverCover = string.Empty;
                 if (!string.IsNullOrEmpty(coverLetterPath))
                 {
                     serverCover = await SaveFinalizedCaseToServer(coverLetterPath, finalizedcoverPath, myCase.CaseName);
                 }
-                JObject local = (JObject)passengersData[count];
+                JObject passenger = (JObject)passengersData[count];
                 string passengerName = string.Empty;
                 try
                 {
-                    passengerName = local["Name"].Value<string>();
+                    passengerName = passenger["Name"].Value<string>();
                 }
                 catch (Exception)
                 {
                     passengerName = string.Empty;
                 }
-                await _fileRepo.AddPassenger(myCase, finalPath, passengerName, serverCover);
+                await _fileRepo.AddPassenger(myCase, PassengerPath, passengerName, serverCover);
             }
 
             var filePath = await MergePDFs(Pdfpaths, "Case-" + GenerateRandomNumber() + myCase.CaseName);
             if (filePath != "false")
             {
                 var finalPath = await SaveFinalizedCaseToServer(filePath, finalizedPath, myCase.CaseName);
-                var serverCoverTemplatePath = await SaveFinalizedCaseToServer(ttempCoverTemplatePath, finalizedPath, myCase.CaseName);
+                var serverCoverTemplatePath = await SaveFinalizedCaseToServer(tempCoverTemplatePath, finalizedPath, myCase.CaseName);
                 if (finalPath != "false")
                 {
                     using (var dbContext = new PrmsDbContext(_dbOptions))
@@ -712,11 +708,7 @@ namespace BusinessLayer.Services.FileServices
                 {
                     byte[] pdfPagesBytes = pdfPagesStream.ToArray();
 
-                    // Process the PDF bytes
-                    using (MemoryStream novelPdfStream = new MemoryStream(pdfPagesBytes))
-                    {
-                        System.IO.File.WriteAllBytes(tempFilePath, pdfPagesBytes);
-                    }
+                    System.IO.File.WriteAllBytes(tempFilePath, pdfPagesBytes);
                 }
 
                 // Saves the created Case in the Server

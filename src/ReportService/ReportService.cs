@@ -41,8 +41,8 @@ namespace BusinessLayer.Services.ReportService
             // response is passed back unchanged.
             if (template.StatusCode == StatusCodes.Status200OK)
             {
-                var temp = (List<Coordinate>)template.Data;
-                var result = await ProcessReport(uploadReportDto, reportPath, temp);
+                var coordinates = (List<Coordinate>)template.Data;
+                var result = await ProcessReport(uploadReportDto, reportPath, coordinates);
                 if (result.StatusCode == StatusCodes.Status200OK)
                 {
                     return await _reportRepository.UploadReport(uploadReportDto, userId);
@@ -277,12 +277,9 @@ namespace BusinessLayer.Services.ReportService
 
                     // Write to a file in the temp directory
                     byte[] destDoc = pdfStream.ToArray();
-                    using (var tempFileStream = new MemoryStream(destDoc))
-                    {
-                        // The extracted pages go to a temp file because PyMuPDF reads the case
-                        // from a path, not from a stream.
-                        File.WriteAllBytes(tempFilePath, destDoc);
-                    }
+                    // The extracted pages go to a temp file because PyMuPDF reads the case
+                    // from a path, not from a stream.
+                    File.WriteAllBytes(tempFilePath, destDoc);
                 }
                 foreach (var item in coordinates)
                 {
@@ -302,8 +299,8 @@ namespace BusinessLayer.Services.ReportService
                     }
                     else
                     {
-                        var some = CapitalizeEachWord(ExtractTextFromPDF2((float)item.X1!, (float)item.Y1!, (float)item.X2!, (float)item.Y2!, (float)item.CanvasWidth!, (float)item.CanvasHeight!, tempFilePath, item.PageNo));
-                        caseObj.extracteddata[item.PlaceHolder.Name] = some;
+                        var value = CapitalizeEachWord(ExtractTextFromPDF2((float)item.X1!, (float)item.Y1!, (float)item.X2!, (float)item.Y2!, (float)item.CanvasWidth!, (float)item.CanvasHeight!, tempFilePath, item.PageNo));
+                        caseObj.extracteddata[item.PlaceHolder.Name] = value;
                     }
                 }
                 using (var fileStream = new FileStream(tempFilePath, FileMode.Open, FileAccess.ReadWrite))
@@ -378,10 +375,9 @@ namespace BusinessLayer.Services.ReportService
             dynamic fitz = Py.Import("fitz");
             // Template page numbers are 1-based. Both 0 and 1 map to the first page.
             pageNo = pageNo == 0 ? pageNo : pageNo - 1;
-            string pdfPath = filePath; // Full file path
             // The document is reopened here for every template field, so a case with N fields
             // opens its file N times.
-            dynamic doc = fitz.fitz.open(pdfPath);
+            dynamic doc = fitz.fitz.open(filePath);
             dynamic page = doc[pageNo]; // Access the requested page
             // mediabox[2] and mediabox[3] are taken as width and height. That holds when the
             // mediabox origin is at 0,0.
