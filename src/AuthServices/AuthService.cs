@@ -88,8 +88,8 @@ namespace BusinessLayer.Services.AuthServices
 
                 else
                 {
-                    var response2 = await _authRepository.validateOtp(user, loginUserDto.OtpCode);
-                    if (response2.StatusCode == 200)
+                    var otpValidation = await _authRepository.validateOtp(user, loginUserDto.OtpCode);
+                    if (otpValidation.StatusCode == 200)
                     {
 
                         return new ResponseType
@@ -104,7 +104,7 @@ namespace BusinessLayer.Services.AuthServices
                         return new ResponseType
                         {
                             StatusCode = 403,
-                            Title = response2.Title,
+                            Title = otpValidation.Title,
                         };
                     }
                 }

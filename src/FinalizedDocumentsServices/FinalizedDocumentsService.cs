@@ -86,7 +86,7 @@ namespace BusinessLayer.Services.FinalizedDocumentsServices
                             }
                             report.BulkFilePath = finalPath;
                             await _finalizedDocumentsRepo.UpdateReportAsync(report);
-                            return new ResponseType { StatusCode = 200, Title = "Bulk report found.", Data = finalPath = await _objectStorageService.GetObject(finalPath!, 30) };
+                            return new ResponseType { StatusCode = 200, Title = "Bulk report found.", Data = await _objectStorageService.GetObject(finalPath, 30) };
                         }
                     }
                     // Reached when either the merge or the upload returned "false".
@@ -294,10 +294,8 @@ namespace BusinessLayer.Services.FinalizedDocumentsServices
                             IDictionary<string, string> extraObject = ((JObject)extraJson).ToObject<IDictionary<string, string>>();
                             // The lookup is case-sensitive, so only the exact key "Name" fills
                             // FirstName and LastName. Without it, the name columns stay empty.
-                            if (extraObject.TryGetValue("Name", out string nameValue))
+                            if (extraObject.TryGetValue("Name", out string name))
                             {
-                                string name = nameValue; // The value of the "Name" key
-
                                 extraExpando.FirstName = !string.IsNullOrWhiteSpace(name) && name.Contains(' ')
                                 ? name.Split(' ')[0]
                                 : name??"";

@@ -26,7 +26,7 @@ namespace BusinessLayer.Services.MarketingLibraryServices
             createMarketingLibraryDto.FilePath = marketingTempaltePath + "/" + templateName;
             var result = await _objectStorageService.CreateObject(marketingTempaltePath, createMarketingLibraryDto.MarketingLibraryTemplate, templateName);
 
-            if (((dynamic)result).StatusCode == 200)
+            if (result.StatusCode == 200)
                 return await _marketingLbraryRepository.UploadMarketingLibraryTemplate(createMarketingLibraryDto, userId, templateName);
             return new ResponseType
             {

@@ -47,7 +47,7 @@ namespace BusinessLayer.Services.PoliceTemplateServices
             createPoliceTemplateDto.FilePath = PoliceTemplatePath+"/"+templateName;
             var result = await _objectStorageService.CreateObject(PoliceTemplatePath, createPoliceTemplateDto.PoliceTemplate, templateName);
 
-            if (((dynamic)result).StatusCode == 200)
+            if (result.StatusCode == 200)
             {
                 createPoliceTemplateDto.TotalPages = GetTotalPagesFromPdf(createPoliceTemplateDto.PoliceTemplate);
                 return await _policeTemplateRepository.UploadPoliceTemplate(createPoliceTemplateDto, userId, templateName);

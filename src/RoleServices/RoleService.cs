@@ -29,9 +29,8 @@ public class RoleService : IRoleService
 
     public async Task<ResponseType> DeleteRole(Guid roleId, string password, Guid userId)
     {
-        User role = await _roleRepo.GetUserAsync(userId);
-        bool rolepassword = PasswordConfigurations.Verify(password, role.Password); // matching against the stored hash
-        if (!rolepassword)
+        User user = await _roleRepo.GetUserAsync(userId);
+        if (!PasswordConfigurations.Verify(password, user.Password)) // matching against the stored hash
         {
             return new ResponseType { StatusCode = 403, Title = "Provided password is invalid" };
         }

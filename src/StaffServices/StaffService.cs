@@ -26,9 +26,8 @@ public class StaffService : IStaffService
 
     public async Task<ResponseType> DeleteStaff(Guid staffId, string password, Guid userId)
     {
-        User staff = await _staffRepository.GetUserAsync(userId);
-        bool staffPassword = PasswordConfigurations.Verify(password, staff.Password); // matching against the stored hash
-        if (!staffPassword)
+        User user = await _staffRepository.GetUserAsync(userId);
+        if (!PasswordConfigurations.Verify(password, user.Password)) // matching against the stored hash
         {
             return new ResponseType { StatusCode = 403, Title = "Provided password is invalid" };
         }
